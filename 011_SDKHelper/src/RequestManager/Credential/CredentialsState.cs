@@ -1,0 +1,20 @@
+/*
+ * EnumMember without a Value serializes each member by its name, so renaming a member changes its
+ * data-contract form.
+ */
+using System.Runtime.Serialization;
+
+namespace SDKHelper.RequestManager.Credential
+
+{   
+    [DataContract]
+    public enum CredentialsState
+    {
+        [EnumMember]
+        Error,
+        [EnumMember]
+        Ok,
+        [EnumMember]
+        InvalidLicense
+    }
+}

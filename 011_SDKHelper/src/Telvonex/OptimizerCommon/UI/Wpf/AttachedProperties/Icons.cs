@@ -1,0 +1,88 @@
+/*
+ * Lists the icon choices that can be selected for items. Members take implicit consecutive values
+ * starting with None at 0, so None is what an unset field holds. Inserting or reordering a member
+ * changes the number of every member after it, which matters wherever these values are stored or
+ * compared as integers rather than by name. Outline and Filled members are separate values of
+ * their own, not modifiers applied to a base icon.
+ */
+namespace Telvonex.OptimizerCommon.UI.Wpf.AttachedProperties
+{
+    /// <summary>
+    /// Values for which icons you selected for items in the <see cref="IconsInwardConverter"/>
+    /// </summary>
+    public enum Icons
+    {
+        None,
+        Add,
+        AddOutline,
+        Admin,
+        Arrow,
+        ArrowDown,
+        ArrowUp,
+        ArrowDownSmall,
+        ArrowUpSmall,
+        ArrowRightSmall,
+        BrokenLink,
+        CaretDown,
+        Check,
+        CheckCircle,
+        CheckCircleOutline,
+        ChevronDown,
+        ChevronLeft,
+        ChevronRight,
+        ChevronUp,
+        Clear,
+        ClipboardImage,
+        Clock,
+        Close,
+        Copy,
+        Csv,
+        Delete,
+        DeleteOutline,
+        DevicesOutline,
+        Edit,
+        EditOutline,
+        EnterFullscreen,
+        ExitFullscreen,
+        Exclamation,
+        ExpandLeft,
+        ExpandRight,
+        Export,
+        ExportOutline,
+        EyeOff,
+        EyeOffOutline,
+        EyeOn,
+        EyeOnOutline,
+        Filter,
+        FilterFilled,
+        Help,
+        Image,
+        ImageOff,
+        Info,
+        InfoFilled,
+        InfoBook,
+        InfoBookOutline,
+        Lock,
+        LockFilled,
+        Login,
+        Minus,
+        NavigationCollapse,
+        NavigationExpand,
+        Open,
+        PlugConnectedOutline,
+        PlugDisconnectedOutline,
+        Png,
+        ProhibitedOutline,
+        QuestionMark,
+        Refresh,
+        Search,
+        Settings,
+        SideBarToggle,
+        SpeakerOutline,
+        Sync,
+        ThreeDotHorizontal,
+        ThreeDotVertical,
+        Warning,
+        WarningOutline,
+    }
+}

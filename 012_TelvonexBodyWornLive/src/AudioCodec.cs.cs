@@ -1,0 +1,12 @@
+/*
+ * Internal audio codec choices; the default value zero is None.
+ */
+namespace Telvonex.BodyWornLive
+{
+    internal enum AudioCodec
+    {
+        None,
+        Opus,
+        Aac
+    }
+}
