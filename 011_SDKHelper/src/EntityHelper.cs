@@ -15,7 +15,7 @@ public static class EntityHelper
     /// <param name="entity">A Genetec entity of type Video Unit or Camera</param>
     /// <param name="engine">Sdk engine instance</param>
     /// <returns>Video Unit entity</returns>
-    public static VideoUnit? GetVideoUnitFromEntity(Entity entity, IEngine engine)
+    public static VideoUnit? GetVideoUnitFromEntity(this Entity entity, IEngine engine)
     {
         if (entity == null || engine == null)
         {

@@ -26,6 +26,8 @@ namespace Telvonex.ApplicationTracking
     {
         void TrackEvent(string name, IDictionary<string, string> properties = null, IDictionary<string, double> metrics = null);
 
+        void TrackEvent(string name, string propertyName, object propertyValue);
+
         void TrackException(Exception exception, string description = null);
 
         void TrackError(string message, Exception exception = null, string format = null, params object[] args);
@@ -70,6 +72,9 @@ namespace Telvonex.ApplicationTracking
 
         public void TrackEvent(string name, IDictionary<string, string> properties = null, IDictionary<string, double> metrics = null) =>
             Record("event", name, properties, metrics);
+
+        public void TrackEvent(string name, string propertyName, object propertyValue) =>
+            Record("event", name, new Dictionary<string, string> { [propertyName] = propertyValue?.ToString() }, null);
 
         public void TrackException(Exception exception, string description = null) =>
             Record("exception", description ?? exception?.GetType().Name, Details(exception), null);

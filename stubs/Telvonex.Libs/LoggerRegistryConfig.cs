@@ -109,7 +109,11 @@ namespace Telvonex.LoggerRegistryConfig
 
         public static void Debug(string text) => writer?.Write(LogType.Debug, text);
 
+        public static void Debug(string format, params object[] args) => writer?.Write(LogType.Debug, string.Format(format, args));
+
         public static void Info(string text) => writer?.Write(LogType.Info, text);
+
+        public static void Info(string format, params object[] args) => writer?.Write(LogType.Info, string.Format(format, args));
 
         public static void Warn(string text) => writer?.Write(LogType.Warn, text);
 

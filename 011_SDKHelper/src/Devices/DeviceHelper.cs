@@ -14,11 +14,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
-using DataCommon;
 
 namespace SDKHelper.Devices
 {
-    public class DeviceHelper
+    public static class DeviceHelper
     {
         /// <summary>
         /// Time budget for ShouldShowRootArea; a stopwatch passed in by the caller lets several
@@ -96,7 +95,7 @@ namespace SDKHelper.Devices
             return match.Success;
         }
 
-        public static bool IsTelvonexDevice(IEngine engine, Entity entity)
+        public static bool IsTelvonexDevice(this IEngine engine, Entity entity)
         {
             VideoUnit videoUnit = null;
 
@@ -115,7 +114,7 @@ namespace SDKHelper.Devices
             return videoUnit?.Manufacturer?.Equals("Telvonex", StringComparison.OrdinalIgnoreCase) ?? false;
         }
 
-        public static bool ShouldShowRootArea(IEngine engine, Entity areaEntity, Stopwatch stopwatch = null)
+        public static bool ShouldShowRootArea(this IEngine engine, Entity areaEntity, Stopwatch stopwatch = null)
         {
             if (areaEntity?.HierarchicalChildren == null)
             {
@@ -175,7 +174,7 @@ namespace SDKHelper.Devices
         }
 
         public static (List<Entity> Speakers, List<Entity> OtherNonCameraUnits) GetTelvonexNonCameraUnits(
-            IEngine engine,
+            this IEngine engine,
             Entity systemRootEntity = null,
             CancellationToken ct = default)
         {

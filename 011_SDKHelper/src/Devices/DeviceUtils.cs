@@ -14,12 +14,11 @@ namespace SDKHelper.Devices
     using System.Threading;
     using Genetec.Sdk.Entities;
     using Genetec.Sdk;
-    using DataCommon;
 
     /// <summary>
     /// helper class for resolving the address and URL of a video unit
     /// </summary>
-    public class DeviceUtils
+    public static class DeviceUtils
     {
         /// <summary>
         /// Null when the SDK lacks the property or gives it another type; GetVideoUnitHTTPSAddress
@@ -33,7 +32,7 @@ namespace SDKHelper.Devices
         /// Gets the correct URL for the device, using either https or http protocol and using the public address (IP address is the fallback).
         /// </summary>
         /// <param name="unit">The video unit.</param>
-        public static string GetVideoUnitHTTPSAddress(VideoUnit unit)
+        public static string GetVideoUnitHTTPSAddress(this VideoUnit unit)
         {
             // A null unit, or a unit without an IP address, gives an empty string rather than an
             // exception, even if a public address exists.

@@ -16,10 +16,10 @@ namespace SDKHelper.UI.EntityTree.Services
         /// </summary>
         /// <param name="entity">The entity to get counts for.</param>
         /// <param name="cancellationToken">Token to cancel the async operation.</param>
-        /// <returns>A tuple containing (folderCount, cameraCount).</returns>
+        /// <returns>A tuple containing (areaCount, videoUnitCount).</returns>
         /// <exception cref="ArgumentNullException">Thrown when entity is null.</exception>
         /// <exception cref="OperationCanceledException">Thrown when operation is cancelled.</exception>
-        Task<(int folderCount, int cameraCount)> GetCountsAsync(Entity entity, CancellationToken cancellationToken = default);
+        Task<(int areaCount, int videoUnitCount)> GetCountsAsync(Entity entity, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Invalidates the cache entries for the specified entities.

@@ -12,12 +12,10 @@
 using CommunityToolkit.Mvvm.Input;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
-using SDKHelper.Cameras;
 using SDKHelper.UI.EntityTree.Behaviors;
 using SDKHelper.UI.EntityTree.Constants;
 using SDKHelper.UI.EntityTree.Models;
 using SDKHelper.UI.EntityTree.Services;
-using SDKHelper.UI.EntityTree.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -1143,21 +1141,21 @@ namespace SDKHelper.UI.EntityTree.ViewModels
 
                     clipboardService!.CopyToClipboardAsync(
                         getValue()!,
-                        onSuccess: () =>
+                        showFeedback: () =>
                         {
                             if (!disposed)
                             {
                                 setCheckmark(true);
                             }
                         },
-                        onComplete: () =>
+                        hideFeedback: () =>
                         {
                             if (!disposed)
                             {
                                 setCheckmark(false);
                             }
                         },
-                        checkmarkDisplayDurationMs: CopiedCheckmarkDisplayDurationMs);
+                        displayDurationMs: CopiedCheckmarkDisplayDurationMs);
                 },
                 () => !string.IsNullOrEmpty(getValue()));
         }

@@ -1,0 +1,210 @@
+// Stand-in for the host SDK (Genetec.Sdk): an in-memory directory of entities with the engine,
+// its managers and events that the plug-ins call. It is not the host's SDK.
+using Genetec.Sdk.Entities;
+using Genetec.Sdk.Queries;
+using Genetec.Sdk.Workflows;
+
+namespace Genetec.Sdk
+{
+    public enum EntityType
+    {
+        None, Alarm, Area, BadgeTemplate, CamcorderType, Camera, Cardholder, Credential, CustomEntity, DomeCamera,
+        Door, MediaRouter, Output, Partition, RecordingServer, Role, RootArea, RootSource, Server, ServerSource,
+        SpeakerGroup, SystemConfiguration, User, VideoUnit
+    }
+
+    public enum RoleType : byte { None, Archiver, ServerPlugin, MediaRouter }
+
+    public enum State { NotRunning, Running, Warning }
+
+    public enum ApplicationType { None, ConfigurationTool, ExpertClient, Monitoring, MonitoringSwitchboard, Service }
+
+    public static class SdkGuids
+    {
+        public static readonly Guid SystemConfiguration = new Guid("00000000-0000-0000-0000-000000000007");
+    }
+
+    public class EntityTypeCollection : List<EntityType>
+    {
+        private readonly Dictionary<EntityType, byte[]> subTypes = new Dictionary<EntityType, byte[]>();
+
+        public void Add(EntityType type, IEnumerable<byte> subTypeFilter)
+        {
+            Add(type);
+            subTypes[type] = subTypeFilter.ToArray();
+        }
+
+        internal bool Matches(Entity entity)
+        {
+            if (Count == 0) return true;
+            if (!Contains(entity.EntityType)) return false;
+            return !subTypes.TryGetValue(entity.EntityType, out var filter) || !(entity is Role role) || filter.Contains((byte)role.Type);
+        }
+    }
+
+    public class EntityUpdateInfo
+    {
+        public EntityUpdateInfo(Guid entityGuid, EntityType entityType)
+        {
+            EntityGuid = entityGuid;
+            EntityType = entityType;
+        }
+
+        public Guid EntityGuid { get; }
+        public EntityType EntityType { get; }
+    }
+
+    public class EntitiesEventArgs : EventArgs
+    {
+        public EntitiesEventArgs(IEnumerable<EntityUpdateInfo> entities) => Entities = entities.ToList();
+        public IReadOnlyList<EntityUpdateInfo> Entities { get; }
+    }
+
+    public class EntitiesAddedEventArgs : EntitiesEventArgs
+    {
+        public EntitiesAddedEventArgs(IEnumerable<EntityUpdateInfo> entities) : base(entities) { }
+    }
+
+    public class EntitiesRemovedEventArgs : EntitiesEventArgs
+    {
+        public EntitiesRemovedEventArgs(IEnumerable<EntityUpdateInfo> entities) : base(entities) { }
+    }
+
+    public class EntitiesInvalidatedEventArgs : EntitiesEventArgs
+    {
+        public EntitiesInvalidatedEventArgs(IEnumerable<EntityUpdateInfo> entities, bool isLocalUpdate) : base(entities) => IsLocalUpdate = isLocalUpdate;
+        public bool IsLocalUpdate { get; }
+    }
+
+    public class LoggedOnEventArgs : EventArgs
+    {
+        public LoggedOnEventArgs(string serverName, Guid userGuid)
+        {
+            ServerName = serverName;
+            UserGuid = userGuid;
+        }
+
+        public string ServerName { get; }
+        public Guid UserGuid { get; }
+    }
+
+    public class LoggedOffEventArgs : EventArgs
+    {
+    }
+
+    public interface IEngine
+    {
+        event EventHandler<LoggedOnEventArgs> LoggedOn;
+        event EventHandler<LoggedOffEventArgs> LoggedOff;
+        event EventHandler<EntitiesAddedEventArgs> EntitiesAdded;
+        event EventHandler<EntitiesRemovedEventArgs> EntitiesRemoved;
+        event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
+
+        bool IsConnected { get; }
+        User LoggedUser { get; }
+        IReportManager ReportManager { get; }
+        ActionManager ActionManager { get; }
+        RequestManager RequestManager { get; }
+        Entity GetEntity(Guid guid);
+        List<Entity> GetEntities(EntityType type);
+        Entity CreateEntity(string name, EntityType type);
+        void DeleteEntity(Guid guid);
+    }
+
+    /// <summary>
+    /// The engine of a session: entities live in memory for as long as the engine does. The host
+    /// runner and tests fill it with CreateEntity and log it on with LogOn.
+    /// </summary>
+    public class Engine : IEngine, IDisposable
+    {
+        private readonly Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
+
+        public Engine()
+        {
+            ReportManager = new ReportManager(this);
+            ActionManager = new ActionManager(this);
+            RequestManager = new RequestManager(this);
+            Add(new SystemConfiguration(this, SdkGuids.SystemConfiguration, "System"));
+        }
+
+        public event EventHandler<LoggedOnEventArgs> LoggedOn;
+        public event EventHandler<LoggedOffEventArgs> LoggedOff;
+        public event EventHandler<EntitiesAddedEventArgs> EntitiesAdded;
+        public event EventHandler<EntitiesRemovedEventArgs> EntitiesRemoved;
+        public event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
+
+        public bool IsConnected { get; private set; }
+        public User LoggedUser { get; private set; }
+        public IReportManager ReportManager { get; }
+        public ActionManager ActionManager { get; }
+        public RequestManager RequestManager { get; }
+
+        public void LogOn(string server, string userName)
+        {
+            LoggedUser = (User)CreateEntity(userName, EntityType.User);
+            IsConnected = true;
+            LoggedOn?.Invoke(this, new LoggedOnEventArgs(server, LoggedUser.Guid));
+        }
+
+        public void LogOff()
+        {
+            IsConnected = false;
+            LoggedOff?.Invoke(this, new LoggedOffEventArgs());
+        }
+
+        public Entity GetEntity(Guid guid)
+        {
+            lock (entities)
+            {
+                return entities.TryGetValue(guid, out var entity) ? entity : null;
+            }
+        }
+
+        public List<Entity> GetEntities(EntityType type)
+        {
+            lock (entities)
+            {
+                return entities.Values.Where(e => e.EntityType == type).ToList();
+            }
+        }
+
+        internal List<Entity> AllEntities()
+        {
+            lock (entities)
+            {
+                return entities.Values.ToList();
+            }
+        }
+
+        public Entity CreateEntity(string name, EntityType type) => Add(Entity.Create(this, type, Guid.NewGuid(), name));
+
+        public T Add<T>(T entity) where T : Entity
+        {
+            lock (entities)
+            {
+                entities[entity.Guid] = entity;
+            }
+            EntitiesAdded?.Invoke(this, new EntitiesAddedEventArgs(new[] { new EntityUpdateInfo(entity.Guid, entity.EntityType) }));
+            return entity;
+        }
+
+        public void DeleteEntity(Guid guid)
+        {
+            Entity removed;
+            lock (entities)
+            {
+                if (!entities.TryGetValue(guid, out removed)) return;
+                entities.Remove(guid);
+            }
+            EntitiesRemoved?.Invoke(this, new EntitiesRemovedEventArgs(new[] { new EntityUpdateInfo(guid, removed.EntityType) }));
+        }
+
+        /// <summary>Tells every listener that an entity changed, as the directory does after an edit.</summary>
+        public void Invalidate(Entity entity, bool isLocalUpdate = false)
+        {
+            EntitiesInvalidated?.Invoke(this, new EntitiesInvalidatedEventArgs(new[] { new EntityUpdateInfo(entity.Guid, entity.EntityType) }, isLocalUpdate));
+        }
+
+        public void Dispose() => LogOff();
+    }
+}

@@ -1,0 +1,135 @@
+// Stand-in for the host SDK (Genetec.Sdk.Entities): entities as plain in-memory objects of the
+// stand-in engine, with the members the plug-ins read and write. It is not the host's SDK.
+using Genetec.Sdk.Entities.CustomEvents;
+
+namespace Genetec.Sdk.Entities
+{
+    public class Entity
+    {
+        internal readonly List<Guid> children = new List<Guid>();
+        internal readonly List<Guid> parents = new List<Guid>();
+
+        protected Entity(IEngine engine, Guid guid, string name, EntityType type)
+        {
+            Engine = engine;
+            Guid = guid;
+            Name = name;
+            EntityType = type;
+        }
+
+        internal static Entity Create(IEngine engine, EntityType type, Guid guid, string name)
+        {
+            switch (type)
+            {
+                case EntityType.Camera: return new Camera(engine, guid, name);
+                case EntityType.VideoUnit: return new VideoUnit(engine, guid, name);
+                case EntityType.Role: return new Role(engine, guid, name);
+                case EntityType.User: return new User(engine, guid, name);
+                case EntityType.Alarm: return new Alarm(engine, guid, name);
+                case EntityType.Cardholder: return new Cardholder(engine, guid, name);
+                case EntityType.Server: return new Server(engine, guid, name);
+                default: return new Entity(engine, guid, name, type);
+            }
+        }
+
+        protected IEngine Engine { get; }
+        public Guid Guid { get; }
+        public string Name { get; set; }
+        public string Description { get; set; } = string.Empty;
+        public EntityType EntityType { get; }
+        public int LogicalId { get; set; }
+        public bool IsOnline { get; set; } = true;
+        public State RunningState { get; set; } = State.Running;
+        public IReadOnlyList<Guid> HierarchicalChildren => children;
+        public IReadOnlyList<Guid> HierarchicalParents => parents;
+
+        /// <summary>Places a child under this entity in the area tree.</summary>
+        public void AddChild(Entity child)
+        {
+            if (!children.Contains(child.Guid)) children.Add(child.Guid);
+            if (!child.parents.Contains(Guid)) child.parents.Add(Guid);
+        }
+
+        /// <summary>No icons ship with the stand-in: every entity has a blank one.</summary>
+        public System.Windows.Media.ImageSource GetIcon(bool small = false) => null;
+
+        public override string ToString() => Name;
+    }
+
+    public class Camera : Entity
+    {
+        public Camera(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Camera) { }
+        public Guid Unit { get; set; }
+    }
+
+    public class VideoUnit : Entity
+    {
+        public VideoUnit(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.VideoUnit) { }
+        public string Manufacturer { get; set; } = string.Empty;
+        public string Model { get; set; } = string.Empty;
+        public string FirmwareVersion { get; set; } = string.Empty;
+        public string MacAddress { get; set; } = string.Empty;
+        public string IPAddress { get; set; } = "127.0.0.1";
+        public int CommandPort { get; set; } = 80;
+        public List<Guid> Cameras { get; } = new List<Guid>();
+    }
+
+    public class Role : Entity
+    {
+        public Role(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Role) { }
+        public RoleType Type { get; set; } = RoleType.ServerPlugin;
+        public Guid SubType { get; set; }
+        public List<Guid> RoleServers { get; } = new List<Guid>();
+        public RestrictedConfiguration RestrictedConfiguration { get; } = new RestrictedConfiguration();
+        public string SpecificConfiguration { get; set; } = string.Empty;
+    }
+
+    public class ArchiverRole : Role
+    {
+        public ArchiverRole(IEngine engine, Guid guid, string name) : base(engine, guid, name) => Type = RoleType.Archiver;
+    }
+
+    /// <summary>Private values of a role, kept in memory by key.</summary>
+    public class RestrictedConfiguration
+    {
+        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+
+        public bool TryGetPrivateValue(string key, out string value)
+        {
+            lock (values) return values.TryGetValue(key, out value);
+        }
+
+        public void SetPrivateValue(string key, string value)
+        {
+            lock (values) values[key] = value;
+        }
+    }
+
+    public class User : Entity
+    {
+        public User(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.User) { }
+    }
+
+    public class Alarm : Entity
+    {
+        public Alarm(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Alarm) { }
+    }
+
+    public class Cardholder : Entity
+    {
+        public Cardholder(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Cardholder) { }
+    }
+
+    public class Server : Entity
+    {
+        public Server(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Server) { }
+        public bool IsMainServer { get; set; }
+        public Version Version { get; set; } = new Version();
+    }
+
+    public class SystemConfiguration : Entity
+    {
+        public SystemConfiguration(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.SystemConfiguration) { }
+        public CustomEventService CustomEventService { get; } = new CustomEventService();
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Threading.Tasks;
+using Genetec.Sdk;
+using Genetec.Sdk.Entities;
+using Genetec.Sdk.Requests;
+using SDKHelper;
+using SDKHelper.RequestManager.ServerInfo;
+using SDKHelper.Services;
+using Telvonex.ApplicationTracking;
+using Xunit;
+
+namespace Telvonex.Tests
+{
+    public class SDKHelperTests
+    {
+        [Fact]
+        public async Task CredentialCoordinatorValidatesThePluginThroughAServerInfoRequest()
+        {
+            var engine = new Engine();
+            engine.LogOn("localhost", "admin");
+            using (var missing = new PluginCredentialCoordinator(engine, TrackerFactory.Instance))
+            {
+                Assert.False(missing.TryInitialize(out var notInstalled));
+                Assert.False(notInstalled.IsValid);
+            }
+
+            var role = engine.Add(new Role(engine, Guid.NewGuid(), "Accelerator") { SubType = Globals.TelvonexAcceleratorPluginGuid, RunningState = State.Running });
+            Action<ServerInfoRequest, RequestCompletion<ServerInfoResponse>> handler = (request, completion) =>
+                completion.SetResponse(new ServerInfoResponse { Reply = new ServerInfoData { AdminToolPluginRunning = true, IsCredentialsSupported = true } });
+            engine.RequestManager.AddRequestHandler(handler);
+            try
+            {
+                // The callback runs through WPF's dispatcher, which Mono lacks: the fetch is awaited instead.
+                using (var coordinator = new PluginCredentialCoordinator(engine, TrackerFactory.Instance))
+                {
+                    Assert.True(coordinator.TryInitialize(out _));
+                    Assert.True(PluginCredentialCoordinator.ValidateServerInfo(await coordinator.ServerInfoTask).IsValid);
+                }
+
+                role.RunningState = State.NotRunning;
+                using (var stopped = new PluginCredentialCoordinator(engine, TrackerFactory.Instance))
+                {
+                    Assert.False(stopped.TryInitialize(out var notRunning));
+                    Assert.False(string.IsNullOrEmpty(notRunning.ErrorMessage));
+                }
+            }
+            finally
+            {
+                engine.RequestManager.RemoveRequestHandler(handler);
+            }
+        }
+
+        [Fact]
+        public void ServerInfoValidationReportsEachMissingPrerequisite()
+        {
+            Assert.False(PluginCredentialCoordinator.ValidateServerInfo(null).IsValid);
+            Assert.False(PluginCredentialCoordinator.ValidateServerInfo(new ServerInfoData { AdminToolPluginRunning = false, IsCredentialsSupported = true }).IsValid);
+            Assert.False(PluginCredentialCoordinator.ValidateServerInfo(new ServerInfoData { AdminToolPluginRunning = true }).IsValid);
+            Assert.True(PluginCredentialCoordinator.ValidateServerInfo(new ServerInfoData { AdminToolPluginRunning = true, IsCredentialsSupported = true }).IsValid);
+        }
+    }
+}
