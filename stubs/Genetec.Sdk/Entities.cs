@@ -92,14 +92,14 @@ namespace Genetec.Sdk.Entities
     /// <summary>Private values of a role, kept in memory by key.</summary>
     public class RestrictedConfiguration
     {
-        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+        private readonly Dictionary<string, System.Security.SecureString> values = new Dictionary<string, System.Security.SecureString>();
 
-        public bool TryGetPrivateValue(string key, out string value)
+        public bool TryGetPrivateValue(string key, out System.Security.SecureString value)
         {
             lock (values) return values.TryGetValue(key, out value);
         }
 
-        public void SetPrivateValue(string key, string value)
+        public void SetPrivateValue(string key, System.Security.SecureString value)
         {
             lock (values) values[key] = value;
         }
