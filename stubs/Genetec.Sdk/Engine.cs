@@ -160,6 +160,8 @@ namespace Genetec.Sdk
             }
         }
 
+        public T GetEntity<T>(Guid guid) where T : Entity => GetEntity(guid) as T;
+
         public List<Entity> GetEntities(EntityType type)
         {
             lock (entities)

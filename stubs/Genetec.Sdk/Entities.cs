@@ -24,6 +24,7 @@ namespace Genetec.Sdk.Entities
                 case EntityType.Camera: return new Camera(engine, guid, name);
                 case EntityType.VideoUnit: return new VideoUnit(engine, guid, name);
                 case EntityType.Role: return new Role(engine, guid, name);
+                case EntityType.Area: return new Area(engine, guid, name);
                 case EntityType.User: return new User(engine, guid, name);
                 case EntityType.Alarm: return new Alarm(engine, guid, name);
                 case EntityType.Cardholder: return new Cardholder(engine, guid, name);
@@ -105,9 +106,15 @@ namespace Genetec.Sdk.Entities
         }
     }
 
+    public class Area : Entity
+    {
+        public Area(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Area) { }
+    }
+
     public class User : Entity
     {
         public User(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.User) { }
+        public bool IsAdministrator { get; set; }
     }
 
     public class Alarm : Entity

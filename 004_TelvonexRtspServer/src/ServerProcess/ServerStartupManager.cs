@@ -216,9 +216,9 @@ namespace TelvonexRtspServer.ServerProcess
 
                 // The plugin forwards child stdout into the plugin's own log
                 Action<string> outputReceived = null;
-                // With logging off no output handler is passed; otherwise each line is stripped of
+                // With log level None no output handler is passed; otherwise each line is stripped of
                 // escape sequences and logged at debug level whatever the chosen level.
-                if (logLevel != RtspServerLogLevel.Off)
+                if (logLevel != RtspServerLogLevel.None)
                 {
                     outputReceived = message =>
                     {
@@ -229,13 +229,13 @@ namespace TelvonexRtspServer.ServerProcess
 
                 // Only the host of the signaling address is passed; an address that is not an
                 // absolute URI makes the Uri constructor throw, which the start loop reports and
-                // retries. The final flag is true only at Trace level.
+                // retries. The final flag is true only at Verbose level.
                 rtspServer = RtspServer.Start(new Uri(config.SignalingServerAddress).Host,
                     tlsOptions,
                     authentication,
                     () => OnUnexpectedExit(currentGeneration),
                     outputReceived,
-                    logLevel == RtspServerLogLevel.Trace);
+                    logLevel == RtspServerLogLevel.Verbose);
 
                 Log.Debug("RTSP server started successfully");
                 return true;

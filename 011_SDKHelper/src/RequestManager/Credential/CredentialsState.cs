@@ -15,6 +15,12 @@ namespace SDKHelper.RequestManager.Credential
         [EnumMember]
         Ok,
         [EnumMember]
-        InvalidLicense
+        InvalidLicense,
+        [EnumMember]
+        Active,
+        [EnumMember]
+        UnsupportedDevice,
+        [EnumMember]
+        AdministratorRequired
     }
 }

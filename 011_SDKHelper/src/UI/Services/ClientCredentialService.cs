@@ -38,7 +38,7 @@ namespace SDKHelper.UI.Services
             }
 
             var credential = await sendRequestService.SendCredentialRequestToServerAsync(videoUnitGuid, pluginId, cancellationToken);
-            if (credential?.CredentialsState == CredentialsState.Ok)
+            if (credential?.CredentialsState == CredentialsState.Active)
             {
                 credentials[videoUnitGuid] = credential;
             }
