@@ -1,10 +1,10 @@
 /*
  * Gets device credentials and server info from the Accelerator server plugin through
- * SendRequestService. Replies are cached: a credential until its ExpiryTime, and server info once
- * a fetch returned a value. Failed or empty replies are not cached, so the next call asks again.
+ * SendRequestService. The plugin caches and renews credentials itself, and the coordinator stops
+ * fetching server info after one completed fetch, so nothing is cached here; a reply that is not
+ * Active is tracked.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using Genetec.Sdk;
@@ -20,8 +20,6 @@ namespace SDKHelper.UI.Services
         private readonly ISendRequestService sendRequestService;
         private readonly Guid pluginId;
         private readonly ITracker tracker;
-        private readonly ConcurrentDictionary<Guid, CredentialInfo> credentials = new ConcurrentDictionary<Guid, CredentialInfo>();
-        private ServerInfoData serverInfo;
 
         public ClientCredentialService(IEngine engine, Guid pluginId, ITracker tracker)
         {
@@ -32,17 +30,8 @@ namespace SDKHelper.UI.Services
 
         public async Task<CredentialInfo> GetCredentialForItemAsync(Guid videoUnitGuid, CancellationToken cancellationToken = default)
         {
-            if (credentials.TryGetValue(videoUnitGuid, out var cached) && cached.ExpiryTime > DateTime.UtcNow)
-            {
-                return cached;
-            }
-
             var credential = await sendRequestService.SendCredentialRequestToServerAsync(videoUnitGuid, pluginId, cancellationToken);
-            if (credential?.CredentialsState == CredentialsState.Active)
-            {
-                credentials[videoUnitGuid] = credential;
-            }
-            else
+            if (credential?.CredentialsState != CredentialsState.Active)
             {
                 tracker.TrackEvent("Credential Request Failed", "State", credential?.CredentialsState);
             }
@@ -50,20 +39,9 @@ namespace SDKHelper.UI.Services
             return credential;
         }
 
-        public async Task<ServerInfoData> FetchServerInfoAsync(CancellationToken ct = default)
+        public Task<ServerInfoData> FetchServerInfoAsync(CancellationToken ct = default)
         {
-            if (serverInfo != null)
-            {
-                return serverInfo;
-            }
-
-            var info = await sendRequestService.SendServerInfoRequestToServerAsync(pluginId, ct);
-            if (info != null && info.AdminToolPluginRunning)
-            {
-                serverInfo = info;
-            }
-
-            return info;
+            return sendRequestService.SendServerInfoRequestToServerAsync(pluginId, ct);
         }
     }
 }
