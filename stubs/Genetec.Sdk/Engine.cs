@@ -2,6 +2,7 @@
 // its managers and events that the plug-ins call. It is not the host's SDK.
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Queries;
+using Genetec.Sdk.WeakEventManagers;
 using Genetec.Sdk.Workflows;
 
 namespace Genetec.Sdk
@@ -115,7 +116,7 @@ namespace Genetec.Sdk
     /// The engine of a session: entities live in memory for as long as the engine does. The host
     /// runner and tests fill it with CreateEntity and log it on with LogOn.
     /// </summary>
-    public class Engine : IEngine, IDisposable
+    public class Engine : IEngine, INotifyLoggedOff, INotifyEntityInvalidated, IDisposable
     {
         private readonly Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
 
@@ -124,6 +125,7 @@ namespace Genetec.Sdk
             ReportManager = new ReportManager(this);
             ActionManager = new ActionManager(this);
             RequestManager = new RequestManager(this);
+            LoginManager = new LoginManager(this);
             Add(new SystemConfiguration(this, SdkGuids.SystemConfiguration, "System"));
         }
 
@@ -138,6 +140,8 @@ namespace Genetec.Sdk
         public IReportManager ReportManager { get; }
         public ActionManager ActionManager { get; }
         public RequestManager RequestManager { get; }
+        public LoginManager LoginManager { get; }
+        public TransactionManager TransactionManager { get; } = new TransactionManager();
 
         public void LogOn(string server, string userName)
         {
@@ -208,5 +212,51 @@ namespace Genetec.Sdk
         }
 
         public void Dispose() => LogOff();
+    }
+
+    public class LoginManager
+    {
+        private readonly Engine engine;
+        internal LoginManager(Engine engine) => this.engine = engine;
+        public bool IsConnected => engine.IsConnected;
+        public Guid LoggedUserGuid => engine.IsConnected ? engine.LoggedUser.Guid : Guid.Empty;
+    }
+
+    /// <summary>Entity edits are applied as they are made; a transaction only groups them, one open at a time.</summary>
+    public class TransactionManager
+    {
+        public bool IsTransactionActive { get; private set; }
+
+        public void CreateTransaction()
+        {
+            if (IsTransactionActive) throw new InvalidOperationException("A transaction is already open.");
+            IsTransactionActive = true;
+        }
+
+        public void CommitTransaction()
+        {
+            if (!IsTransactionActive) throw new InvalidOperationException("No transaction is open.");
+            IsTransactionActive = false;
+        }
+
+        public void ExecuteTransaction(Action action)
+        {
+            CreateTransaction();
+            try { action(); }
+            finally { IsTransactionActive = false; }
+        }
+    }
+}
+
+namespace Genetec.Sdk.WeakEventManagers
+{
+    public interface INotifyLoggedOff
+    {
+        event EventHandler<LoggedOffEventArgs> LoggedOff;
+    }
+
+    public interface INotifyEntityInvalidated
+    {
+        event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
     }
 }

@@ -7,7 +7,7 @@ namespace Genetec.Sdk.Entities.Utilities
 {
     public static class SerializationHelper
     {
-        public static string SerializeToString<T>(T value)
+        public static string SerializeToString<T>(this T value)
         {
             using (var writer = new StringWriter())
             {
@@ -16,7 +16,7 @@ namespace Genetec.Sdk.Entities.Utilities
             }
         }
 
-        public static T DeserializeFromString<T>(string value)
+        public static T DeserializeFromString<T>(this string value)
         {
             using (var reader = new StringReader(value))
             {
