@@ -23,6 +23,12 @@ namespace Genetec.Sdk
             lock (Sent) Sent.Add(raised);
         }
 
+        /// <summary>No mail server here: the mail is recorded with the rest.</summary>
+        public void SendEmail(Genetec.Sdk.Entities.Utilities.Email email)
+        {
+            lock (Sent) Sent.Add(email);
+        }
+
         /// <summary>The unit drops offline and comes back, each change told to listeners.</summary>
         public void ReconnectVideoUnit(Guid unitGuid)
         {

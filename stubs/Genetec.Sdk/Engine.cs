@@ -11,7 +11,7 @@ namespace Genetec.Sdk
     {
         None, Alarm, Area, BadgeTemplate, CamcorderType, Camera, Cardholder, Credential, CustomEntity, DomeCamera,
         Door, MediaRouter, Output, Partition, RecordingServer, Role, RootArea, RootSource, Server, ServerSource,
-        SpeakerGroup, SystemConfiguration, User, VideoUnit
+        SpeakerGroup, SystemConfiguration, User, VideoUnit, Visitor
     }
 
     public enum RoleType : byte { None, Archiver, ServerPlugin, MediaRouter }
@@ -106,6 +106,9 @@ namespace Genetec.Sdk
         IReportManager ReportManager { get; }
         ActionManager ActionManager { get; }
         RequestManager RequestManager { get; }
+        EntityManager EntityManager { get; }
+        SecurityManager SecurityManager { get; }
+        TransactionManager TransactionManager { get; }
         Entity GetEntity(Guid guid);
         List<Entity> GetEntities(EntityType type);
         Entity CreateEntity(string name, EntityType type);
@@ -126,6 +129,8 @@ namespace Genetec.Sdk
             ActionManager = new ActionManager(this);
             RequestManager = new RequestManager(this);
             LoginManager = new LoginManager(this);
+            EntityManager = new EntityManager(this);
+            SecurityManager = new SecurityManager(this);
             Add(new SystemConfiguration(this, SdkGuids.SystemConfiguration, "System"));
         }
 
@@ -141,6 +146,8 @@ namespace Genetec.Sdk
         public ActionManager ActionManager { get; }
         public RequestManager RequestManager { get; }
         public LoginManager LoginManager { get; }
+        public EntityManager EntityManager { get; }
+        public SecurityManager SecurityManager { get; }
         public TransactionManager TransactionManager { get; } = new TransactionManager();
 
         public void LogOn(string server, string userName)
@@ -220,6 +227,32 @@ namespace Genetec.Sdk
         internal LoginManager(Engine engine) => this.engine = engine;
         public bool IsConnected => engine.IsConnected;
         public Guid LoggedUserGuid => engine.IsConnected ? engine.LoggedUser.Guid : Guid.Empty;
+    }
+
+    public class EntityManager
+    {
+        private readonly Engine engine;
+        internal EntityManager(Engine engine) => this.engine = engine;
+        public Entity GetEntity(Guid guid) => engine.GetEntity(guid);
+    }
+
+    public class SdkException : Exception
+    {
+        public SdkException(string message) : base(message) { }
+    }
+
+    public class SecurityManager
+    {
+        private readonly Engine engine;
+        internal SecurityManager(Engine engine) => this.engine = engine;
+
+        /// <summary>Administrators reach every partition, other users those that list them; otherwise a SecurityException.</summary>
+        public bool IsAccessLevelsOnLoggedUserSufficient(Guid partitionGuid)
+        {
+            var user = engine.LoggedUser;
+            if (user != null && (user.IsAdministrator || !(engine.GetEntity(partitionGuid) is Partition partition) || partition.Users.Contains(user.Guid))) return true;
+            throw new System.Security.SecurityException("The logged user has no access to " + partitionGuid);
+        }
     }
 
     /// <summary>Entity edits are applied as they are made; a transaction only groups them, one open at a time.</summary>

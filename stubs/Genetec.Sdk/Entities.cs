@@ -28,6 +28,9 @@ namespace Genetec.Sdk.Entities
                 case EntityType.User: return new User(engine, guid, name);
                 case EntityType.Alarm: return new Alarm(engine, guid, name);
                 case EntityType.Cardholder: return new Cardholder(engine, guid, name);
+                case EntityType.Visitor: return new Visitor(engine, guid, name);
+                case EntityType.Credential: return new Credential(engine, guid, name);
+                case EntityType.Partition: return new Partition(engine, guid, name);
                 case EntityType.Server: return new Server(engine, guid, name);
                 default: return new Entity(engine, guid, name, type);
             }
@@ -38,7 +41,7 @@ namespace Genetec.Sdk.Entities
         public string Name { get; set; }
         public string Description { get; set; } = string.Empty;
         public EntityType EntityType { get; }
-        public int LogicalId { get; set; }
+        public int? LogicalId { get; set; }
         public bool IsOnline { get; set; } = true;
         public State RunningState { get; set; } = State.Running;
         public IReadOnlyList<Guid> HierarchicalChildren => children;
@@ -124,7 +127,46 @@ namespace Genetec.Sdk.Entities
 
     public class Cardholder : Entity
     {
-        public Cardholder(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Cardholder) { }
+        public Cardholder(IEngine engine, Guid guid, string name) : this(engine, guid, name, EntityType.Cardholder) { }
+        protected Cardholder(IEngine engine, Guid guid, string name, EntityType type) : base(engine, guid, name, type) { }
+        public string FirstName { get; set; } = string.Empty;
+        public string LastName { get; set; } = string.Empty;
+        public string EmailAddress { get; set; } = string.Empty;
+        public CredentialCollection Credentials { get; } = new CredentialCollection();
+        public List<Guid> Partitions { get; } = new List<Guid>();
+        public AccessControl.CardholderAccessStatus AccessStatus { get; } = new AccessControl.CardholderAccessStatus();
+        public void InsertIntoPartition(Guid partition)
+        {
+            if (!Partitions.Contains(partition)) Partitions.Add(partition);
+        }
+    }
+
+    public class CredentialCollection : List<Guid>
+    {
+        public void Add(Credential credential) => Add(credential.Guid);
+    }
+
+    /// <summary>A visitor is a cardholder with a visit's lifetime.</summary>
+    public class Visitor : Cardholder
+    {
+        public Visitor(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Visitor) { }
+    }
+
+    public class Credential : Entity
+    {
+        public Credential(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Credential) { }
+        public Genetec.Sdk.Credentials.CredentialFormat Format { get; set; }
+        public Guid BadgeTemplate { get; set; }
+    }
+
+    public class Partition : Entity
+    {
+        public Partition(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Partition) { }
+        public List<Guid> Users { get; } = new List<Guid>();
+        public void AddUserAccess(Guid user)
+        {
+            if (!Users.Contains(user)) Users.Add(user);
+        }
     }
 
     public class Server : Entity

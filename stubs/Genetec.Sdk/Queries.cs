@@ -8,6 +8,8 @@ namespace Genetec.Sdk
     public enum ReportType { None, Configuration, EntityConfiguration }
 
     public enum ReportError { None, SomeExtensionFailed, Failed }
+
+    public enum StringSearchMode { Contains, StartsWith }
 }
 
 namespace Genetec.Sdk.Workflows
@@ -73,6 +75,8 @@ namespace Genetec.Sdk.Queries
         public QueryCompletedEventArgs EndQuery(IAsyncResult result) => ((Task<QueryCompletedEventArgs>)result).GetAwaiter().GetResult();
 
         public Task<QueryCompletedEventArgs> QueryAsync() => Task.Run(Run);
+
+        public QueryCompletedEventArgs Query() => Run();
     }
 
     /// <summary>One row per entity that passes the filters, with its Guid, name and type.</summary>
@@ -86,6 +90,7 @@ namespace Genetec.Sdk.Queries
         public List<Guid> EntityGuids { get; } = new List<Guid>();
         public List<Guid> CustomEntityTypes { get; } = new List<Guid>();
         public string Name { get; set; } = string.Empty;
+        public StringSearchMode NameSearchMode { get; set; }
         public bool DownloadAllRelatedData { get; set; }
         public bool StrictResults { get; set; }
 
@@ -98,7 +103,7 @@ namespace Genetec.Sdk.Queries
             var rows = engine.AllEntities()
                 .Where(EntityTypeFilter.Matches)
                 .Where(e => EntityGuids.Count == 0 || EntityGuids.Contains(e.Guid))
-                .Where(e => string.IsNullOrEmpty(Name) || e.Name.IndexOf(Name, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(e => string.IsNullOrEmpty(Name) || (NameSearchMode == StringSearchMode.StartsWith ? e.Name.StartsWith(Name, StringComparison.OrdinalIgnoreCase) : e.Name.IndexOf(Name, StringComparison.OrdinalIgnoreCase) >= 0))
                 .OrderBy(e => e.Name)
                 .Skip(PageSize > 0 ? (Page - 1) * PageSize : 0)
                 .Take(PageSize > 0 ? PageSize + 1 : int.MaxValue);

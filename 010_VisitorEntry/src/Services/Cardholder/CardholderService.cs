@@ -69,6 +69,14 @@ internal class CardholderService : ICardholderService
         }
     }
 
+    public void ActivateUser(VisitorCardholderData visitorCardholderData)
+    {
+        if (sdkEngine.GetEntity(visitorCardholderData.Guid) is Cardholder cardholder)
+        {
+            cardholder.AccessStatus.State = CardholderState.Active;
+        }
+    }
+
     private void SendBCCMail(VisitorCardholderData visitorCardholderData, EmailAttachment attachment, string message, Cardholder cardholder)
     {
         if (cardholder != null)

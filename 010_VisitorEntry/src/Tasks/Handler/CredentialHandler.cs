@@ -5,6 +5,8 @@
  * entity. Each GetQRImage call renders a fresh image from QRCodeString.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using QRCoder;
@@ -78,6 +80,11 @@ namespace VisitorEntry.Tasks.Handler
             QRCode qrCode = new QRCode(qrCodeData1);
             var bitmap = qrCode.GetGraphic(20);
             return BitmapConvertor.GetConvertedBitmap(bitmap);
+        }
+
+        private static IEnumerable<Guid> GetCredentialCollection(VisitorCardholderData visitorCardholderData, Entity entityData)
+        {
+            return (entityData as Cardholder)?.Credentials ?? Enumerable.Empty<Guid>();
         }
 
         private string GetIfQrCode(IEngine engine, Guid credential)

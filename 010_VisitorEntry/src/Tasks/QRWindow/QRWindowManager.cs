@@ -137,6 +137,21 @@ namespace VisitorEntry.Tasks.QRWindow
             return credentialsAdded ? Resources.NotificationCredentialsAdded : string.Empty;
         }
 
+        /// <summary>
+        /// Visitors are cardholders too, so one cast serves both, and EntityType tells them apart.
+        /// </summary>
+        private void SetCardholderOrVisitorData(Entity entityData)
+        {
+            var cardholder = (Cardholder)entityData;
+            visitorCardholderData = new VisitorCardholderData(cardholder.Guid, cardholder.FirstName, cardholder.LastName,
+                cardholder.EmailAddress, cardholder.AccessStatus) { EntityType = cardholder.EntityType };
+        }
+
+        private static string GetEmailAddressFromEntity(Entity entityData)
+        {
+            return (entityData as Cardholder)?.EmailAddress;
+        }
+
         private void SetupWindowProperties(QRWindow qrWindow, Entity entityData)
         {
             qrWindow.Topmost = true;
