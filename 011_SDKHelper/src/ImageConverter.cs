@@ -9,7 +9,7 @@ namespace SDKHelper;
 
 public static class ImageConverter
 {
-    public static System.Windows.Media.ImageSource ConvertBitmapToImageSource(System.Drawing.Bitmap image)
+    public static System.Windows.Media.ImageSource ConvertBitmapToImageSource(this System.Drawing.Bitmap image)
     {
         using MemoryStream memory = new ();
         image.Save(memory, ImageFormat.Png);

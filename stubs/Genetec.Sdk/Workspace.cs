@@ -215,7 +215,7 @@ namespace Genetec.Sdk.Workspace.Tasks
     }
 
     /// <summary>The task that opens a page of type T, described by the descriptor named in T's [Page] attribute.</summary>
-    public class CreatePageTask<T> : Task where T : Page, new()
+    public class CreatePageTask<T> : Task where T : Page
     {
         public PageDescriptor Descriptor
         {
@@ -232,7 +232,7 @@ namespace Genetec.Sdk.Workspace.Tasks
         public T Execute()
         {
             if (!Descriptor.HasPrivilege()) return null;
-            var page = new T();
+            var page = Activator.CreateInstance<T>();
             page.Initialize(Workspace);
             return page;
         }

@@ -125,4 +125,13 @@ namespace Telvonex.ApplicationTracking
         private static string Quote(string value) =>
             "\"" + (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"";
     }
+
+    public static class TaskTrackingExtensions
+    {
+        /// <summary>Reports the task's failure, under the given name, once it has run; the task is not awaited.</summary>
+        public static void Track(this System.Threading.Tasks.Task task, ITracker tracker, string name)
+        {
+            task.ContinueWith(t => tracker.TrackException(t.Exception.InnerException, name), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+        }
+    }
 }

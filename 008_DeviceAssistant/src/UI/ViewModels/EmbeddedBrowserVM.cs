@@ -323,7 +323,7 @@ namespace DeviceAssistant.UI.ViewModels
                 }
 
                 if (this.cachedCredential != null &&
-                    this.cachedCredential.CredentialsState == CredentialsState.ReadyForAuthentication)
+                    this.cachedCredential.CredentialsState == CredentialsState.Active)
                 {
                     args.Response.UserName = this.cachedCredential.UserName;
                     args.Response.Password = this.cachedCredential.Password;
@@ -357,7 +357,7 @@ namespace DeviceAssistant.UI.ViewModels
         {
             if (IsSelectedDeviceOrigin(e.RequestUri))
             {
-                e.Action = CoreWebView2ServerCertificateErrorAction.AllowOnce;
+                e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
                 return;
             }
 

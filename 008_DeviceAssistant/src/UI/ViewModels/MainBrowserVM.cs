@@ -410,7 +410,7 @@ namespace DeviceAssistant.UI.ViewModels
                     return;
                 }
 
-                if (credential != null && credential.CredentialsState == CredentialsState.ReadyForAuthentication)
+                if (credential != null && credential.CredentialsState == CredentialsState.Active)
                 {
                     var uriString = SDKHelper.Devices.DeviceUtils.GetVideoUnitHTTPSAddress(videoUnit);
 
@@ -423,7 +423,7 @@ namespace DeviceAssistant.UI.ViewModels
                 }
                 else
                 {
-                    if (credential != null && credential.CredentialsState == CredentialsState.LicensePermissionDenied)
+                    if (credential != null && credential.CredentialsState == CredentialsState.AdministratorRequired)
                     {
                         this.ErrorMessage = Properties.Resources.LicensePermissionDenied;
                     }
@@ -465,7 +465,7 @@ namespace DeviceAssistant.UI.ViewModels
                 return null;
             }
 
-            if (credential == null || credential.CredentialsState != CredentialsState.ReadyForAuthentication)
+            if (credential == null || credential.CredentialsState != CredentialsState.Active)
             {
                 this.ErrorMessage = Properties.Resources.CredentialRenewalFailed;
                 this.IsOkState = false;
