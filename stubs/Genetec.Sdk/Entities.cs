@@ -64,6 +64,14 @@ namespace Genetec.Sdk.Entities
     {
         public Camera(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Camera) { }
         public Guid Unit { get; set; }
+        public List<MetadataStream> MetadataStreams { get; } = new List<MetadataStream>();
+    }
+
+    /// <summary>A metadata stream that a camera sends, of one media type.</summary>
+    public class MetadataStream
+    {
+        public MetadataStream(Guid mediaType) => MediaType = mediaType;
+        public Guid MediaType { get; }
     }
 
     public class VideoUnit : Entity

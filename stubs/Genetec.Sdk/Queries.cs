@@ -9,7 +9,7 @@ namespace Genetec.Sdk
 
     public enum ReportError { None, SomeExtensionFailed, Failed }
 
-    public enum StringSearchMode { Contains, StartsWith }
+    public enum StringSearchMode { Contains, StartsWith, Anywhere }
 }
 
 namespace Genetec.Sdk.Workflows

@@ -165,6 +165,20 @@ namespace Genetec.Sdk.Workspace.Pages
         protected virtual void Initialize() { }
     }
 
+    /// <summary>A report's filter panel: its settings travel with the report as FilterData.</summary>
+    public abstract class ReportFilter : System.Windows.Controls.UserControl
+    {
+        public event EventHandler Modified;
+
+        protected abstract string FilterName { get; }
+        protected abstract bool IsStateValid { get; }
+        protected abstract string FilterData { get; set; }
+
+        protected virtual void Initialize() { }
+
+        protected void OnModified() => Modified?.Invoke(this, EventArgs.Empty);
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PageAttribute : Attribute
     {
