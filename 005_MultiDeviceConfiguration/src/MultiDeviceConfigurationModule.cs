@@ -19,6 +19,7 @@ using SDKHelper;
 using SDKHelper.Services;
 using SDKHelper.Logging;
 using Task = Genetec.Sdk.Workspace.Tasks.Task;
+using Module = Genetec.Sdk.Workspace.Modules.Module;
 
 namespace MultiDeviceConfiguration
 {

@@ -18,6 +18,17 @@ namespace Genetec.Sdk
         public Event BuildEvent(EventType type, Guid sourceGuid)
             => type == EventType.CustomEvent ? new CustomEventInstance(sourceGuid) : new Event(type, sourceGuid);
 
+        public Actions.Action BuildAction(Actions.ActionType type, Guid recipient, Guid schedule)
+        {
+            switch (type)
+            {
+                case Actions.ActionType.TriggerAlarm: return new Actions.Alarm.TriggerAlarmAction(recipient, schedule);
+                case Actions.ActionType.StartRecording: return new Actions.Video.StartRecordingAction(recipient, schedule);
+                case Actions.ActionType.StopRecording: return new Actions.Video.StopRecordingAction(recipient, schedule);
+                default: throw new NotSupportedException(type.ToString());
+            }
+        }
+
         public void RaiseEvent(Event raised)
         {
             lock (Sent) Sent.Add(raised);

@@ -23,6 +23,7 @@ namespace Genetec.Sdk
     public static class SdkGuids
     {
         public static readonly Guid SystemConfiguration = new Guid("00000000-0000-0000-0000-000000000007");
+        public static readonly Guid AlwaysSchedule = new Guid("00000000-0000-0000-0000-000000000006");
     }
 
     public class EntityTypeCollection : List<EntityType>
@@ -103,7 +104,7 @@ namespace Genetec.Sdk
 
         bool IsConnected { get; }
         User LoggedUser { get; }
-        IReportManager ReportManager { get; }
+        ReportManager ReportManager { get; }
         ActionManager ActionManager { get; }
         RequestManager RequestManager { get; }
         EntityManager EntityManager { get; }
@@ -142,7 +143,7 @@ namespace Genetec.Sdk
 
         public bool IsConnected { get; private set; }
         public User LoggedUser { get; private set; }
-        public IReportManager ReportManager { get; }
+        public ReportManager ReportManager { get; }
         public ActionManager ActionManager { get; }
         public RequestManager RequestManager { get; }
         public LoginManager LoginManager { get; }

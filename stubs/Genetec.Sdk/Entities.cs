@@ -46,6 +46,7 @@ namespace Genetec.Sdk.Entities
         public State RunningState { get; set; } = State.Running;
         public IReadOnlyList<Guid> HierarchicalChildren => children;
         public IReadOnlyList<Guid> HierarchicalParents => parents;
+        public Collections.EventToActionCollection EventToActions { get; } = new Collections.EventToActionCollection();
 
         /// <summary>Places a child under this entity in the area tree.</summary>
         public void AddChild(Entity child)
@@ -64,6 +65,9 @@ namespace Genetec.Sdk.Entities
     {
         public Camera(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Camera) { }
         public Guid Unit { get; set; }
+        public Guid OwnerRole { get; set; }
+        public bool UseCustomRecordingSettings { get; set; }
+        public Video.RecordingConfiguration RecordingConfiguration { get; } = new Video.RecordingConfiguration();
         public List<MetadataStream> MetadataStreams { get; } = new List<MetadataStream>();
     }
 
@@ -83,7 +87,9 @@ namespace Genetec.Sdk.Entities
         public string MacAddress { get; set; } = string.Empty;
         public string IPAddress { get; set; } = "127.0.0.1";
         public int CommandPort { get; set; } = 80;
+        public int SecureCommandPort { get; set; } = 443;
         public List<Guid> Cameras { get; } = new List<Guid>();
+        public Video.HardwareConfiguration HardwareConfiguration { get; set; }
     }
 
     public class Role : Entity
@@ -99,6 +105,7 @@ namespace Genetec.Sdk.Entities
     public class ArchiverRole : Role
     {
         public ArchiverRole(IEngine engine, Guid guid, string name) : base(engine, guid, name) => Type = RoleType.Archiver;
+        public Video.RecordingConfiguration RecordingConfiguration { get; } = new Video.RecordingConfiguration();
     }
 
     /// <summary>Private values of a role, kept in memory by key.</summary>
@@ -184,9 +191,17 @@ namespace Genetec.Sdk.Entities
         public Version Version { get; set; } = new Version();
     }
 
+    /// <summary>The system's licence as the directory reports it; only its identity is kept here.</summary>
+    public class License
+    {
+        public string SystemId { get; set; } = Guid.NewGuid().ToString("N");
+    }
+
     public class SystemConfiguration : Entity
     {
         public SystemConfiguration(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.SystemConfiguration) { }
+        public static Guid SystemConfigurationGuid => SdkGuids.SystemConfiguration;
+        public License License { get; } = new License();
         public CustomEventService CustomEventService { get; } = new CustomEventService();
     }
 }

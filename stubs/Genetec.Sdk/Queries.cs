@@ -20,17 +20,12 @@ namespace Genetec.Sdk.Workflows
     {
         ReportQuery CreateReportQuery(ReportType type);
     }
-}
 
-namespace Genetec.Sdk.Queries
-{
-    using Genetec.Sdk.Workflows;
-
-    internal sealed class ReportManager : IReportManager
+    public sealed class ReportManager : IReportManager
     {
         private readonly Engine engine;
 
-        public ReportManager(Engine engine) => this.engine = engine;
+        internal ReportManager(Engine engine) => this.engine = engine;
 
         public ReportQuery CreateReportQuery(ReportType type)
         {
@@ -44,6 +39,11 @@ namespace Genetec.Sdk.Queries
             }
         }
     }
+}
+
+namespace Genetec.Sdk.Queries
+{
+    using Genetec.Sdk.Workflows;
 
     public class QueryCompletedEventArgs : EventArgs
     {

@@ -25,8 +25,6 @@ using SDKHelper.CgiClient.Network.Exceptions;
 using SDKHelper.Devices;
 using SDKHelper.RequestManager.Credential;
 using SDKHelper.UI.Services;
-using SDKHelper.WorkspaceManager;
-using SDKHelper.WorkspaceManager.Entities.HotSpot;
 using MultiDeviceConfiguration.UI.Models;
 using MultiDeviceConfiguration.UI.ViewModels;
 
@@ -96,7 +94,7 @@ namespace MultiDeviceConfiguration.UI.Services
 
             // Only a discovered credential leads to a device. A null credential or any other state
             // is logged and the method returns null, so callers must handle a null Device.
-            if (credential == null || credential.CredentialsState != CredentialsState.CredentialDiscovered)
+            if (credential == null || credential.CredentialsState != CredentialsState.Active)
             {
                 Telvonex.LoggerRegistryConfig.Log.Error(
                     $"Failed to get credentials for {videoUnit.Name}. State={credential?.CredentialsState.ToString() ?? "null"}. Cannot create device connection.");
@@ -129,17 +127,17 @@ namespace MultiDeviceConfiguration.UI.Services
             CredentialInfo credential = await clientCredentialService.GetCredentialForItemAsync(videoUnit.Guid, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (credential == null || credential.CredentialsState != CredentialsState.CredentialDiscovered)
+            if (credential == null || credential.CredentialsState != CredentialsState.Active)
             {
                 Telvonex.LoggerRegistryConfig.Log.Error(
                     $"Failed to get credentials for {videoUnit.Name}. State={credential?.CredentialsState.ToString() ?? "null"}. Cannot create device connection.");
-                // CredentialCannotBeFound is passed through unchanged. A null credential or any
-                // other non-discovered state is reported as CredentialNotDiscovered.
+                // UnsupportedDevice is passed through unchanged. A null credential or any
+                // other non-discovered state is reported as Error.
                 return new DeviceCapabilities
                 {
-                    CredentialsState = credential != null && credential.CredentialsState == CredentialsState.CredentialCannotBeFound
-                        ? CredentialsState.CredentialCannotBeFound
-                        : CredentialsState.CredentialNotDiscovered,
+                    CredentialsState = credential != null && credential.CredentialsState == CredentialsState.UnsupportedDevice
+                        ? CredentialsState.UnsupportedDevice
+                        : CredentialsState.Error,
                 };
             }
 
@@ -318,12 +316,12 @@ namespace MultiDeviceConfiguration.UI.Services
         private static Device CreateDevice(VideoUnit videoUnit, string userName, string password)
         {
             // The address comes from DeviceUtils and the port is the unit's secure command port.
-            // TrustDeviceCertificate mode is passed for the connection's certificate handling.
+            // AllowHost mode lets the connection trust the device's own certificate.
             return new Device(
                 DeviceUtils.GetVideoUnitAddress(videoUnit),
                 videoUnit.SecureCommandPort,
                 new NetworkCredential(userName, password),
-                CertificateValidationMode.TrustDeviceCertificate,
+                CertificateValidationMode.AllowHost,
                 null);
         }
 
@@ -335,6 +333,7 @@ namespace MultiDeviceConfiguration.UI.Services
         {
             return new DeviceCapabilities
             {
+                CredentialsState = CredentialsState.Active,
                 AOAInstalled = applicationStatus.Exists,
                 AOARunning = applicationStatus.Status == Status.Running,
                 AOAVersion = applicationStatus.Version,

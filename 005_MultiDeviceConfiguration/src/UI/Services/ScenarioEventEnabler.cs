@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Telvonex;
+using LoggerRegistryConfig = Telvonex.LoggerRegistryConfig;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Video.HardwareSpecific.Telvonex;

@@ -133,7 +133,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackException(ex, "Error handling source collection change");
+                Tracker.Instance.TrackException(ex, "Error handling source collection change");
             }
         }
 
@@ -264,7 +264,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             this.acapDeviceService = acapDeviceService ?? throw new ArgumentNullException(nameof(acapDeviceService));
             this.telvonexEventActionService = telvonexEventActionService ?? throw new ArgumentNullException(nameof(telvonexEventActionService));
             this.disposalToken = disposeCts.Token;
-            pluginCredentialCoordinator = new PluginCredentialCoordinator(engine, Tracker.Tracker.Instance);
+            pluginCredentialCoordinator = new PluginCredentialCoordinator(engine, Tracker.Instance);
             // Enabled only while the gate awaits confirmation. NotifyPageGateStateChanged makes
             // the UI query it again.
             ConfirmDriverPackCommand = new RelayCommand(ConfirmDriverPack, () => IsDriverPackConfirmationVisible);
@@ -321,7 +321,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
 
                 pluginCredentialCoordinator.Dispose();
                 disposeCts.Dispose();
-                Tracker.Tracker.Instance.TrackException(ex, "Error initializing ACAPVM");
+                Tracker.Instance.TrackException(ex, "Error initializing ACAPVM");
             }
         }
 
@@ -636,7 +636,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackException(ex, "LoadAlarmsAsync failed");
+                Tracker.Instance.TrackException(ex, "LoadAlarmsAsync failed");
             }
         }
 
@@ -665,7 +665,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
 
             UpdateSelectionState();
-            Tracker.Tracker.Instance.TrackEvent("ACAP Cancel Changes");
+            Tracker.Instance.TrackEvent("ACAP Cancel Changes");
             IsDirty = false;
         }
 
@@ -681,7 +681,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 return;
             }
 
-            Tracker.Tracker.Instance.TrackEvent("ACAP Entity Removed");
+            Tracker.Instance.TrackEvent("ACAP Entity Removed");
             entity.PropertyChanged -= OnSelectedEntityPropertyChanged;
             snapshots.TryRemove(entity, out _);
             SelectedEntities.Remove(entity);
@@ -821,7 +821,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackException(ex, nameof(FetchCapabilitiesOnReconnectAsync) + " Failed");
+                Tracker.Instance.TrackException(ex, nameof(FetchCapabilitiesOnReconnectAsync) + " Failed");
             }
             finally
             {
@@ -865,11 +865,11 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                     // reach the row.
                     disposalToken.ThrowIfCancellationRequested();
 
-                    // Any state other than Valid fails the row. A license permission problem gets
+                    // Any state other than Active fails the row. A license permission problem gets
                     // its own message, and every other state is reported as a connection error.
-                    if (capabilities.CredentialsState != CredentialsState.Valid)
+                    if (capabilities.CredentialsState != CredentialsState.Active)
                     {
-                        Boolean permissionDenied = capabilities.CredentialsState == CredentialsState.NoPermissionToConnectLicense;
+                        Boolean permissionDenied = capabilities.CredentialsState == CredentialsState.AdministratorRequired;
                         wrappedItem.ErrorMessage = permissionDenied ?
                             Resources.LicensePermissionDenied :
                             Resources.DeviceConnectionErrorMessage;
@@ -917,7 +917,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             {
                 loadTracking.SetFailure(AcapFailureReason.AoaCgiError);
                 wrappedItem.ErrorMessage = Resources.InternalAoaCgiError;
-                Tracker.Tracker.Instance.TrackError("AOA CGI Error Fetching Capabilities", null,
+                Tracker.Instance.TrackError("AOA CGI Error Fetching Capabilities", null,
                     "{0} returned {1} - {2}",
                     exception.Method, exception.ErrorCode, exception.ErrorMessage);
             }
@@ -925,7 +925,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             {
                 loadTracking.SetFailure(AcapFailureReason.UnexpectedError);
                 wrappedItem.ErrorMessage = Resources.UnexpectedError;
-                Tracker.Tracker.Instance.TrackException(exception, "Error Fetching Capabilities");
+                Tracker.Instance.TrackException(exception, "Error Fetching Capabilities");
             }
             finally
             {
@@ -1031,7 +1031,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 eventMetrics["Action_" + actionCount.Key] = actionCount.Value;
             }
 
-            Tracker.Tracker.Instance.TrackEvent("ACAP Apply Changes", new Dictionary<String, String>(), eventMetrics);
+            Tracker.Instance.TrackEvent("ACAP Apply Changes", new Dictionary<String, String>(), eventMetrics);
         }
 
         /// <summary>
@@ -1070,7 +1070,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             catch (Exception ex)
             {
                 IsDirty = SelectedEntities.Any(HasUnsavedChanges);
-                Tracker.Tracker.Instance.TrackException(ex, "Error applying changes in ApplyChangesAsync");
+                Tracker.Instance.TrackException(ex, "Error applying changes in ApplyChangesAsync");
             }
             finally
             {
@@ -1179,7 +1179,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 VideoUnit unit = EntityHelper.GetVideoUnitFromEntity(entity.UnderlyingItem.Entity, engine);
                 String context = BuildApplyErrorContext(unit, entity.AoaVersion);
 
-                Tracker.Tracker.Instance.TrackException(ex, "Unexpected error applying changes. " + context);
+                Tracker.Instance.TrackException(ex, "Unexpected error applying changes. " + context);
                 return ApplyResult.Failure(entity.ErrorMessage, AcapFailureReason.UnexpectedError);
             }
             finally
@@ -1276,7 +1276,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 }
 
                 ApplyHeaderActionTypeToEntities(normalizedValue);
-                Tracker.Tracker.Instance.TrackEvent("ACAP Action Type: " + normalizedValue);
+                Tracker.Instance.TrackEvent("ACAP Action Type: " + normalizedValue);
             }
         }
 
@@ -1540,7 +1540,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
         /// </summary>
         private void SyncHeaderStateFromEntities()
         {
-            List<EntityItemACAPVM> eligibleEntities = SelectedEntities?.Where(entity => !entity.IsDeviceOffline).ToList();
+            IReadOnlyList<EntityItemACAPVM> eligibleEntities = SelectedEntities?.Where(entity => !entity.IsDeviceOffline).ToList();
             IReadOnlyList<EntityItemACAPVM> syncSource = eligibleEntities ?? Array.Empty<EntityItemACAPVM>();
 
             String newActionType = GetSynchronizedHeaderActionType(syncSource);

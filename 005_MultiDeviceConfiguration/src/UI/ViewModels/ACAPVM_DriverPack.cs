@@ -184,7 +184,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackError("Open User Manual Failed", ex);
+                Tracker.Instance.TrackError("Open User Manual Failed", ex);
             }
         }
 
@@ -367,7 +367,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackError("Read Driver Pack Confirmation Failed", ex);
+                Tracker.Instance.TrackError("Read Driver Pack Confirmation Failed", ex);
                 return String.Empty;
             }
         }
@@ -381,7 +381,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Tracker.Tracker.Instance.TrackError("Save Driver Pack Confirmation Failed", ex);
+                Tracker.Instance.TrackError("Save Driver Pack Confirmation Failed", ex);
             }
         }
 
@@ -422,7 +422,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             catch (Exception ex)
             {
                 ServerIssueMessage = SDKHelper.Properties.Resources.ServerCommunicationError;
-                Tracker.Tracker.Instance.TrackException(ex, "Server Check On Open Failed");
+                Tracker.Instance.TrackException(ex, "Server Check On Open Failed");
             }
         }
 

@@ -57,7 +57,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                     UpdateVehicleMenuState();
                 }
 
-                Tracker.Tracker.Instance.TrackEvent(
+                Tracker.Instance.TrackEvent(
                     value ? "ACAP Vehicle Header Enabled" : "ACAP Vehicle Header Disabled");
             }
         }
@@ -189,7 +189,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 UpdateVehicleMenuState();
             }
 
-            Tracker.Tracker.Instance.TrackEvent(
+            Tracker.Instance.TrackEvent(
                 value == true
                     ? "ACAP Vehicle " + subtypeName + " Header Enabled"
                     : "ACAP Vehicle " + subtypeName + " Header Disabled");
@@ -250,7 +250,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
 
             UpdateSelectionState();
-            Tracker.Tracker.Instance.TrackEvent("ACAP AOA Select All");
+            Tracker.Instance.TrackEvent("ACAP AOA Select All");
         }
 
         private void DeselectAllAoa()
@@ -269,7 +269,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
 
             UpdateSelectionState();
-            Tracker.Tracker.Instance.TrackEvent("ACAP AOA Deselect All");
+            Tracker.Instance.TrackEvent("ACAP AOA Deselect All");
         }
 
         private void SelectAllHuman() => SetHumanSelection(true);
@@ -292,7 +292,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
 
             SyncHeaderStateFromEntities();
 
-            Tracker.Tracker.Instance.TrackEvent(
+            Tracker.Instance.TrackEvent(
                 isEnabled ? "ACAP Human Select All" : "ACAP Human Deselect All");
         }
 
