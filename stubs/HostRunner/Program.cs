@@ -15,7 +15,9 @@ namespace HostRunner
             using var engine = new Engine();
             engine.LogOn("localhost", "admin");
             engine.LoggedUser.IsAdministrator = true;
-            engine.CreateEntity("Server", EntityType.Server);
+            var server = (Server)engine.CreateEntity("Server", EntityType.Server);
+            server.IsMainServer = true;
+            server.Version = new Version(5, 13, 1000, 0);
 
             var plugins = new List<Plugin>();
             foreach (var pluginType in new[] { typeof(TelvonexRtspServer.TelvonexBwRtspServerPlugin), typeof(Accelerator.AcceleratorPlugin) })

@@ -1,11 +1,18 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using CameraStandIn;
 using Genetec.Sdk;
 using Genetec.Sdk.Actions.Alarm;
 using Genetec.Sdk.Actions.Video;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.Entities.Video.HardwareSpecific.Telvonex;
 using MultiDeviceConfiguration.UI.Services;
+using Newtonsoft.Json.Linq;
+using SDKHelper.RequestManager.Credential;
+using SDKHelper.UI.Services;
+using Telvonex.ApplicationTracking;
 using Xunit;
 
 namespace Telvonex.Tests
@@ -48,6 +55,44 @@ namespace Telvonex.Tests
             Assert.Single(camera.EventToActions);
             await service.ApplyActionAsync(camera, "No action", null, TimeSpan.Zero);
             Assert.Empty(camera.EventToActions);
+        }
+    
+        [Fact]
+        public async Task DeviceCapabilitiesAreReadFromTheCameraWhoseScenarioEventIsThenEnabled()
+        {
+            var (engine, plugin, role) = Host.StartAccelerator();
+            using (plugin)
+            using (var camera = new CameraServer())
+            {
+                camera.Applications.Add(new CameraApplication("objectanalytics", "1.4.2", true));
+                camera.ObjectClassifications = JArray.Parse("[{'type':'human'},{'type':'vehicle','subTypes':[{'type':'car'}]}]");
+                var unit = (VideoUnit)engine.CreateEntity("Gate", EntityType.VideoUnit);
+                unit.IPAddress = "127.0.0.1";
+                unit.SecureCommandPort = camera.Port;
+                var unitConfiguration = new TelvonexUnitConfiguration();
+                var analytics = new TelvonexApplication { Name = "ObjectAnalytics" };
+                analytics.Events.Add(new TelvonexEvent { Name = "Device1Scenario1" });
+                unitConfiguration.Applications.Add(analytics);
+                unit.HardwareConfiguration = unitConfiguration;
+                var credentials = new ClientCredentialService(engine, role, TrackerFactory.Instance);
+
+                var capabilities = await new AcapDeviceService().GetCapabilitiesAsync(credentials, engine, unit, CancellationToken.None);
+
+                Assert.Equal(CredentialsState.Active, capabilities.CredentialsState);
+                Assert.True(capabilities.AOAInstalled && capabilities.AOARunning);
+                Assert.Equal("1.4.2", capabilities.AOAVersion);
+                Assert.Equal(new[] { "human", "vehicle" }, capabilities.ObjectClassifications.Select(c => c.Type));
+                Assert.Equal("GenetecEvent", capabilities.TelvonexAccScenario.Name);
+                Assert.Equal("GenetecEvent", (string)camera.AnalyticsConfiguration["scenarios"][0]["name"]);
+                Assert.True(capabilities.ScenarioEventReady);
+                Assert.Contains("Device1Scenario1", unitConfiguration.SubscribedEvents);
+
+                camera.Applications[0].IsRunning = false;
+                var stopped = await new AcapDeviceService().GetCapabilitiesAsync(credentials, engine, unit, CancellationToken.None);
+                Assert.True(stopped.AOAInstalled);
+                Assert.False(stopped.AOARunning);
+                Assert.Null(stopped.TelvonexAccScenario);
+            }
         }
     }
 }
