@@ -11,7 +11,7 @@ namespace Genetec.Sdk
     {
         None, Alarm, Area, BadgeTemplate, CamcorderType, Camera, Cardholder, Credential, CustomEntity, DomeCamera,
         Door, MediaRouter, Output, Partition, RecordingServer, Role, RootArea, RootSource, Server, ServerSource,
-        SpeakerGroup, SystemConfiguration, User, VideoUnit, Visitor
+        SpeakerGroup, SystemConfiguration, User, VideoUnit
     }
 
     public enum RoleType : byte { None, Archiver, ServerPlugin, MediaRouter }

@@ -28,7 +28,6 @@ namespace Genetec.Sdk.Entities
                 case EntityType.User: return new User(engine, guid, name);
                 case EntityType.Alarm: return new Alarm(engine, guid, name);
                 case EntityType.Cardholder: return new Cardholder(engine, guid, name);
-                case EntityType.Visitor: return new Visitor(engine, guid, name);
                 case EntityType.Credential: return new Credential(engine, guid, name);
                 case EntityType.Partition: return new Partition(engine, guid, name);
                 case EntityType.Server: return new Server(engine, guid, name);
@@ -142,8 +141,7 @@ namespace Genetec.Sdk.Entities
 
     public class Cardholder : Entity
     {
-        public Cardholder(IEngine engine, Guid guid, string name) : this(engine, guid, name, EntityType.Cardholder) { }
-        protected Cardholder(IEngine engine, Guid guid, string name, EntityType type) : base(engine, guid, name, type) { }
+        public Cardholder(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Cardholder) { }
         public string FirstName { get; set; } = string.Empty;
         public string LastName { get; set; } = string.Empty;
         public string EmailAddress { get; set; } = string.Empty;
@@ -159,12 +157,6 @@ namespace Genetec.Sdk.Entities
     public class CredentialCollection : List<Guid>
     {
         public void Add(Credential credential) => Add(credential.Guid);
-    }
-
-    /// <summary>A visitor is a cardholder with a visit's lifetime.</summary>
-    public class Visitor : Cardholder
-    {
-        public Visitor(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Visitor) { }
     }
 
     public class Credential : Entity

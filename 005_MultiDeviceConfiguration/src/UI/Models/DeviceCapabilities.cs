@@ -11,7 +11,8 @@ namespace MultiDeviceConfiguration.UI.Models
     public class DeviceCapabilities
     {
         /// <summary>
-        /// Defaults to Error until a credential is found, and ObjectClassifications starts as an empty list rather than null.
+        /// Defaults to Error until a credential is found, and ObjectClassifications starts as an
+        /// empty list rather than null.
         /// </summary>
         public CredentialsState CredentialsState { get; set; } = CredentialsState.Error;
         public bool AOAInstalled { get; set; }

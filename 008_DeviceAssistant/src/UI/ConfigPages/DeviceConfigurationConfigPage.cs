@@ -10,6 +10,7 @@ using System.Windows.Media;
 using DeviceAssistant.UI.ViewModels;
 using DeviceAssistant.UI.Views;
 using Genetec.Sdk;
+using Genetec.Sdk.Entities;
 using Genetec.Sdk.Workspace.Pages;
 using SDKHelper;
 
@@ -20,6 +21,7 @@ namespace DeviceAssistant.UI.ConfigPages
         private readonly IEngine engine;
         private readonly MainBrowserVM viewModel;
         private Guid entityGuid;
+        private VideoUnit unit;
 
         public DeviceConfigurationConfigPage(IEngine engine)
         {
@@ -27,8 +29,6 @@ namespace DeviceAssistant.UI.ConfigPages
             viewModel = new MainBrowserVM(engine, true);
             View = new MainBrowser(viewModel);
         }
-
-        public MainBrowserVM ViewModel => viewModel;
 
         protected override EntityType EntityType => EntityType.VideoUnit;
 
@@ -42,7 +42,8 @@ namespace DeviceAssistant.UI.ConfigPages
             set
             {
                 entityGuid = value;
-                IsVisible = engine.GetEntity(value)?.GetVideoUnitFromEntity(engine) != null;
+                unit = engine.GetEntity(value)?.GetVideoUnitFromEntity(engine);
+                IsVisible = unit != null;
             }
         }
 
@@ -56,7 +57,6 @@ namespace DeviceAssistant.UI.ConfigPages
             {
                 viewModel.Initialize();
                 viewModel.ClearDeviceWebPage();
-                var unit = engine.GetEntity(entityGuid)?.GetVideoUnitFromEntity(engine);
                 if (unit != null && viewModel.InitializeCredentialService())
                 {
                     viewModel.OpenDeviceWebPage(unit);

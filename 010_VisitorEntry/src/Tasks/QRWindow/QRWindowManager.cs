@@ -138,7 +138,7 @@ namespace VisitorEntry.Tasks.QRWindow
         }
 
         /// <summary>
-        /// Visitors are cardholders too, so one cast serves both, and EntityType tells them apart.
+        /// The cardholder's own type is kept in EntityType.
         /// </summary>
         private void SetCardholderOrVisitorData(Entity entityData)
         {
