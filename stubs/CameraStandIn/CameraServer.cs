@@ -15,14 +15,16 @@ namespace CameraStandIn
 {
     public class CameraApplication
     {
-        public CameraApplication(string name, string version, bool running)
+        public CameraApplication(string name, string version, bool running, string niceName = null)
         {
             Name = name;
+            NiceName = niceName ?? name;
             Version = version;
             IsRunning = running;
         }
 
         public string Name { get; }
+        public string NiceName { get; }
         public string Version { get; }
         public bool IsRunning { get; set; }
     }
@@ -126,7 +128,7 @@ namespace CameraStandIn
                 {
                     case "telvonex-cgi/applications/list.cgi":
                         return (200, "text/xml", new XElement("reply", Applications.Select(a => new XElement("application",
-                            new XAttribute("Name", a.Name), new XAttribute("Version", a.Version), new XAttribute("Status", a.IsRunning ? "Running" : "Stopped")))).ToString());
+                            new XAttribute("Name", a.Name), new XAttribute("NiceName", a.NiceName), new XAttribute("Version", a.Version), new XAttribute("Status", a.IsRunning ? "Running" : "Stopped")))).ToString());
                     case "telvonex-cgi/applications/control.cgi":
                         return (200, "text/plain", Control(query));
                     case "local/objectanalytics/control.cgi":

@@ -40,7 +40,7 @@ namespace Genetec.Sdk
             lock (Sent) Sent.Add(email);
         }
 
-        /// <summary>The unit drops offline and comes back, each change told to listeners.</summary>
+        /// <summary>The unit drops offline and comes back, read again by its driver, each change told to listeners.</summary>
         public void ReconnectVideoUnit(Guid unitGuid)
         {
             lock (Sent) Sent.Add(unitGuid);
@@ -50,6 +50,7 @@ namespace Genetec.Sdk
                 unit.IsOnline = false;
                 engine.Invalidate(unit);
                 await Task.Delay(200).ConfigureAwait(false);
+                await Entities.Video.HardwareSpecific.Telvonex.TelvonexDriver.ConnectAsync(engine, unit).ConfigureAwait(false);
                 unit.IsOnline = true;
                 engine.Invalidate(unit);
             });

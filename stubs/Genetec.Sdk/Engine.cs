@@ -240,6 +240,7 @@ namespace Genetec.Sdk
     public class SdkException : Exception
     {
         public SdkException(string message) : base(message) { }
+        public SdkException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public class SecurityManager

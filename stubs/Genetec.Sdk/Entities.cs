@@ -86,6 +86,7 @@ namespace Genetec.Sdk.Entities
         public string MacAddress { get; set; } = string.Empty;
         public string IPAddress { get; set; } = "127.0.0.1";
         public int CommandPort { get; set; } = 80;
+        public bool SecureConnection { get; set; } = true;
         public int SecureCommandPort { get; set; } = 443;
         public List<Guid> Cameras { get; } = new List<Guid>();
         public Video.HardwareConfiguration HardwareConfiguration { get; set; }
@@ -97,8 +98,19 @@ namespace Genetec.Sdk.Entities
         public RoleType Type { get; set; } = RoleType.ServerPlugin;
         public Guid SubType { get; set; }
         public List<Guid> RoleServers { get; } = new List<Guid>();
+        private string specificConfiguration = string.Empty;
         public RestrictedConfiguration RestrictedConfiguration { get; } = new RestrictedConfiguration();
-        public string SpecificConfiguration { get; set; } = string.Empty;
+
+        /// <summary>Saving it tells every listener that the role changed, as the directory does.</summary>
+        public string SpecificConfiguration
+        {
+            get => specificConfiguration;
+            set
+            {
+                specificConfiguration = value;
+                if (Engine is Engine engine && engine.GetEntity(Guid) == this) engine.Invalidate(this);
+            }
+        }
     }
 
     public class ArchiverRole : Role
@@ -107,7 +119,7 @@ namespace Genetec.Sdk.Entities
         public Video.RecordingConfiguration RecordingConfiguration { get; } = new Video.RecordingConfiguration();
     }
 
-    /// <summary>Private values of a role, kept in memory by key.</summary>
+    /// <summary>Private values of a role, kept in memory by key; the store keeps its own copy of each value.</summary>
     public class RestrictedConfiguration
     {
         private readonly Dictionary<string, System.Security.SecureString> values = new Dictionary<string, System.Security.SecureString>();
@@ -119,7 +131,7 @@ namespace Genetec.Sdk.Entities
 
         public void SetPrivateValue(string key, System.Security.SecureString value)
         {
-            lock (values) values[key] = value;
+            lock (values) values[key] = value?.Copy();
         }
     }
 

@@ -47,7 +47,7 @@ namespace Genetec.Sdk.Plugin
         protected Engine Engine { get; private set; }
 
         /// <summary>The guid of the role that runs this plug-in.</summary>
-        protected Guid PluginGuid { get; private set; }
+        protected internal Guid PluginGuid { get; private set; }
 
         /// <summary>The latest state entry of each name, as the server shows them.</summary>
         public IReadOnlyList<PluginStateEntry> States
@@ -60,6 +60,7 @@ namespace Genetec.Sdk.Plugin
         {
             Engine = engine;
             PluginGuid = roleGuid;
+            SetRoleRunning(true);
             OnPluginLoaded();
             OnPluginStart();
         }
@@ -75,8 +76,17 @@ namespace Genetec.Sdk.Plugin
 
         protected virtual void Dispose(bool disposing) { }
 
+        /// <summary>The role is online and running while its plug-in runs, as the server reports it.</summary>
+        private void SetRoleRunning(bool running)
+        {
+            if (!(Engine?.GetEntity(PluginGuid) is Entities.Role role)) return;
+            role.IsOnline = running;
+            role.RunningState = running ? State.Running : State.NotRunning;
+        }
+
         public void Dispose()
         {
+            SetRoleRunning(false);
             Dispose(true);
             GC.SuppressFinalize(this);
         }

@@ -67,7 +67,8 @@ namespace Genetec.Sdk.Queries
 
         public IAsyncResult BeginQuery(AsyncCallback callback, object state)
         {
-            var task = Task.Run(Run);
+            // The caller's state comes back as the result's AsyncState, as the host hands it on.
+            var task = Task.Factory.StartNew(_ => Run(), state, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
             if (callback != null) task.ContinueWith(t => callback(t));
             return task;
         }

@@ -28,31 +28,37 @@ namespace Genetec.Sdk
 {
     public class RequestManager
     {
-        private static readonly Dictionary<Type, Delegate> Handlers = new Dictionary<Type, Delegate>();
+        private static readonly List<(Type Request, Delegate Handler)> Handlers = new List<(Type, Delegate)>();
         private readonly IEngine engine;
 
         internal RequestManager(IEngine engine) => this.engine = engine;
 
         public void AddRequestHandler<TRequest, TResponse>(Action<TRequest, RequestCompletion<TResponse>> handler)
         {
-            lock (Handlers) Handlers[typeof(TRequest)] = handler;
+            lock (Handlers) Handlers.Add((typeof(TRequest), handler));
         }
 
         public void RemoveRequestHandler<TRequest, TResponse>(Action<TRequest, RequestCompletion<TResponse>> handler)
         {
-            lock (Handlers)
-            {
-                if (Handlers.TryGetValue(typeof(TRequest), out var current) && current.Equals(handler)) Handlers.Remove(typeof(TRequest));
-            }
+            lock (Handlers) Handlers.RemoveAll(h => h.Request == typeof(TRequest) && h.Handler.Equals(handler));
         }
 
+        /// <summary>
+        /// Delivers the request to the handler that the recipient role's plug-in registered (a
+        /// handler of no plug-in takes any recipient). With none, the request ends as the host's
+        /// does when no answer comes: a failure whose inner exception is a TimeoutException.
+        /// </summary>
         public Task<TResponse> SendRequestAsync<TRequest, TResponse>(Guid recipient, TRequest request)
         {
-            Delegate handler;
-            lock (Handlers) Handlers.TryGetValue(typeof(TRequest), out handler);
-            if (!(handler is Action<TRequest, RequestCompletion<TResponse>> typed))
+            Action<TRequest, RequestCompletion<TResponse>> typed;
+            lock (Handlers)
             {
-                return Task.FromException<TResponse>(new TimeoutException($"No recipient {recipient} handles {typeof(TRequest).Name}"));
+                typed = Handlers.Where(h => h.Request == typeof(TRequest) && (!(h.Handler.Target is Plugin.Plugin plugin) || plugin.PluginGuid == recipient))
+                    .Select(h => h.Handler).OfType<Action<TRequest, RequestCompletion<TResponse>>>().FirstOrDefault();
+            }
+            if (typed == null)
+            {
+                return Task.FromException<TResponse>(new SdkException("The request timed out.", new TimeoutException($"No recipient {recipient} answered {typeof(TRequest).Name}")));
             }
             var completion = new RequestCompletion<TResponse>(new RequestContext(engine.LoggedUser?.Guid ?? Guid.Empty));
             Task.Run(() => typed(request, completion));

@@ -117,6 +117,9 @@ namespace Genetec.Sdk.Entities.Video.HardwareSpecific.Telvonex
     {
         public string Name { get; set; }
         public bool IsEnabled { get; set; }
+
+        /// <summary>The name of its custom events, without " On" or " Off", as the driver reads it from the camera.</summary>
+        internal string CustomEventName { get; set; }
     }
 
     public class TelvonexApplication

@@ -19,7 +19,7 @@ namespace Telvonex.Tests
             engine.LoggedUser.IsAdministrator = administrator;
             var server = (Server)engine.CreateEntity("Server", EntityType.Server);
             server.IsMainServer = true;
-            server.Version = new Version(5, 13, 1000, 0);
+            server.Version = new Version(5, 13, 4000, 0);
             var role = engine.Add(new Role(engine, Guid.NewGuid(), "TELVONEX Accelerator") { SubType = SDKHelper.Globals.TelvonexAcceleratorPluginGuid });
             var plugin = new Accelerator.AcceleratorPlugin();
             plugin.Initialize(engine, role.Guid);

@@ -10,6 +10,7 @@ using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Video.HardwareSpecific.Telvonex;
 using MultiDeviceConfiguration.UI.Services;
 using Newtonsoft.Json.Linq;
+using SDKHelper.Devices;
 using SDKHelper.RequestManager.Credential;
 using SDKHelper.UI.Services;
 using Telvonex.ApplicationTracking;
@@ -64,18 +65,15 @@ namespace Telvonex.Tests
             using (plugin)
             using (var camera = new CameraServer())
             {
-                camera.Applications.Add(new CameraApplication("objectanalytics", "1.4.2", true));
+                camera.Applications.Add(new CameraApplication("objectanalytics", "1.4.2", true, "TELVONEX Object Analytics"));
                 camera.ObjectClassifications = JArray.Parse("[{'type':'human'},{'type':'vehicle','subTypes':[{'type':'car'}]}]");
                 var unit = (VideoUnit)engine.CreateEntity("Gate", EntityType.VideoUnit);
                 unit.IPAddress = "127.0.0.1";
                 unit.SecureCommandPort = camera.Port;
-                var unitConfiguration = new TelvonexUnitConfiguration();
-                var analytics = new TelvonexApplication { Name = "ObjectAnalytics" };
-                analytics.Events.Add(new TelvonexEvent { Name = "Device1Scenario1" });
-                unitConfiguration.Applications.Add(analytics);
-                unit.HardwareConfiguration = unitConfiguration;
                 var credentials = new ClientCredentialService(engine, role, TrackerFactory.Instance);
 
+                Assert.True(ScenarioEventApiCapability.IsSupported);
+                Assert.Equal($"https://127.0.0.1:{camera.Port}/", unit.GetVideoUnitHTTPSAddress());
                 var capabilities = await new AcapDeviceService().GetCapabilitiesAsync(credentials, engine, unit, CancellationToken.None);
 
                 Assert.Equal(CredentialsState.Active, capabilities.CredentialsState);
@@ -85,7 +83,11 @@ namespace Telvonex.Tests
                 Assert.Equal("GenetecEvent", capabilities.TelvonexAccScenario.Name);
                 Assert.Equal("GenetecEvent", (string)camera.AnalyticsConfiguration["scenarios"][0]["name"]);
                 Assert.True(capabilities.ScenarioEventReady);
-                Assert.Contains("Device1Scenario1", unitConfiguration.SubscribedEvents);
+                // The unit's driver read the new scenario's event from the camera on reconnect, and its custom events exist once it is subscribed.
+                Assert.Contains("Device1Scenario1", ((TelvonexUnitConfiguration)unit.HardwareConfiguration).SubscribedEvents);
+                var customEvents = engine.GetEntity<SystemConfiguration>(SdkGuids.SystemConfiguration).CustomEventService.CustomEvents.Select(e => e.Name);
+                Assert.Contains(OnEvent, customEvents);
+                Assert.Contains(OffEvent, customEvents);
 
                 camera.Applications[0].IsRunning = false;
                 var stopped = await new AcapDeviceService().GetCapabilitiesAsync(credentials, engine, unit, CancellationToken.None);

@@ -25,6 +25,13 @@ namespace Telvonex.Tests
             }
 
             var role = engine.Add(new Role(engine, Guid.NewGuid(), "Accelerator") { SubType = Globals.TelvonexAcceleratorPluginGuid, RunningState = State.Running });
+            // A role that doesn't answer: the request times out, which is the server-info fetch's timeout result.
+            using (var silent = new PluginCredentialCoordinator(engine, TrackerFactory.Instance))
+            {
+                Assert.True(silent.TryInitialize(out _));
+                Assert.Null(await silent.ServerInfoTask);
+            }
+
             Action<ServerInfoRequest, RequestCompletion<ServerInfoResponse>> handler = (request, completion) =>
                 completion.SetResponse(new ServerInfoResponse { Reply = new ServerInfoData { AdminToolPluginRunning = true, IsCredentialsSupported = true } });
             engine.RequestManager.AddRequestHandler(handler);
