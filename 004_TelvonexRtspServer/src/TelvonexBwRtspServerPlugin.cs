@@ -13,10 +13,12 @@ using System.Reflection;
 using Telvonex.LoggerRegistryConfig;
 using TelvonexRtspServer.Config;
 using TelvonexRtspServer.ServerProcess;
+using BwSDKHelper.Config;
 using BwSDKHelper.Logging;
 using BwSDKHelper.Process;
 using Genetec.Sdk;
 using Genetec.Sdk.Plugin;
+using Genetec.Sdk.Requests;
 using SDKHelper;
 using Role = Genetec.Sdk.Entities.Role;
 
@@ -73,6 +75,7 @@ namespace TelvonexRtspServer
                 // Start returns after scheduling the background start loop, so configuration and
                 // server failures are reported by the manager, not caught here.
                 startupManager.Start();
+                Engine.RequestManager.AddRequestHandler<RestrictedConfigurationValueChanged, VoidResponse>(OnRestrictedConfigurationValueChanged);
             }
             catch (Exception e)
             {
@@ -95,6 +98,7 @@ namespace TelvonexRtspServer
                 {
                     // Disposing the manager stops the server and releases the per-computer
                     // instance handle; nulling it makes a late invalidation event return early.
+                    Engine.RequestManager.RemoveRequestHandler<RestrictedConfigurationValueChanged, VoidResponse>(OnRestrictedConfigurationValueChanged);
                     startupManager?.Dispose();
                     startupManager = null;
                     Engine.EntitiesInvalidated -= EngineOnEntitiesInvalidated;
@@ -130,6 +134,30 @@ namespace TelvonexRtspServer
             catch (Exception ex)
             {
                 Tracker.Instance.TrackException(ex, "EngineOnEntitiesInvalidated Failed");
+            }
+        }
+
+        /// <summary>
+        /// The live config page sends this notice after it wrote a new signalling password; the
+        /// restart makes the loader read the password again.
+        /// </summary>
+        private void OnRestrictedConfigurationValueChanged(RestrictedConfigurationValueChanged request, RequestCompletion<VoidResponse> completion)
+        {
+            try
+            {
+                if (BwLiveRestrictedConfiguration.IsPasswordChangeNotification(request) && startupManager != null)
+                {
+                    Log.Debug("Password change notice received - restarting server");
+                    startupManager.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                Tracker.Instance.TrackException(ex, "OnRestrictedConfigurationValueChanged Failed");
+            }
+            finally
+            {
+                completion.SetResponse(new VoidResponse());
             }
         }
 
