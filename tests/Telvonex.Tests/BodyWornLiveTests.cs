@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telvonex.BodyWornLive;
 using Xunit;
@@ -8,34 +8,20 @@ namespace Telvonex.Tests
 {
     public class BodyWornLiveTests
     {
-        private static string FakeConnector(string body)
-        {
-            // SelfHosted looks for the default connector beside its assembly even when a command is given.
-            string directory = Path.GetDirectoryName(typeof(SelfHosted).Assembly.Location);
-            File.WriteAllText(Path.Combine(directory, "bws-live-connector.sh"), "#!/bin/sh\n");
-            string script = Path.Combine(Path.GetTempPath(), $"connector-{Guid.NewGuid():N}.sh");
-            File.WriteAllText(script, body);
-            return script;
-        }
-
         [Fact]
-        public async Task ActivateSendsOneCommandToTheConnectorAndFailsOnNonZeroExit()
+        public async Task ActivatedDeviceShowsInTheEventsAndAnActivationWithoutSerialFails()
         {
-            string received = Path.GetTempFileName();
-            string script = FakeConnector($"cat > '{received}'\nexit $1\n");
-            var device = new BodyWornCamera("system-1", "serial-9", "w1", "Wearer");
+            // The connector stand-in beside the library answers; a server address of its own keeps this test's activations apart.
+            var streamer = SelfHosted.Create($"test-{Guid.NewGuid():N}:8443", TlsOptions.InsecureTrustAny(), Authentication.WithUsernamePassword("user", "pw"));
+            await streamer.ActivateStreamingAsync(new BodyWornCamera("system-1", "serial-9", "w1", "Wearer"));
 
-            var ok = SelfHosted.Create("127.0.0.1:1", TlsOptions.InsecureTrustAny(), Authentication.WithUsernamePassword("user", "pw"), new[] { "/bin/sh", script, "0" });
-            await ok.ActivateStreamingAsync(device);
-            string command = File.ReadAllText(received);
-            Assert.Contains("\"command\":\"SelfHostedActivate\"", command);
-            Assert.Contains("\"serial\":\"serial-9\"", command);
-            Assert.Contains("\"username\":\"user\"", command);
-            Assert.Contains("\"kind\":\"NoVerification\"", command);
+            var events = new List<LiveEvent>();
+            await foreach (var liveEvent in streamer.GetEventsAsync()) events.Add(liveEvent);
+            var active = Assert.IsType<StreamActiveEvent>(Assert.Single(events));
+            Assert.Equal(("system-1", "serial-9"), (active.Device.SystemId, active.Device.Serial));
 
-            var failing = SelfHosted.Create("127.0.0.1:1", TlsOptions.InsecureTrustAny(), Authentication.WithUsernamePassword("user", "pw"), new[] { "/bin/sh", script, "1" });
-            var error = await Assert.ThrowsAsync<LiveStreamingException>(() => failing.ActivateStreamingAsync(device));
-            Assert.Contains("serial-9", error.Message);
+            var error = await Assert.ThrowsAsync<LiveStreamingException>(() => streamer.ActivateStreamingAsync(new BodyWornCamera("system-1", "", "w1", "Wearer")));
+            Assert.Contains("system-1", error.Message);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Security;
 using System.Threading.Tasks;
 using BwSDKHelper;
@@ -18,28 +19,66 @@ namespace Telvonex.Tests
         [Fact]
         public async Task RtspServerWaitsForTheBodyWornLiveConfigurationThenStarts()
         {
-            var engine = new Engine();
+            using (var plugin = StartPlugin(out var engine, out var liveRole, out var rtspRole))
+            {
+                Assert.Contains("Add and configure the Telvonex body worn live plugin", await NextStateAsync(plugin));
+
+                // The live config page's save: the password on the RTSP role (the page then disposes its copy), then the role's configuration.
+                using (var password = Secure("secret")) BwLiveRestrictedConfiguration.WritePassword(rtspRole, password);
+                liveRole.SpecificConfiguration = new BwLiveConfig { SignalingServerAddress = "https://localhost:8443/", SignalingServerUserName = "operator", Archiver = Guid.NewGuid(), HasPassword = true }.SerializeToString();
+
+                Assert.Equal("Plugin started", await NextStateAsync(plugin, "Add and configure"));
+            }
+        }
+
+        [Fact]
+        public async Task PasswordChangeNoticeRestartsTheServerWithTheNewPassword()
+        {
+            using (var plugin = StartPlugin(out var engine, out var liveRole, out var rtspRole))
+            {
+                BwLiveRestrictedConfiguration.WritePassword(rtspRole, Secure("secret"));
+                liveRole.SpecificConfiguration = new BwLiveConfig { SignalingServerAddress = "https://localhost:8443/", SignalingServerUserName = "operator", Archiver = Guid.NewGuid(), HasPassword = true }.SerializeToString();
+                Assert.Equal("Plugin started", await NextStateAsync(plugin, "Add and configure"));
+
+                BwLiveRestrictedConfiguration.WritePassword(rtspRole, Secure("renewed"));
+                Assert.IsType<VoidResponse>(await engine.RequestManager.SendRequestAsync<RestrictedConfigurationValueChanged, VoidResponse>(rtspRole.Guid, BwLiveRestrictedConfiguration.CreatePasswordChangedNotification()));
+
+                var watch = Stopwatch.StartNew();
+                while (LoadedPassword(plugin) != "renewed" && watch.Elapsed < TimeSpan.FromSeconds(20)) await Task.Delay(50);
+                Assert.Equal("renewed", LoadedPassword(plugin));
+                Assert.Equal("Plugin started", await NextStateAsync(plugin, "Plugin is starting"));
+            }
+        }
+
+        /// <summary>The RTSP server role, started as the server starts it, beside a body-worn live role not yet configured.</summary>
+        private static TelvonexBwRtspServerPlugin StartPlugin(out Engine engine, out Role liveRole, out Role rtspRole)
+        {
+            engine = new Engine();
             engine.LogOn("localhost", "admin");
-            var rtspRole = engine.Add(new Role(engine, Guid.NewGuid(), "Telvonex RTSP Server")
+            liveRole = engine.Add(new Role(engine, Guid.NewGuid(), "Telvonex body worn live") { SubType = BwGlobals.BwLivePluginGuid });
+            rtspRole = engine.Add(new Role(engine, Guid.NewGuid(), "Telvonex RTSP Server")
             {
                 SubType = BwGlobals.BwRtspServerPluginGuid,
                 SpecificConfiguration = RtspServerConfig.GetDefaultConfig().SerializeToString()
             });
-            using (var plugin = new TelvonexBwRtspServerPlugin())
-            {
-                plugin.Initialize(engine, rtspRole.Guid);
-                Assert.Contains("Add and configure the Telvonex body worn live plugin", await NextStateAsync(plugin));
+            var plugin = new TelvonexBwRtspServerPlugin();
+            plugin.Initialize(engine, rtspRole.Guid);
+            return plugin;
+        }
 
-                var config = new BwLiveConfig { SignalingServerAddress = "127.0.0.1", SignalingServerUserName = "operator", Archiver = Guid.NewGuid() };
-                var bwLiveRole = engine.Add(new Role(engine, Guid.NewGuid(), "Telvonex body worn live") { SubType = BwGlobals.BwLivePluginGuid, SpecificConfiguration = config.SerializeToString() });
-                var password = new SecureString();
-                foreach (var c in "secret") password.AppendChar(c);
-                BwLiveRestrictedConfiguration.WritePassword(rtspRole, password);
-                engine.Invalidate(bwLiveRole);
+        /// <summary>The password that the plug-in's configuration loader read last.</summary>
+        private static string LoadedPassword(TelvonexBwRtspServerPlugin plugin)
+        {
+            var manager = typeof(TelvonexBwRtspServerPlugin).GetField("startupManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
+            var loader = manager.GetType().GetProperty("ConfigLoader").GetValue(manager);
+            return (string)loader.GetType().GetProperty("BwLivePassword").GetValue(loader);
+        }
 
-                // Past the configuration the native server is started; this machine cannot run it.
-                Assert.DoesNotContain("Configuration error", await NextStateAsync(plugin, "Add and configure"));
-            }
+        private static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text) secure.AppendChar(c);
+            return secure;
         }
 
         /// <summary>The first state past "starting" and past the one given.</summary>
