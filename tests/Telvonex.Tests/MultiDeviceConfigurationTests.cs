@@ -59,6 +59,24 @@ namespace Telvonex.Tests
         }
     
         [Fact]
+        public async Task CapabilitiesKeepAnAdministratorRequiredCredentialStateForTheRowToExplain()
+        {
+            var engine = new Engine();
+            var unit = (VideoUnit)engine.CreateEntity("Gate", EntityType.VideoUnit);
+            var capabilities = await new AcapDeviceService().GetCapabilitiesAsync(new AnsweringCredentialService(CredentialsState.AdministratorRequired), engine, unit, CancellationToken.None);
+            Assert.Equal(CredentialsState.AdministratorRequired, capabilities.CredentialsState);
+        }
+
+        /// <summary>A credential service whose every answer has the given state, as the Accelerator gives them.</summary>
+        private sealed class AnsweringCredentialService : IClientCredentialService
+        {
+            private readonly CredentialsState state;
+            public AnsweringCredentialService(CredentialsState state) => this.state = state;
+            public Task<CredentialInfo> GetCredentialForItemAsync(Guid videoUnitGuid, CancellationToken cancellationToken = default) => Task.FromResult(new CredentialInfo { CredentialsState = state });
+            public Task<SDKHelper.RequestManager.ServerInfo.ServerInfoData> FetchServerInfoAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        }
+
+        [Fact]
         public async Task DeviceCapabilitiesAreReadFromTheCameraWhoseScenarioEventIsThenEnabled()
         {
             var (engine, plugin, role) = Host.StartAccelerator();

@@ -6,6 +6,7 @@ using Genetec.Sdk.Requests;
 using SDKHelper;
 using SDKHelper.RequestManager.ServerInfo;
 using SDKHelper.Services;
+using SDKHelper.UI.EntityTree.Services;
 using Telvonex.ApplicationTracking;
 using Xunit;
 
@@ -55,6 +56,22 @@ namespace Telvonex.Tests
             {
                 engine.RequestManager.RemoveRequestHandler(handler);
             }
+        }
+
+        [Fact]
+        public void ClearingASearchFindsTheSelectionFromTheSystemRootOfTheTree()
+        {
+            var engine = new Engine();
+            var system = engine.GetEntity(SdkGuids.SystemConfiguration);
+            var building = engine.CreateEntity("Building", EntityType.Area);
+            var floor = engine.CreateEntity("Floor", EntityType.Area);
+            var camera = engine.CreateEntity("Lobby", EntityType.Camera);
+            system.AddChild(building);
+            building.AddChild(floor);
+            floor.AddChild(camera);
+
+            // The tree's only root is the system configuration, so the path to expand starts there.
+            Assert.Equal(new[] { system.Guid, building.Guid, floor.Guid, camera.Guid }, new EntityTreeNavigationService(engine).BuildNavigationPath(camera.Guid));
         }
 
         [Fact]

@@ -131,12 +131,12 @@ namespace MultiDeviceConfiguration.UI.Services
             {
                 Telvonex.LoggerRegistryConfig.Log.Error(
                     $"Failed to get credentials for {videoUnit.Name}. State={credential?.CredentialsState.ToString() ?? "null"}. Cannot create device connection.");
-                // UnsupportedDevice is passed through unchanged. A null credential or any
-                // other non-discovered state is reported as Error.
+                // UnsupportedDevice and AdministratorRequired are passed through unchanged. A null
+                // credential or any other non-discovered state is reported as Error.
                 return new DeviceCapabilities
                 {
-                    CredentialsState = credential != null && credential.CredentialsState == CredentialsState.UnsupportedDevice
-                        ? CredentialsState.UnsupportedDevice
+                    CredentialsState = credential != null && (credential.CredentialsState == CredentialsState.UnsupportedDevice || credential.CredentialsState == CredentialsState.AdministratorRequired)
+                        ? credential.CredentialsState
                         : CredentialsState.Error,
                 };
             }

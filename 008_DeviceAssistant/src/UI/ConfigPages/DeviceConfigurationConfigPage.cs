@@ -1,8 +1,8 @@
 /*
  * Config page that shows the selected device's own web page, through the same main browser view
  * model as the Device Assistant page. The page shows for any entity that resolves to a video unit.
- * The view model is built without its browser, which is started on first activation; each
- * activation opens the unit's page once the Accelerator plug-in's credential service answers, and
+ * The view model, its browser included, is made before the view, so that the browser starts when
+ * the view loads; each activation opens the unit's page once the Accelerator plug-in's credential service answers, and
  * deactivation clears it. Nothing is edited here, so Save has nothing to write.
  */
 using System;
@@ -27,6 +27,7 @@ namespace DeviceAssistant.UI.ConfigPages
         {
             this.engine = engine ?? throw new ArgumentNullException(nameof(engine));
             viewModel = new MainBrowserVM(engine, true);
+            viewModel.Initialize();
             View = new MainBrowser(viewModel);
         }
 
@@ -55,7 +56,6 @@ namespace DeviceAssistant.UI.ConfigPages
         {
             try
             {
-                viewModel.Initialize();
                 viewModel.ClearDeviceWebPage();
                 if (unit != null && viewModel.InitializeCredentialService())
                 {

@@ -76,7 +76,7 @@ namespace SDKHelper.UI.EntityTree.Behaviors
             foreach (var child in Entity.HierarchicalChildren.Select(engine.GetEntity).Where(e => e != null))
             {
                 var shown = child.EntityType == EntityType.Area
-                    ? Entity.EntityType != EntityType.RootArea || engine.ShouldShowRootArea(child)
+                    ? Entity.EntityType != EntityType.SystemConfiguration || engine.ShouldShowRootArea(child)
                     : child.EntityType == EntityType.Camera && engine.IsTelvonexDevice(child);
                 if (shown)
                 {

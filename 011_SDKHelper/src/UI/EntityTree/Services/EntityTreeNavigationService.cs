@@ -3,8 +3,9 @@
  * open each step in turn. BuildNavigationPath handles three cases. The first is a virtual group
  * GUID itself. The second is a video unit that belongs to one of the two virtual groups. Every
  * other entity goes through BuildAncestorPath's walk up HierarchicalParents. Virtual-group paths
- * start at SdkGuids.SystemConfiguration, while ancestor paths start at whatever top Area or Server
- * the walk reaches.
+ * start at SdkGuids.SystemConfiguration, and so do ancestor paths of entities under the top-level
+ * areas, which the system configuration parents; others start at whatever top Area or Server the
+ * walk reaches.
  */
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
@@ -92,16 +93,17 @@ namespace SDKHelper.UI.EntityTree.Services
                 // The starting entity is added first, so the finished path ends with it.
                 path.Add(current.Guid);
 
-                // Find next hierarchical parent (Areas and Servers)
+                // Find next hierarchical parent (Areas, Servers and the system configuration)
                 Entity nextParent = null;
-                // Only the first parent in HierarchicalParents order that is an Area or Server is
-                // followed. Other parent types and any later matching parents are ignored, and the
+                // Only the first parent in HierarchicalParents order that is an Area, a Server or
+                // the system configuration is followed. Other parent types and any later matching parents are ignored, and the
                 // walk stops at an entity that has no such parent.
                 foreach (var parentGuid in current.HierarchicalParents)
                 {
                     var parentEntity = this.engine.GetEntity(parentGuid);
                     if (parentEntity != null &&
-                        (parentEntity.EntityType == EntityType.Area || parentEntity.EntityType == EntityType.Server))
+                        (parentEntity.EntityType == EntityType.Area || parentEntity.EntityType == EntityType.Server ||
+                         parentEntity.EntityType == EntityType.SystemConfiguration))
                     {
                         nextParent = parentEntity;
                         break;

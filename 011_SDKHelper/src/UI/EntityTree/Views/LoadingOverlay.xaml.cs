@@ -1,6 +1,5 @@
 /*
- * Code-behind for a placeholder control whose markup declares no content, so it draws nothing of
- * its own.
+ * Code-behind for the overlay that shows a spinner over the tree while it loads.
  */
 using System.Windows.Controls;
 using SDKHelper.UI.EntityTree.ViewModels;
