@@ -2,8 +2,8 @@
  * Builds a checkbox tree of site entities for picking cameras, rooted at the system configuration
  * entity, either in full through Refresh or narrowed by search text through Search. Search runs on
  * a background task: it pages through a configuration report for cameras and areas whose names
- * contain the text, then adds each hit's parent areas and roles and the whole subtree of matching
- * areas to searchList. When the search has not been cancelled, that list is handed to a new root
+ * contain the text, then adds each hit's parent areas and roles, up to the system root, and the
+ * whole subtree of matching areas to searchList. When the search has not been cancelled, that list is handed to a new root
  * EntityItem on the UI thread. Initialize must run first because it supplies the engine and the
  * already-added cameras that both paths filter against. Picked cameras are counted in their own
  * list, which raises SelectedItemChanged, while SelectedItemList reads the checkbox state of the
@@ -496,15 +496,17 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         }
 
         /// <summary>
-        /// Returns the first Area or Role among the hierarchical parents, in their listed order, or
-        /// null when there is none, which ends the ancestor climb.
+        /// Returns the first Area, Role or system configuration among the hierarchical parents, in
+        /// their listed order, or null when there is none, which ends the ancestor climb.
         /// </summary>
         private Entity GetParent(Entity entity)
         {
             foreach (Guid parentGuid in entity.HierarchicalParents)
             {
                 Entity parent = this.SdkEngine.GetEntity(parentGuid);
-                if (parent.EntityType == EntityType.Area || parent.EntityType == EntityType.Role)
+                // The system configuration parents the top-level entities and is the search tree's
+                // root, so it is listed too and opens with the results.
+                if (parent.EntityType == EntityType.Area || parent.EntityType == EntityType.Role || parent.EntityType == EntityType.SystemConfiguration)
                 {
                     return parent;
                 }
