@@ -94,11 +94,12 @@ namespace Genetec.Sdk.Entities
 
     public class Role : Entity
     {
+        private string specificConfiguration = string.Empty;
+
         public Role(IEngine engine, Guid guid, string name) : base(engine, guid, name, EntityType.Role) { }
         public RoleType Type { get; set; } = RoleType.ServerPlugin;
         public Guid SubType { get; set; }
         public List<Guid> RoleServers { get; } = new List<Guid>();
-        private string specificConfiguration = string.Empty;
         public RestrictedConfiguration RestrictedConfiguration { get; } = new RestrictedConfiguration();
 
         /// <summary>Saving it tells every listener that the role changed, as the directory does.</summary>
