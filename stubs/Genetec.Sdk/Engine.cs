@@ -274,6 +274,13 @@ namespace Genetec.Sdk
             IsTransactionActive = false;
         }
 
+        /// <summary>Closes the open transaction; the edits made in it were already applied, as this stand-in applies them at once.</summary>
+        public void RollbackTransaction()
+        {
+            if (!IsTransactionActive) throw new InvalidOperationException("No transaction is open.");
+            IsTransactionActive = false;
+        }
+
         public void ExecuteTransaction(Action action)
         {
             CreateTransaction();

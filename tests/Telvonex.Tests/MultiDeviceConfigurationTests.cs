@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using CameraStandIn;
@@ -10,6 +11,9 @@ using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Video.HardwareSpecific.Telvonex;
 using MultiDeviceConfiguration.UI.Services;
 using Newtonsoft.Json.Linq;
+using SDKHelper.CgiClient;
+using SDKHelper.CgiClient.Network.Exceptions;
+using SDKHelper.CgiClient.Network.Certificate;
 using SDKHelper.Devices;
 using SDKHelper.RequestManager.Credential;
 using SDKHelper.UI.Services;
@@ -112,6 +116,10 @@ namespace Telvonex.Tests
                 Assert.True(stopped.AOAInstalled);
                 Assert.False(stopped.AOARunning);
                 Assert.Null(stopped.TelvonexAccScenario);
+
+                // A mode that combines strict validation with another keeps the camera's self-signed certificate untrusted.
+                var strict = new Device("127.0.0.1", camera.Port, new NetworkCredential("root", "pass"), CertificateValidationMode.AllowHost | CertificateValidationMode.StrictCertificateValidationPolicy);
+                await Assert.ThrowsAsync<TrustException>(() => new ApplicationsCgiClient(strict).HasApplicationAsync("objectanalytics", CancellationToken.None));
             }
         }
     }

@@ -28,6 +28,11 @@ namespace Telvonex.Tests
                 liveRole.SpecificConfiguration = new BwLiveConfig { SignalingServerAddress = "https://localhost:8443/", SignalingServerUserName = "operator", Archiver = Guid.NewGuid(), HasPassword = true }.SerializeToString();
 
                 Assert.Equal("Plugin started", await NextStateAsync(plugin, "Add and configure"));
+
+                // A live role's configuration cleared to blank is no change to restart on, as Load reads no blank text either.
+                liveRole.SpecificConfiguration = " ";
+                var loader = LoaderOf(plugin);
+                Assert.False((bool)loader.GetType().GetMethod("HasRelevantChanges").Invoke(loader, new object[] { new EntitiesInvalidatedEventArgs(new[] { new EntityUpdateInfo(liveRole.Guid, EntityType.Role) }, false) }));
             }
         }
 
@@ -69,9 +74,15 @@ namespace Telvonex.Tests
         /// <summary>The password that the plug-in's configuration loader read last.</summary>
         private static string LoadedPassword(TelvonexBwRtspServerPlugin plugin)
         {
-            var manager = typeof(TelvonexBwRtspServerPlugin).GetField("startupManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
-            var loader = manager.GetType().GetProperty("ConfigLoader").GetValue(manager);
+            var loader = LoaderOf(plugin);
             return (string)loader.GetType().GetProperty("BwLivePassword").GetValue(loader);
+        }
+
+        /// <summary>The configuration loader of the plug-in's startup manager.</summary>
+        private static object LoaderOf(TelvonexBwRtspServerPlugin plugin)
+        {
+            var manager = typeof(TelvonexBwRtspServerPlugin).GetField("startupManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
+            return manager.GetType().GetProperty("ConfigLoader").GetValue(manager);
         }
 
         private static SecureString Secure(string text)

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
@@ -6,6 +8,7 @@ using Genetec.Sdk.Requests;
 using SDKHelper;
 using SDKHelper.RequestManager.ServerInfo;
 using SDKHelper.Services;
+using SDKHelper.UI.EntityTree.Models;
 using SDKHelper.UI.EntityTree.Services;
 using Telvonex.ApplicationTracking;
 using Xunit;
@@ -72,6 +75,50 @@ namespace Telvonex.Tests
 
             // The tree's only root is the system configuration, so the path to expand starts there.
             Assert.Equal(new[] { system.Guid, building.Guid, floor.Guid, camera.Guid }, new EntityTreeNavigationService(engine).BuildNavigationPath(camera.Guid));
+        }
+
+        [Fact]
+        public async Task SearchShowsAMatchedCameraInAnUnmatchedAreaOfAMatchedArea()
+        {
+            var engine = new Engine();
+            var system = engine.GetEntity(SdkGuids.SystemConfiguration);
+            var campus = engine.CreateEntity("North campus", EntityType.Area);
+            var floor = engine.CreateEntity("Floor 2", EntityType.Area);
+            var camera = TelvonexCamera(engine, "North door");
+            system.AddChild(campus);
+            campus.AddChild(floor);
+            floor.AddChild(camera);
+
+            var result = await new EntityTreeSearchService(engine).SearchEntitiesAsync("north", CancellationToken.None);
+            var root = await new SearchTreeBuilder(engine).BuildSearchTreeStructureAsync(result, CancellationToken.None);
+
+            var campusNode = Assert.Single(root.Children.OfType<EntitySearchTreeNode>());
+            var floorNode = Assert.Single(campusNode.Children.OfType<EntitySearchTreeNode>(), node => node.Entity == floor);
+            Assert.Contains(floorNode.Children.OfType<EntitySearchTreeNode>(), node => node.Entity == camera);
+        }
+
+        [Fact]
+        public async Task AreaCountsFollowACameraMovedIntoTheArea()
+        {
+            var engine = new Engine();
+            var area = engine.CreateEntity("Building", EntityType.Area);
+            var camera = TelvonexCamera(engine, "Lobby");
+            var counting = new EntityCountingService(engine);
+            Assert.Equal((0, 0), await counting.GetCountsAsync(area));
+
+            area.AddChild(camera);
+            counting.InvalidateEntities(new[] { camera.Guid });
+            Assert.Equal((0, 1), await counting.GetCountsAsync(area));
+        }
+
+        /// <summary>A camera of its own Telvonex video unit.</summary>
+        private static Camera TelvonexCamera(Engine engine, string name)
+        {
+            var unit = (VideoUnit)engine.CreateEntity(name + " unit", EntityType.VideoUnit);
+            unit.Manufacturer = "Telvonex";
+            var camera = (Camera)engine.CreateEntity(name, EntityType.Camera);
+            camera.Unit = unit.Guid;
+            return camera;
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using VisitorEntry.Services.Cardholder;
@@ -20,6 +21,9 @@ namespace Telvonex.Tests
 
             var first = new CredentialHandler(cardholder, engine, data);
             Assert.Matches("^[1-9a-f][0-9a-f]{7}$", first.QRCodeString);
+            // A cardholder that is gone leaves no transaction open for the next credential.
+            first.AddCredential(Guid.NewGuid());
+            Assert.False(engine.TransactionManager.IsTransactionActive);
             first.AddCredential(cardholder.Guid);
 
             var credential = (Credential)engine.GetEntity(Assert.Single(cardholder.Credentials));

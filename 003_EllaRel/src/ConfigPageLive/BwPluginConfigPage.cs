@@ -463,7 +463,9 @@ namespace EllaRel.ConfigPageLive
                 return Resources.ValidationAddressHttpsOnly;
             }
 
-            if (uri.Port <= 0)
+            // Uri gives an https address without a port the scheme's 443, so a default port
+            // counts only when the text itself writes it after the host.
+            if (uri.Port <= 0 || uri.IsDefaultPort && value.IndexOf(uri.Authority + ":", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return Resources.ValidationAddressPortRequired;
             }

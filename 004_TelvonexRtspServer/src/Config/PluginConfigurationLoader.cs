@@ -152,9 +152,10 @@ namespace TelvonexRtspServer.Config
             {
                 var bwLiveGetEntity = engine.GetEntity(bwLiveRoleGuid);
                 var freshBwLive = bwLiveGetEntity as Role;
-                // A role now missing or without configuration adds no change here; removal of the
-                // watched role is already caught by IsBwLiveRoleAddedOrRemoved.
-                if (freshBwLive?.SpecificConfiguration != null)
+                // A role now missing or with a blank configuration adds no change here, as Load
+                // reads no blank text either; removal of the watched role is already caught by
+                // IsBwLiveRoleAddedOrRemoved.
+                if (!string.IsNullOrWhiteSpace(freshBwLive?.SpecificConfiguration))
                 {
                     var next = SerializationHelper.DeserializeFromString<BwLiveConfig>(freshBwLive.SpecificConfiguration);
                     bwLiveConfigChanged = BwLiveConfig == null || !BwLiveConfig.Equals(next);

@@ -390,6 +390,13 @@ namespace TelvonexRtspServer.ServerProcess
         {
             lock (serverLock)
             {
+                // A disposed manager claims nothing, so no handle is created after Dispose
+                // released it.
+                if (disposed)
+                {
+                    return false;
+                }
+
                 // Once claimed, the handle is kept across restarts, and every later call succeeds
                 // without touching the named event.
                 if (instanceHandle != null)

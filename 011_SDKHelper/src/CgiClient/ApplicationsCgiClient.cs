@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
@@ -87,9 +88,9 @@ namespace SDKHelper.CgiClient
                 return false;
             }
 
-            // Any reply containing "ok" in any letter case counts as success, and this check runs
-            // before any error parsing.
-            if (response.IndexOf("ok", StringComparison.OrdinalIgnoreCase) >= 0)
+            // Any reply holding "ok" as a word in any letter case counts as success, so "broken"
+            // does not, and this check runs before any error parsing.
+            if (Regex.IsMatch(response, @"\bok\b", RegexOptions.IgnoreCase))
             {
                 return true;
             }

@@ -64,21 +64,32 @@ internal class CSNCredentialService : ICredentialService<string>
     public void AddCredentialToEntity(Guid cardholderGuid, string credential)
     {
         // The transaction covers credential creation, partition insertion and adding the
-        // credential, and it is committed only inside the non-null branch below.
+        // credential, and it is committed only inside the non-null branch below; otherwise, or
+        // when a step throws, it is rolled back so that no transaction stays open.
         sdkEngine.TransactionManager.CreateTransaction();
 
-        var cardholder = sdkEngine.GetEntity(cardholderGuid) as Cardholder;
-        if (cardholder != null)
+        try
         {
-            var geneteCredential = CreateCSNCredential(cardholder.FirstName, credential);
-            GetCustomBadgeIfAvailable(geneteCredential);
-            // GetPartitionGuid runs on every add, so the partition may be created here on first
-            // use.
-            InsertCardholderInPartition(GetPartitionGuid(), cardholder);
+            var cardholder = sdkEngine.GetEntity(cardholderGuid) as Cardholder;
+            if (cardholder != null)
+            {
+                var geneteCredential = CreateCSNCredential(cardholder.FirstName, credential);
+                GetCustomBadgeIfAvailable(geneteCredential);
+                // GetPartitionGuid runs on every add, so the partition may be created here on first
+                // use.
+                InsertCardholderInPartition(GetPartitionGuid(), cardholder);
 
-            cardholder.Credentials.Add(geneteCredential);
+                cardholder.Credentials.Add(geneteCredential);
 
-            sdkEngine.TransactionManager.CommitTransaction();
+                sdkEngine.TransactionManager.CommitTransaction();
+            }
+        }
+        finally
+        {
+            if (sdkEngine.TransactionManager.IsTransactionActive)
+            {
+                sdkEngine.TransactionManager.RollbackTransaction();
+            }
         }
     }
 

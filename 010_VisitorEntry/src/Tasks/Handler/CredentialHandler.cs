@@ -73,13 +73,15 @@ namespace VisitorEntry.Tasks.Handler
 
         private System.Windows.Media.Imaging.BitmapImage GenerateQRImage(string qrCodeData)
         {
-            QRCodeGenerator qrCodeGenerator = new QRCodeGenerator();
+            using (QRCodeGenerator qrCodeGenerator = new QRCodeGenerator())
             // ECC level Q lets about a quarter of the code be damaged and still read;
             // GetGraphic(20) draws each module as 20×20 pixels.
-            QRCodeData qrCodeData1 = qrCodeGenerator.CreateQrCode(qrCodeData, QRCodeGenerator.ECCLevel.Q);
-            QRCode qrCode = new QRCode(qrCodeData1);
-            var bitmap = qrCode.GetGraphic(20);
-            return BitmapConvertor.GetConvertedBitmap(bitmap);
+            using (QRCodeData qrCodeData1 = qrCodeGenerator.CreateQrCode(qrCodeData, QRCodeGenerator.ECCLevel.Q))
+            using (QRCode qrCode = new QRCode(qrCodeData1))
+            using (var bitmap = qrCode.GetGraphic(20))
+            {
+                return BitmapConvertor.GetConvertedBitmap(bitmap);
+            }
         }
 
         private static IEnumerable<Guid> GetCredentialCollection(VisitorCardholderData visitorCardholderData, Entity entityData)

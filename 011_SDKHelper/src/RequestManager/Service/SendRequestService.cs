@@ -75,9 +75,12 @@ namespace SDKHelper.RequestManager.Service
                 var requestTask = this.engine.RequestManager.SendRequestAsync<TRequest, TResponse>(recipientId, request);
                 // This delay never ends on its own; it completes, as cancelled, only when the
                 // token is cancelled, so with the default token the wait lasts as long as the
-                // request.
-                var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cancellationToken);
+                // request. It waits on a linked source that is cancelled once the race is decided,
+                // so no delay or registration outlives the call.
+                using var delayCancellation = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, delayCancellation.Token);
                 var completedTask = await Task.WhenAny(requestTask, timeoutTask);
+                delayCancellation.Cancel();
 
                 // When the token wins the race, ThrowIfCancellationRequested throws an
                 // OperationCanceledException, and the catch below turns it into the default

@@ -222,7 +222,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         private async Task GetMatchingNodesAsync(string searchString, List<CameraData> allreadyAddedCameras)
         {
             // Each report page asks for up to 10000 rows, and Page is advanced after every pass of
-            // the loop.
+            // the loop; a page with fewer rows than that is the last one.
             int pageSize = 10000;
             EntityConfigurationQuery query = this.SdkEngine.ReportManager.CreateReportQuery(ReportType.Configuration) as EntityConfigurationQuery;
             query.EntityTypeFilter.Add(EntityType.Camera);
@@ -242,7 +242,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                 // not block its thread while the report runs.
                 var queryCompletedEvent = await Task.Factory.FromAsync(query.BeginQuery(null, null), (result) => query.EndQuery(result));
                 int numOfRows = queryCompletedEvent.Data.Rows.Count;
-                isQueryCompleted = numOfRows <= pageSize;
+                isQueryCompleted = numOfRows < pageSize;
                 int maxNumOfIteratinos = isQueryCompleted ? numOfRows : pageSize;
 
                 foreach (DataRow t in queryCompletedEvent.Data.Rows)
@@ -413,6 +413,8 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                     Mouse.OverrideCursor = Cursors.Wait;
                 });
 
+                // The previous search has finished, since input stays disabled while one runs.
+                cts?.Dispose();
                 cts = new CancellationTokenSource();
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
@@ -426,12 +428,20 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                         stopwatch.Stop();
                         Log.Debug($"Config tool add camera search time = {stopwatch.ElapsedMilliseconds} ms");
 
-                        this.Dispatcher.Invoke(() =>
+                        // A failed search shows no partial tree; input still comes back below.
+                        if (t.IsFaulted)
                         {
-                            // Builds the root in search mode, handing it the collected searchList
-                            // and the search text.
-                            rootItems.Add(new EntityItem(this.SdkEngine, this, entity, allreadyAddedCameras, true, this.searchList, searchString));
-                        });
+                            Log.Error("Config tool add camera search failed", t.Exception);
+                        }
+                        else
+                        {
+                            this.Dispatcher.Invoke(() =>
+                            {
+                                // Builds the root in search mode, handing it the collected
+                                // searchList and the search text.
+                                rootItems.Add(new EntityItem(this.SdkEngine, this, entity, allreadyAddedCameras, true, this.searchList, searchString));
+                            });
+                        }
 
                         this.Dispatcher.Invoke(() =>
                         {

@@ -47,12 +47,13 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         }
 
         /// <summary>
-        /// Besides re-enabling the controls, this moves keyboard focus back to the search box.
+        /// Besides re-enabling the controls, this moves keyboard focus back to the search box. OK
+        /// comes back only while the tree has selected items, as in CameraTree_SelectedItemChanged.
         /// </summary>
         public void EnableButtonInput()
         {
             this.CancelButton.IsEnabled = true;
-            this.OK_Button.IsEnabled = true;
+            this.OK_Button.IsEnabled = CameraTree.SelectedItemList.Count > 0;
             this.InputText.IsEnabled = true;
             this.InputText.Focus();
         }

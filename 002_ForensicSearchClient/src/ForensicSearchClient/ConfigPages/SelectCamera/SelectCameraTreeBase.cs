@@ -404,7 +404,8 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
 
                 var Child = sdkEngine.GetEntity(childId);
                 // For this one fixed child id, the block only logs each step of the camera check;
-                // it doesn't change which children get added.
+                // it doesn't change which children get added, and a step whose entity is missing
+                // is logged without being read further.
                 if (childId.Equals(new Guid("00000001-0000-babe-0000-b8a44fcd2529")))
                 {
                     if (Child != null)
@@ -434,20 +435,20 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                             {
                                 AppLog.Log.Debug("camera == null");
                             }
-                            var cameraId = camera.Unit;
+                            var cameraId = camera?.Unit;
 
                             if (Child.EntityType != EntityType.Camera)
                             {
                                 AppLog.Log.Debug("cameraEnt.EntityType != EntityType.Camera");
                             }
 
-                            var unit = sdkEngine.GetEntity(camera.Unit) as VideoUnit;
+                            var unit = camera == null ? null : sdkEngine.GetEntity(camera.Unit) as VideoUnit;
                             if (unit == null)
                             {
                                 AppLog.Log.Debug("unit == null");
                             }
 
-                            if (unit.FirmwareVersion != null)
+                            if (unit?.FirmwareVersion != null)
                             {
                                 AppLog.Log.Debug("unit.FirmwareVersion != null");
 
@@ -464,12 +465,12 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                                 }
                             }
 
-                            if (unit.Manufacturer == null)
+                            if (unit?.Manufacturer == null)
                             {
                                 AppLog.Log.Debug("unit.Manufacturer == null");
                             }
 
-                            if (unit.Manufacturer == "Telvonex")
+                            if (unit?.Manufacturer == "Telvonex")
                             {
                                 AppLog.Log.Debug("unit.Manufacturer == Telvonex");
 
@@ -477,14 +478,14 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                                 {
                                     AppLog.Log.Debug("camera.MetadataStreams == null");
                                 }
-                                if (camera.MetadataStreams.FirstOrDefault(x => x.MediaType == mediaTypeMetadata) != null)
+                                if (camera.MetadataStreams?.FirstOrDefault(x => x.MediaType == mediaTypeMetadata) != null)
                                 {
                                     AppLog.Log.Debug("metdata != null");
                                 }
                             }
                             else
                             {
-                                AppLog.Log.Debug("unit.Manufacturer " + unit.Manufacturer);
+                                AppLog.Log.Debug("unit.Manufacturer " + unit?.Manufacturer);
                             }                              
                             AppLog.Log.Debug("Dafault to false");
                             

@@ -50,12 +50,14 @@ namespace SDKHelper.CgiClient.Network.Certificate
             CertificateValidationMode securityMode,
             string allowedPublicKey = null)
         {
-            if (securityMode == CertificateValidationMode.StrictCertificateValidationPolicy)
+            // Modes may be combined, so each is tested by its bit, strictest first; only a mode with
+            // neither the strict nor the public key bit relaxes validation for the host.
+            if (securityMode.HasFlag(CertificateValidationMode.StrictCertificateValidationPolicy))
             {
                 hostExceptions[host] = false;
                 publicKeyExceptions[host] = string.Empty;
             }
-            else if (securityMode == CertificateValidationMode.AllowPublicKey)
+            else if (securityMode.HasFlag(CertificateValidationMode.AllowPublicKey))
             {
                 hostExceptions[host] = false;
                 publicKeyExceptions[host] = allowedPublicKey;

@@ -39,6 +39,11 @@ namespace SDKHelper.UI.EntityTree.Services
         /// </summary>
         private readonly ConcurrentDictionary<Guid, (int areaCount, int videoUnitCount)> cache;
 
+        /// <summary>
+        /// Raised by every invalidation, so a count that was started before one is not kept.
+        /// </summary>
+        private int cacheGeneration;
+
         // Performance constants
         private const int MaxHierarchyDepth = 100; // Prevent infinite loops
 
@@ -86,6 +91,7 @@ namespace SDKHelper.UI.EntityTree.Services
 
             // Perform counting asynchronously
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var generation = Volatile.Read(ref this.cacheGeneration);
             try
             {
                 // Task.Run keeps the hierarchy traversal off the calling thread. The token is
@@ -99,8 +105,13 @@ namespace SDKHelper.UI.EntityTree.Services
                 stopwatch.Stop();
                 // Stored only after the calculation has finished, because a cancelled run throws
                 // before this point and leaves no entry. The indexer assignment overwrites any
-                // value written in the meantime by another call.
+                // value written in the meantime by another call. A count that an invalidation
+                // overtook is removed again, since it may predate the change.
                 this.cache[entity.Guid] = counts;
+                if (generation != Volatile.Read(ref this.cacheGeneration))
+                {
+                    this.cache.TryRemove(entity.Guid, out _);
+                }
 
                 // Log slow operations (>3s)
                 if (stopwatch.ElapsedMilliseconds > 3000)
@@ -149,6 +160,7 @@ namespace SDKHelper.UI.EntityTree.Services
         /// </remarks>
         public void InvalidateEntities(IEnumerable<Guid> entityGuids)
         {
+            Interlocked.Increment(ref this.cacheGeneration);
             var entitiesList = entityGuids.ToList();
             // One set is shared across all input GUIDs, so an ancestor common to several changed
             // entities is walked and removed only once.
@@ -166,9 +178,9 @@ namespace SDKHelper.UI.EntityTree.Services
 
                 if (entity != null && this.ShouldAffectAncestorCounts(entity.EntityType))
                 {
-                    // Only Area and VideoUnit changes reach ancestors. Example: a VideoUnit under
-                    // area A2, which is under area A1, which is under server S, removes its own
-                    // entry above and adds A2, A1 and S to the set for the second pass.
+                    // Only Area, Camera and VideoUnit changes reach ancestors. Example: a VideoUnit
+                    // under area A2, which is under area A1, which is under server S, removes its
+                    // own entry above and adds A2, A1 and S to the set for the second pass.
                     this.CollectAncestorsIterative(entity, ancestorsToInvalidate);
                 }                
             }
@@ -188,6 +200,7 @@ namespace SDKHelper.UI.EntityTree.Services
         /// </summary>
         public void InvalidateAll()
         {
+            Interlocked.Increment(ref this.cacheGeneration);
             this.cache.Clear();
         }
 
@@ -247,8 +260,8 @@ namespace SDKHelper.UI.EntityTree.Services
         /// <returns>True if entities of this type should trigger ancestor count invalidation.</returns>
         private bool ShouldAffectAncestorCounts(EntityType entityType)
         {
-            // Areas and Video Units are the main types that contribute to ancestor counts
-            return entityType == EntityType.Area || entityType == EntityType.VideoUnit;
+            // Areas and Video Units contribute to ancestor counts, and cameras through their unit
+            return entityType == EntityType.Area || entityType == EntityType.Camera || entityType == EntityType.VideoUnit;
         }
 
         /// <summary>

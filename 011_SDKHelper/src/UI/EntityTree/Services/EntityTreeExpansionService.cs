@@ -88,10 +88,11 @@ namespace SDKHelper.UI.EntityTree.Services
                 if (visibleCameras < targetCameraCount)
                 {                    
                     // Recursively expand this area's children
-                    this.ExpandAreasUntilCameraTarget(area, targetCameraCount - visibleCameras);
-                    // The recursive call received the remaining shortfall at this level, for
-                    // example 6 when the target is 10 and 4 are visible, and measured it against
-                    // the area's own subtree. This recount then checks the full target again.
+                    this.ExpandAreasUntilCameraTarget(area, this.CountVisibleCameras(area) + targetCameraCount - visibleCameras);
+                    // The recursive call received the area's own visible devices plus the
+                    // remaining shortfall at this level, for example 2 + 6 when the area shows 2,
+                    // the target is 10 and 4 are visible, since it measures against the area's own
+                    // subtree. This recount then checks the full target again.
                     visibleCameras = this.CountVisibleCameras(item); // Recount after child expansion
                 }
             }

@@ -135,7 +135,7 @@ public class SearchTreeBuilder : ISearchTreeBuilder
         // by AddAllChildrenForMatchedArea.
         if (directMatches.Contains(parentNode.Entity) && parentNode.Entity.EntityType == EntityType.Area)
         {
-            AddAllChildrenForMatchedArea(parentNode, directMatches, matchedFieldCache, ct);
+            AddAllChildrenForMatchedArea(parentNode, entitiesToShow, directMatches, matchedFieldCache, ct);
             return;
         }
 
@@ -292,10 +292,11 @@ public class SearchTreeBuilder : ISearchTreeBuilder
     /// Adds all children of a matched area (cameras and areas) to the parent node.
     /// </summary>
     /// <param name="parentNode">The parent node representing the matched area</param>
+    /// <param name="entitiesToShow">All entities that pass filtering</param>
     /// <param name="directMatches">Entities that directly matched the search query</param>
     /// <param name="matchedFieldCache">Cache of matched fields for quick lookup</param>
     /// <param name="ct">Cancellation token</param>
-    private void AddAllChildrenForMatchedArea(EntitySearchTreeNode parentNode, HashSet<Entity> directMatches, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
+    private void AddAllChildrenForMatchedArea(EntitySearchTreeNode parentNode, HashSet<Entity> entitiesToShow, HashSet<Entity> directMatches, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
     {
         // Without hierarchy data the node keeps what it has; otherwise children already present
         // are skipped by GUID, and cameras are added before sub-areas.
@@ -313,7 +314,7 @@ public class SearchTreeBuilder : ISearchTreeBuilder
         AddCameraNodesForMatchedArea(parentNode, firstCameraPerVideoUnit, matchedCameraByVideoUnit, matchedFieldCache, ct);
 
         // Add area nodes with recursive filtered children
-        AddAreaNodesForMatchedArea(parentNode, childAreas, directMatches, matchedFieldCache, ct);
+        AddAreaNodesForMatchedArea(parentNode, childAreas, entitiesToShow, directMatches, matchedFieldCache, ct);
     }
 
     /// <summary>
@@ -388,7 +389,7 @@ public class SearchTreeBuilder : ISearchTreeBuilder
     /// <summary>
     /// Adds area nodes for a matched area, recursively building their filtered children.
     /// </summary>
-    private void AddAreaNodesForMatchedArea(EntitySearchTreeNode parentNode, List<Entity> childAreas, HashSet<Entity> directMatches, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
+    private void AddAreaNodesForMatchedArea(EntitySearchTreeNode parentNode, List<Entity> childAreas, HashSet<Entity> entitiesToShow, HashSet<Entity> directMatches, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
     {
         foreach (var area in childAreas)
         {
@@ -401,9 +402,13 @@ public class SearchTreeBuilder : ISearchTreeBuilder
             // Recursively add all child nodes under matched areas
             if (directMatches.Contains(area))
             {
-                // Only a matched sub-area is filled; an unmatched one is added as a node with no
-                // children.
-                AddAllChildrenForMatchedArea(areaNode, directMatches, matchedFieldCache, ct);
+                // A matched sub-area is filled with all of its content; an unmatched one gets its
+                // filtered children, as under an unmatched parent.
+                AddAllChildrenForMatchedArea(areaNode, entitiesToShow, directMatches, matchedFieldCache, ct);
+            }
+            else
+            {
+                BuildFilteredChildren(areaNode, entitiesToShow, directMatches, matchedFieldCache, ct);
             }
 
             parentNode.AddChild(areaNode);

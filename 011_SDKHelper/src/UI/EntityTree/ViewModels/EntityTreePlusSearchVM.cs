@@ -189,6 +189,7 @@ namespace SDKHelper.UI.EntityTree.ViewModels
         private async Task SearchAsync(string searchText)
         {
             CancelOngoingSearch();
+            CancellationTokenSource ownSearchCTS = null;
 
             try
             {
@@ -199,7 +200,7 @@ namespace SDKHelper.UI.EntityTree.ViewModels
                     return;
                 }
 
-                searchCTS = new CancellationTokenSource();
+                searchCTS = ownSearchCTS = new CancellationTokenSource();
                 var ct = searchCTS.Token;
 
                 currentSearchResult = await searchService.SearchEntitiesAsync(searchText, ct);
@@ -238,8 +239,9 @@ namespace SDKHelper.UI.EntityTree.ViewModels
             finally
             {
                 // A source cancelled by CancelOngoingSearch was already disposed and nulled there,
-                // so only an uncancelled source is released here.
-                if (searchCTS != null && !searchCTS.IsCancellationRequested)
+                // and a newer search's source belongs to that search, so only this search's own
+                // uncancelled source is released here.
+                if (searchCTS != null && searchCTS == ownSearchCTS && !searchCTS.IsCancellationRequested)
                 {
                     searchCTS.Dispose();
                     searchCTS = null;

@@ -473,8 +473,14 @@ namespace SDKHelper.UI.EntityTree.ViewModels
             }
         }
 
+        /// <summary>
+        /// As in Refresh, checked state is saved and cached counts are invalidated before
+        /// RebuildTreeRoot discards every item view model.
+        /// </summary>
         private void RebuildTreeWithPath(List<Guid> ancestorPath, Guid targetGuid)
         {
+            SaveCurrentCheckedState();
+            countingService?.InvalidateAll();
             var rootItem = RebuildTreeRoot();
             ExpandPathAndSelect(rootItem, ancestorPath, targetGuid);
         }
