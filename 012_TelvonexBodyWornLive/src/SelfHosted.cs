@@ -668,13 +668,17 @@ namespace Telvonex.BodyWornLive
 
             // The exit code is captured here so that awaiting Completion yields it without polling
             // the process.
+            // The process is released once its exit code is passed on; its redirected streams
+            // stay open for the readers that hold them.
             process.Exited += (sender, e) => 
             {
                 var exitCode = process.ExitCode;
                 completionSource.SetResult(exitCode);
+                process.Dispose();
             };
-            // Not awaited: it runs in the background and only acts if the token is cancelled.
-            TerminateProcessOnCancellationAsync(process, cancellationToken);
+            // Not awaited: it runs in the background, only acts if the token is cancelled, and ends
+            // when the connector exits.
+            TerminateProcessOnCancellationAsync(process, completionSource.Task, cancellationToken);
             // Start throws if the executable cannot be launched, before any streams are returned.
             process.Start();
             return new ConnectorExecution(
@@ -701,19 +705,23 @@ namespace Telvonex.BodyWornLive
 
         /// <summary>
         /// Turns token cancellation into an awaitable task, then gives the connector one second to
-        /// exit before killing it.
+        /// exit before killing it. A connector that exits first ends the wait.
         /// </summary>
-        private async Task TerminateProcessOnCancellationAsync(Process process, CancellationToken cancellationToken)
+        private async Task TerminateProcessOnCancellationAsync(Process process, Task<int> completion, CancellationToken cancellationToken)
         {
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
-            // Disposing the registration after the wait detaches the callback; if the token is
-            // never cancelled this await never completes.
+            // Disposing the registration after the wait detaches the callback; the wait ends at
+            // cancellation or at the connector's exit, whichever comes first.
             using (cancellationToken.Register(() => tcs.TrySetResult(true)))
             {
-                await tcs.Task.ConfigureAwait(false);
+                if (await Task.WhenAny(tcs.Task, completion).ConfigureAwait(false) == completion)
+                {
+                    return;
+                }
                 // Give connector a grace period to terminate
                 await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
-                if (!process.HasExited)
+                // An exited connector has been released, so it is not asked again.
+                if (!completion.IsCompleted)
                 {
                     process.Kill();
                 }
@@ -899,8 +907,11 @@ namespace Telvonex.BodyWornLive
             cancellationToken.ThrowIfCancellationRequested();
             var readTask = reader.ReadLineAsync();
             // Task.Delay with -1 waits indefinitely and finishes only by cancellation, so it can
-            // win only when the token fires.
-            var completedTask = await Task.WhenAny(readTask, Task.Delay(-1, cancellationToken)).ConfigureAwait(false);
+            // win only when the token fires. It waits on a linked source that is cancelled once the
+            // race is decided, so no delay or registration outlives the line.
+            using var delayCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var completedTask = await Task.WhenAny(readTask, Task.Delay(-1, delayCancellation.Token)).ConfigureAwait(false);
+            delayCancellation.Cancel();
             if (completedTask != readTask)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -974,6 +985,10 @@ namespace Telvonex.BodyWornLive
             /// </summary>
             private async IAsyncEnumerable<Frame> GetFramesAsync()
             {
+                // Closed when the enumeration ends, also when the consumer stops early, so a
+                // connector still writing frames fails its write and exits instead of blocking on a
+                // full pipe while the run's end is awaited.
+                using var stream = _stream;
                 // The header buffer is reused across records since each header is fully decoded
                 // before the next read.
                 var header = new byte[13];
@@ -986,8 +1001,9 @@ namespace Telvonex.BodyWornLive
                             _cancellationToken)
                         .ConfigureAwait(false);
                     // A zero count means the connector closed stdout before starting another
-                    // record, which ends the sequence cleanly.
-                    if (bytesRead == 0)
+                    // record, which ends the sequence cleanly; a header cut short ends it too,
+                    // since its missing bytes would be decoded as zeros.
+                    if (bytesRead < header.Length)
                     {
                         break;
                     }
@@ -1015,9 +1031,13 @@ namespace Telvonex.BodyWornLive
                     var data = new byte[length];
 
                     // The payload read relies on ReadExactlyAsync looping until the whole length
-                    // has arrived or the stream ends.
-                    await ReadExactlyAsync(_stream, data, _cancellationToken)
-                                    .ConfigureAwait(false);
+                    // has arrived or the stream ends; a payload cut short by the end of the stream
+                    // is not yielded as a frame.
+                    if (await ReadExactlyAsync(_stream, data, _cancellationToken)
+                                    .ConfigureAwait(false) < data.Length)
+                    {
+                        break;
+                    }
                     frame = new Frame(mediaKey, timestamp, data);
                     yield return frame;
                 }

@@ -29,6 +29,7 @@ namespace Telvonex.Tests
 
                 unit.IsOnline = true;
                 await viewModel.OpenDeviceWebPageAsync(unit);
+                Assert.False(viewModel.IsUnitOffline);
                 Assert.False(viewModel.IsOkState);
                 Assert.False(viewModel.IsLoading);
                 Assert.Equal(resources.GetString("WebView2RuntimeMissing"), viewModel.ErrorMessage);

@@ -67,12 +67,15 @@ namespace UpgradeTasks.Util {
         /// </summary>
         private string GetCpuIdentification() {
             string cpuId = string.Empty;
-            ManagementClass mc = new ManagementClass("win32_processor");
-
-            foreach (ManagementObject mo in mc.GetInstances()) {
-                if (cpuId == string.Empty) {
-                    cpuId = mo.Properties["processorID"].Value.ToString();
-                    break;
+            using (ManagementClass mc = new ManagementClass("win32_processor"))
+            using (ManagementObjectCollection instances = mc.GetInstances()) {
+                foreach (ManagementObject mo in instances) {
+                    using (mo) {
+                        if (cpuId == string.Empty) {
+                            cpuId = mo.Properties["processorID"].Value.ToString();
+                            break;
+                        }
+                    }
                 }
             }
             return cpuId;

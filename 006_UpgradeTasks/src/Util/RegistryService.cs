@@ -26,9 +26,10 @@ namespace UpgradeTasks.Util {
             var value = defaultValue;
 
             try {
-                var key = isUserSpecific ? Registry.CurrentUser.OpenSubKey(this.baseKeyPath) : Registry.LocalMachine.OpenSubKey(this.baseKeyPath);
-                if (key != null) {
-                    value = (string) key.GetValue(name, defaultValue);
+                using (var key = isUserSpecific ? Registry.CurrentUser.OpenSubKey(this.baseKeyPath) : Registry.LocalMachine.OpenSubKey(this.baseKeyPath)) {
+                    if (key != null) {
+                        value = (string) key.GetValue(name, defaultValue);
+                    }
                 }
             }
             catch (Exception ex) {
@@ -74,9 +75,10 @@ namespace UpgradeTasks.Util {
             var value = defaultValue;
 
             try {
-                var key = isUserSpecific ? Registry.CurrentUser.OpenSubKey(this.baseKeyPath) : Registry.LocalMachine.OpenSubKey(this.baseKeyPath);
-                if (key != null) {
-                    value = ((int) key.GetValue(name, 0)) != 0;
+                using (var key = isUserSpecific ? Registry.CurrentUser.OpenSubKey(this.baseKeyPath) : Registry.LocalMachine.OpenSubKey(this.baseKeyPath)) {
+                    if (key != null) {
+                        value = ((int) key.GetValue(name, 0)) != 0;
+                    }
                 }
             }
             catch (Exception ex) {

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -128,8 +129,12 @@ namespace MultiDeviceConfiguration.UI.Behaviors
             if (targetColumn < 0 || targetColumn >= parentGrid.ColumnDefinitions.Count)
                 return;
 
-            // Find the TreeView in the target column (search recursively through visual tree)
-            var treeView = FindVisualChild<TreeView>(parentGrid.Children[targetColumn]);
+            // Find the TreeView in the target column (search recursively through visual tree);
+            // children are matched by their Grid.Column, not by their order in the grid.
+            var treeView = parentGrid.Children.Cast<UIElement>()
+                .Where(child => Grid.GetColumn(child) == targetColumn)
+                .Select(child => FindVisualChild<TreeView>(child))
+                .FirstOrDefault(found => found != null);
             // Without a TreeView the double-click is left unhandled and the column keeps its
             // width.
             if (treeView == null)

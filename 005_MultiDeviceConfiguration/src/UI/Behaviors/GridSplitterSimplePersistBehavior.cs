@@ -60,7 +60,7 @@ namespace MultiDeviceConfiguration.UI.Behaviors
 
             // This is the splitter's own row or column; the panel whose size is stored is derived
             // from it.
-            var actualIndex = gs.ResizeDirection == GridResizeDirection.Rows
+            var actualIndex = ResizesRows(gs)
                 ? Grid.GetRow(gs)
                 : Grid.GetColumn(gs);
             //Restore saved value
@@ -69,7 +69,7 @@ namespace MultiDeviceConfiguration.UI.Behaviors
             // px. An empty, unparsable, zero or negative value leaves the XAML size in place.
             if (!string.IsNullOrEmpty(s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var pixels) && pixels > 0)
             {
-                RestorePanelSize(grid, gs.ResizeDirection == GridResizeDirection.Rows, actualIndex, pixels);
+                RestorePanelSize(grid, ResizesRows(gs), actualIndex, pixels);
             }
         }
 
@@ -88,11 +88,31 @@ namespace MultiDeviceConfiguration.UI.Behaviors
             if (grid == null || string.IsNullOrWhiteSpace(key)) return;
 
             // Use ResizeDirection to determine the value of row/column
-            var actualIndex = gs.ResizeDirection == GridResizeDirection.Rows
+            var actualIndex = ResizesRows(gs)
                 ? Grid.GetRow(gs)
                 : Grid.GetColumn(gs);
 
-            SavePanelSize(grid, gs.ResizeDirection == GridResizeDirection.Rows, actualIndex, key);
+            SavePanelSize(grid, ResizesRows(gs), actualIndex, key);
+        }
+
+        /// <summary>
+        /// An Auto direction is resolved as the splitter itself resolves it: a splitter not
+        /// stretched across resizes columns, one stretched across but not down resizes rows, and
+        /// one stretched both ways resizes rows only when it is wider than tall.
+        /// </summary>
+        private static bool ResizesRows(GridSplitter gs)
+        {
+            if (gs.ResizeDirection != GridResizeDirection.Auto)
+            {
+                return gs.ResizeDirection == GridResizeDirection.Rows;
+            }
+
+            if (gs.HorizontalAlignment != HorizontalAlignment.Stretch)
+            {
+                return false;
+            }
+
+            return gs.VerticalAlignment != VerticalAlignment.Stretch || gs.ActualWidth > gs.ActualHeight;
         }
 
         private static void SavePanelSize(Grid grid, bool isRows, int splitterIndex, string key)

@@ -830,8 +830,10 @@ namespace MultiDeviceConfiguration.UI.ViewModels
         }
 
         /// <summary>
-        /// Returns null when the row loaded, or the recorded failure reason. All outcomes,
-        /// including early returns inside Task.Run and caught exceptions, reach the finally. That
+        /// Returns null when the row loaded, or the recorded failure reason. Only the device call
+        /// runs on the thread pool; the row is read and written on the calling thread, so its
+        /// events never iterate the rows beside the selection's own changes. All outcomes,
+        /// including early returns inside the lambda and caught exceptions, reach the finally. That
         /// block ends loading, possibly chaining a deferred reconnect refresh, refreshes the
         /// aggregates and recomputes IsDirty. The baseline is replaced only on the success path.
         /// </summary>
@@ -849,7 +851,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 // here.
                 wrappedItem.IsReconnectRefreshPending = false;
 
-                await Task.Run(async () =>
+                await new Func<Task>(async () =>
                 {
                     // A missing or offline unit ends the fetch without an exception. The failure
                     // is recorded in loadTracking, so the method still returns a reason.
@@ -858,8 +860,8 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                         return;
                     }
 
-                    Models.DeviceCapabilities capabilities = await acapDeviceService.GetCapabilitiesAsync(
-                        pluginCredentialCoordinator.CredentialService, engine, videoUnit, disposalToken);
+                    Models.DeviceCapabilities capabilities = await Task.Run(() => acapDeviceService.GetCapabilitiesAsync(
+                        pluginCredentialCoordinator.CredentialService, engine, videoUnit, disposalToken), disposalToken);
 
                     // Checked again after the device call, so results from a cancelled load never
                     // reach the row.
@@ -900,7 +902,7 @@ namespace MultiDeviceConfiguration.UI.ViewModels
 
                     ApplyFetchedCapabilitiesAndSnapshot(wrappedItem, entityItem, capabilities);
                     Telvonex.LoggerRegistryConfig.Log.Info("Fetched capabilities for " + entityItem.Name);
-                }, disposalToken);
+                })();
             }
             catch (OperationCanceledException cancellationException)
             {
@@ -1492,18 +1494,20 @@ namespace MultiDeviceConfiguration.UI.ViewModels
 
         /// <summary>
         /// Offline rows are skipped so they keep their values. Each row change raises events that
-        /// resync the header from the rows.
+        /// resync the header from the rows, which is why the header's alarm is taken once before
+        /// the first row changes.
         /// </summary>
         private void ApplyHeaderActionTypeToEntities(String actionType)
         {
+            Alarm headerAlarm = IsHeaderAlarmAction ? headerSelectedAlarm : null;
             foreach (EntityItemACAPVM entity in SelectedEntities)
             {
                 if (!entity.IsDeviceOffline)
                 {
                     entity.SelectedActionType = actionType;
-                    if (IsHeaderAlarmAction && headerSelectedAlarm != null)
+                    if (headerAlarm != null)
                     {
-                        entity.SelectedAlarm = headerSelectedAlarm;
+                        entity.SelectedAlarm = headerAlarm;
                     }
                 }
             }

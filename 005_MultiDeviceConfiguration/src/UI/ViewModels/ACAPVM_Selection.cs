@@ -277,14 +277,15 @@ namespace MultiDeviceConfiguration.UI.ViewModels
         private void DeselectAllHuman() => SetHumanSelection(false);
 
         /// <summary>
-        /// Rows are filtered on AreTriggersEnabled alone, without IsRowEnabled. Only the header is
-        /// resynced here, and the human menu flags refresh through each row's property event.
+        /// Rows are filtered on IsRowEnabled and AreTriggersEnabled, as the human menu flags are.
+        /// Only the header is resynced here, and the menu flags refresh through each row's
+        /// property event.
         /// </summary>
         private void SetHumanSelection(Boolean isEnabled)
         {
             foreach (EntityItemACAPVM entity in SelectedEntities)
             {
-                if (entity.AreTriggersEnabled)
+                if (entity.IsRowEnabled && entity.AreTriggersEnabled)
                 {
                     entity.IsHumanTrigger = isEnabled;
                 }

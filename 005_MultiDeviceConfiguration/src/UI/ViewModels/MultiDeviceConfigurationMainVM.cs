@@ -73,7 +73,12 @@ namespace MultiDeviceConfiguration.UI.ViewModels
             }
             catch (Exception ex)
             {
-                entityTreeSearch?.Dispose();
+                // As with acap below, a tree that EntityTreeViewModel already holds is left for
+                // Dispose to release.
+                if (entityTreeSearch != entityTreeViewModel)
+                {
+                    entityTreeSearch?.Dispose();
+                }
 
                 // Once ACAPViewModel holds acap, it is left for Dispose to release. Only an
                 // instance that was never assigned is disposed here.
@@ -347,9 +352,10 @@ namespace MultiDeviceConfiguration.UI.ViewModels
                 SelectedEntities.Remove(stale);
             }
 
-            // Add newly checked items that are not already in the collection
+            // Add newly checked items that are not already in the collection; a camera shown
+            // under two parents is checked twice, and only its first item is added.
             HashSet<Guid> existingGuids = new HashSet<Guid>(SelectedEntities.Select(item => item.Guid));
-            List<EntityItemVM> toAdd = checkedItems.Where(item => !existingGuids.Contains(item.Guid)).ToList();
+            List<EntityItemVM> toAdd = checkedItems.Where(item => existingGuids.Add(item.Guid)).ToList();
 
             // New items are appended in tree order; existing entries keep their position.
             SelectedEntities.AddRange(toAdd);

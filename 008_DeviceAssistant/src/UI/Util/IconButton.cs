@@ -6,7 +6,7 @@ namespace DeviceAssistant.UI.Util
     internal static class IconButton
     {
         public static readonly DependencyProperty IsPrimaryProperty =
-            DependencyProperty.RegisterAttached("IsPrimary", typeof(bool), typeof(IconButton), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("IsPrimary", typeof(bool), typeof(IconButton), new PropertyMetadata(false));
 
         public static bool GetIsPrimary(DependencyObject obj) => (bool)obj.GetValue(IsPrimaryProperty);
         public static void SetIsPrimary(DependencyObject obj, bool value) => obj.SetValue(IsPrimaryProperty, value);

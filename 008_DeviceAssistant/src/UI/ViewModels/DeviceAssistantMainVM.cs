@@ -100,8 +100,17 @@ namespace DeviceAssistant.UI.ViewModels
             catch (Exception exception)
             {
                 // A null engine never reaches this catch, because it throws before the try block.
-                entityTreeVm?.Dispose();
-                mainBrowserVm?.Dispose();
+                // What a property already exposes is left for Dispose to release, so no disposed
+                // view model stays bound and none is disposed twice.
+                if (entityTreeVm != EntityTreeViewModel)
+                {
+                    entityTreeVm?.Dispose();
+                }
+
+                if (mainBrowserVm != MainBrowserViewModel)
+                {
+                    mainBrowserVm?.Dispose();
+                }
                 Tracker.Instance.TrackException(exception, "Error initializing DeviceAssistantPageVM");
             }
         }

@@ -200,6 +200,9 @@ namespace DeviceAssistant.UI.ViewModels
             }
 
             this.disposed = true;
+            // Cancelled once disposed is set, so an open still waiting for the web view ends as
+            // the disposed wait that it handles.
+            this.webViewReadyTcs.TrySetCanceled();
         }
 
         private async Task<CoreWebView2> WaitForWebViewNavigatorAsync()
@@ -387,7 +390,9 @@ namespace DeviceAssistant.UI.ViewModels
             try
             {
                 version = CoreWebView2Environment.GetAvailableBrowserVersionString();
-                var parsedVersion = Version.Parse(version);
+                // A prerelease runtime follows its number with its channel, as in
+                // "120.0.2210.7 beta", so only the number is parsed.
+                var parsedVersion = Version.Parse(version.Split(' ')[0]);
                 if (parsedVersion != null)
                 {
                     return parsedVersion.Major >= 100;

@@ -236,6 +236,7 @@ namespace DeviceAssistant.UI.ViewModels
 
                 if (videoUnit.IsOnline)
                 {
+                    this.IsUnitOffline = false;
                     cancellationToken.ThrowIfCancellationRequested();
                     if (this.EmbeddedBrowserViewModel?.EmbeddedBrowserAvailable == true)
                     {
@@ -267,7 +268,12 @@ namespace DeviceAssistant.UI.ViewModels
             }
             finally
             {
-                this.SetSelectionLoading(false);
+                // A cancelled call leaves the flag to whoever cancelled it: the next selection,
+                // which is loading now, or ClearDeviceWebPage, which clears it itself.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    this.SetSelectionLoading(false);
+                }
             }
         }
 
