@@ -60,7 +60,8 @@ namespace MultiDeviceConfiguration.UI.Behaviors
 
             // This is the splitter's own row or column; the panel whose size is stored is derived
             // from it.
-            var actualIndex = ResizesRows(gs)
+            var isRows = ResizesRows(gs);
+            var actualIndex = isRows
                 ? Grid.GetRow(gs)
                 : Grid.GetColumn(gs);
             //Restore saved value
@@ -69,7 +70,7 @@ namespace MultiDeviceConfiguration.UI.Behaviors
             // px. An empty, unparsable, zero or negative value leaves the XAML size in place.
             if (!string.IsNullOrEmpty(s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var pixels) && pixels > 0)
             {
-                RestorePanelSize(grid, ResizesRows(gs), actualIndex, pixels);
+                RestorePanelSize(grid, isRows, actualIndex, pixels);
             }
         }
 
@@ -88,11 +89,12 @@ namespace MultiDeviceConfiguration.UI.Behaviors
             if (grid == null || string.IsNullOrWhiteSpace(key)) return;
 
             // Use ResizeDirection to determine the value of row/column
-            var actualIndex = ResizesRows(gs)
+            var isRows = ResizesRows(gs);
+            var actualIndex = isRows
                 ? Grid.GetRow(gs)
                 : Grid.GetColumn(gs);
 
-            SavePanelSize(grid, ResizesRows(gs), actualIndex, key);
+            SavePanelSize(grid, isRows, actualIndex, key);
         }
 
         /// <summary>
