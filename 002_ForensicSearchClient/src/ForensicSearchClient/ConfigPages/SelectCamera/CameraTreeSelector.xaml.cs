@@ -50,7 +50,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// Filled by AddSelectedCamera without duplicate Guids; its count is passed along each time
         /// SelectedItemChanged is raised.
         /// </summary>
-        private readonly List<Entity> selectyedCameraList = new List<Entity>();
+        private readonly List<Entity> selectedCameraList = new List<Entity>();
         /// <summary>
         /// Holds the latest search together with its continuation, so CancelSearch can block until
         /// both have ended.
@@ -70,7 +70,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// Replaced by Initialize; any entity whose Guid matches an Id here is kept out of search
         /// results and passed to every EntityItem.
         /// </summary>
-        private List<CameraData> allreadyAddedCameras = new List<CameraData>();
+        private List<CameraData> alreadyAddedCameras = new List<CameraData>();
         /// <summary>
         /// Replaced on every Search, so CancelSearch always cancels the most recent search.
         /// </summary>
@@ -179,7 +179,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             this.entitiesCounter = 0;
             try
             {
-                await GetMatchingNodesAsync(searchString, allreadyAddedCameras);
+                await GetMatchingNodesAsync(searchString, alreadyAddedCameras);
                 Log.Debug($"Config tool add camera search total entities = {this.entitiesCounter}");
             }
             catch (OperationCanceledException)
@@ -211,7 +211,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                         {
                             if (!cts.IsCancellationRequested)
                             {
-                                AddChildren(searchString, item.Entity, true, this.allreadyAddedCameras, cts);
+                                AddChildren(searchString, item.Entity, true, this.alreadyAddedCameras, cts);
                             }
                         }
                     }
@@ -219,7 +219,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             }
         }
 
-        private async Task GetMatchingNodesAsync(string searchString, List<CameraData> allreadyAddedCameras)
+        private async Task GetMatchingNodesAsync(string searchString, List<CameraData> alreadyAddedCameras)
         {
             // Each report page asks for up to 10000 rows, and Page is advanced after every pass of
             // the loop; a page with fewer rows than that is the last one.
@@ -243,13 +243,13 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                 var queryCompletedEvent = await Task.Factory.FromAsync(query.BeginQuery(null, null), (result) => query.EndQuery(result));
                 int numOfRows = queryCompletedEvent.Data.Rows.Count;
                 isQueryCompleted = numOfRows < pageSize;
-                int maxNumOfIteratinos = isQueryCompleted ? numOfRows : pageSize;
+                int maxNumOfIterations = isQueryCompleted ? numOfRows : pageSize;
 
                 foreach (DataRow t in queryCompletedEvent.Data.Rows)
                 {
                     entitiesCounter++;
 
-                    for (int x = 0; x < maxNumOfIteratinos; x++)
+                    for (int x = 0; x < maxNumOfIterations; x++)
                     {
                         Guid entityGuid = (Guid)queryCompletedEvent.Data.Rows[x]["Guid"];
                         Entity ent = this.SdkEngine.GetEntity(entityGuid);
@@ -260,7 +260,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                         {
                             // Skips entities that are already added or already listed, so rows
                             // read more than once produce one entry.
-                            if (allreadyAddedCameras.Where(i => i.Id == ent.Guid).Count() <= 0 && this.searchList.Where(i => i.Entity.Guid == ent.Guid).Count() <= 0)
+                            if (alreadyAddedCameras.Where(i => i.Id == ent.Guid).Count() <= 0 && this.searchList.Where(i => i.Entity.Guid == ent.Guid).Count() <= 0)
                             {
                                 searchList.Add(new SearchItem(ent, true));
                             }
@@ -276,19 +276,19 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         public void AddSelectedCamera(Entity entity)
         {
-            if (!this.selectyedCameraList.Any(i => i.Guid == entity.Guid))
+            if (!this.selectedCameraList.Any(i => i.Guid == entity.Guid))
             {
-                this.selectyedCameraList.Add(entity);
-                this.OnSelectedItemChanged(this.selectyedCameraList.Count);
+                this.selectedCameraList.Add(entity);
+                this.OnSelectedItemChanged(this.selectedCameraList.Count);
             }
         }
 
         public void RemoveSelectedCamera(Entity entity)
         {
-            if (this.selectyedCameraList.Any(i => i.Guid == entity.Guid))
+            if (this.selectedCameraList.Any(i => i.Guid == entity.Guid))
             {
-                this.selectyedCameraList.Remove(entity);
-                this.OnSelectedItemChanged(this.selectyedCameraList.Count);
+                this.selectedCameraList.Remove(entity);
+                this.OnSelectedItemChanged(this.selectedCameraList.Count);
             }
         }
 
@@ -299,7 +299,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// <summary>
         /// Initialize the control.
         /// </summary>
-        public void Initialize(Engine sdk, List<CameraData> allreadyAddedCameras)
+        public void Initialize(Engine sdk, List<CameraData> alreadyAddedCameras)
         {
             if (sdk == null)
             {
@@ -309,7 +309,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             this.SdkEngine = sdk;
             // Stores the caller's list itself, so later changes to it are seen by Refresh and
             // Search.
-            this.allreadyAddedCameras = allreadyAddedCameras;
+            this.alreadyAddedCameras = alreadyAddedCameras;
 
             // Needs SdkEngine, which is why the engine is assigned first.
             this.Refresh();
@@ -344,7 +344,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             {
                 // Builds the root in browse mode: no search flag, no search list and empty search
                 // text.
-                this.rootItems.Add(new EntityItem(this.SdkEngine, this, systemConfiguration, allreadyAddedCameras, false, null, string.Empty));
+                this.rootItems.Add(new EntityItem(this.SdkEngine, this, systemConfiguration, alreadyAddedCameras, false, null, string.Empty));
             }
         }
 
@@ -354,7 +354,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// only camera and area children, and entries are added with the expand flag set to the
         /// opposite of addAll.
         /// </summary>
-        private void AddChildren(string searchText, Entity startNode, bool addAll, List<CameraData> allreadyAddedCameras, CancellationTokenSource cts)
+        private void AddChildren(string searchText, Entity startNode, bool addAll, List<CameraData> alreadyAddedCameras, CancellationTokenSource cts)
         {
             if (!cts.IsCancellationRequested)
             {
@@ -364,7 +364,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                     {
                         if (startNode.EntityType == EntityType.Role || startNode.EntityType == EntityType.Area || EntityItem.IsTelvonexMetadataCamera(SdkEngine, startNode))
                         {
-                            if (allreadyAddedCameras.Where(i => i.Id == startNode.Guid).Count() <= 0)
+                            if (alreadyAddedCameras.Where(i => i.Id == startNode.Guid).Count() <= 0)
                             {
                                 searchList.Add(new SearchItem(startNode, !addAll));
                             }
@@ -382,7 +382,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                         {
                             if (!cts.IsCancellationRequested)
                             {
-                                AddChildren(searchText, childEntity, addAll, allreadyAddedCameras, cts);
+                                AddChildren(searchText, childEntity, addAll, alreadyAddedCameras, cts);
                             }
                         }
                     }
@@ -393,7 +393,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// <summary>
         /// Searches specified string and adds matching nodes to Control UI
         /// </summary>
-        /// <param name = "searchString">Search fot this string</param>
+        /// <param name = "searchString">Search for this string</param>
         public void Search(string searchString, SelectCameraDialog dialog)
         {
             this.ClearItems();
@@ -439,7 +439,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                             {
                                 // Builds the root in search mode, handing it the collected
                                 // searchList and the search text.
-                                rootItems.Add(new EntityItem(this.SdkEngine, this, entity, allreadyAddedCameras, true, this.searchList, searchString));
+                                rootItems.Add(new EntityItem(this.SdkEngine, this, entity, alreadyAddedCameras, true, this.searchList, searchString));
                             });
                         }
 

@@ -25,7 +25,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// <summary>
         /// InitializeComponent must run first because CameraTree is a named XAML element.
         /// </summary>
-        public SelectCameraDialog(Genetec.Sdk.Engine engine, List<CameraData> allreadyAddedCameras)
+        public SelectCameraDialog(Genetec.Sdk.Engine engine, List<CameraData> alreadyAddedCameras)
         {
             InitializeComponent();
 
@@ -34,7 +34,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             // them.
             CameraTree.EntityFilter = new List<EntityType> { EntityType.RootSource, EntityType.Camera, };
 
-            this.CameraTree.Initialize(engine, allreadyAddedCameras);
+            this.CameraTree.Initialize(engine, alreadyAddedCameras);
             CameraTree.SelectedItemChanged += CameraTree_SelectedItemChanged;
             StateChanged += MainWindowStateChangeRaised;
         }
@@ -139,10 +139,10 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void SearchTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var theViewModel = DataContext as SelectCameraViewModel;
-            if (theViewModel.SearchInputText == "Search")
+            var viewModel = DataContext as SelectCameraViewModel;
+            if (viewModel.SearchInputText == "Search")
             {
-                theViewModel.SearchInputText = e.Text;
+                viewModel.SearchInputText = e.Text;
                 e.Handled = true;
                 ((TextBox)sender).SelectionStart = 1;
             }
@@ -169,10 +169,10 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void SearchTextBox_KeyDownHandler(object sender, KeyEventArgs e)
         {
-            var theViewModel = DataContext as SelectCameraViewModel;
+            var viewModel = DataContext as SelectCameraViewModel;
             if (e.Key == Key.Return)
             {
-                SearchForCameras(theViewModel.SearchInputText);
+                SearchForCameras(viewModel.SearchInputText);
             }
         }
 
@@ -183,15 +183,15 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var theViewModel = DataContext as SelectCameraViewModel;
-            theViewModel.SearchInputText = theViewModel.SearchInputText.TrimEnd(new char[] { '\r', '\n' });
-            if (theViewModel.SearchInputText.Length == 0)
+            var viewModel = DataContext as SelectCameraViewModel;
+            viewModel.SearchInputText = viewModel.SearchInputText.TrimEnd(new char[] { '\r', '\n' });
+            if (viewModel.SearchInputText.Length == 0)
             {
-                theViewModel.SearchInputText = "Search"; ;
+                viewModel.SearchInputText = "Search";
                 ((TextBox)sender).SelectionStart = 0;
-                SearchForCameras(theViewModel.SearchInputText);
+                SearchForCameras(viewModel.SearchInputText);
             }
-            else if(theViewModel.SearchInputText == "Search")
+            else if(viewModel.SearchInputText == "Search")
             {
                 ((TextBox)sender).SelectionStart = 0;
 
@@ -204,8 +204,8 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void Cancel_Search_Button_Click(object sender, RoutedEventArgs e)
         {
-            var theViewModel = DataContext as SelectCameraViewModel;
-            theViewModel.SearchInputText = string.Empty;
+            var viewModel = DataContext as SelectCameraViewModel;
+            viewModel.SearchInputText = string.Empty;
         }
 
         /// <summary>
@@ -214,10 +214,10 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void SearchTextBox_PreviewGotFocus(object sender, MouseButtonEventArgs e)
         {
-            var theViewModel = DataContext as SelectCameraViewModel;
-            if (theViewModel.SearchInputText == "Search")
+            var viewModel = DataContext as SelectCameraViewModel;
+            if (viewModel.SearchInputText == "Search")
             {
-                theViewModel.SearchInputText = string.Empty; ;
+                viewModel.SearchInputText = string.Empty;
                 e.Handled = true;
                 ((TextBox)sender).SelectionStart = 0;
                 ((TextBox)sender).Focus();

@@ -45,14 +45,14 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// Registered under the name "IsChecked", which is the name bindings must use; each change,
         /// on or off, updates the tree's selected list.
         /// </summary>
-        public static readonly DependencyProperty CheckBoxSetProperty =
-            DependencyProperty.Register("IsChecked", typeof(bool), typeof(EntityItem), new PropertyMetadata(false, OnCheckBoxSetPropertyChanged));
+        public static readonly DependencyProperty IsCheckedProperty =
+            DependencyProperty.Register("IsChecked", typeof(bool), typeof(EntityItem), new PropertyMetadata(false, OnPropertyIsCheckedChanged));
 
         /// <summary>
         /// Collapsed for non-camera nodes and Visible for cameras, so only camera nodes show a
         /// checkbox.
         /// </summary>
-        public static readonly DependencyProperty CheckBoxVisibleSetProperty =
+        public static readonly DependencyProperty IsCheckboxVisibleProperty =
             DependencyProperty.Register("IsCheckboxVisible", typeof(Visibility), typeof(EntityItem));
 
         /// <summary>
@@ -99,15 +99,15 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// The caller's chosen cameras, passed down to every child; used to hide them from the tree
         /// and to keep them from being added to the selection again.
         /// </summary>
-        private List<CameraData> allreadyAddedCamerasList;
+        private List<CameraData> alreadyAddedCamerasList;
 
         private string searchString = string.Empty;
 
         /// <summary>
         /// Constructor for top-level nodes, which have no parent.
         /// </summary>
-        internal EntityItem(IEngine sdkEngine, CameraTreeSelector tree, Entity entity, List<CameraData> allreadyAddedCameras, bool searchMode, List<SearchItem> searchFoundItemsList, string searchString)
-            : this(sdkEngine, tree, entity, null, allreadyAddedCameras, searchMode, searchFoundItemsList, searchString)
+        internal EntityItem(IEngine sdkEngine, CameraTreeSelector tree, Entity entity, List<CameraData> alreadyAddedCameras, bool searchMode, List<SearchItem> searchFoundItemsList, string searchString)
+            : this(sdkEngine, tree, entity, null, alreadyAddedCameras, searchMode, searchFoundItemsList, searchString)
         {
         }
 
@@ -119,7 +119,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
 
         private bool searchMode;
 
-        internal EntityItem(IEngine sdkEngine, CameraTreeSelector tree, Entity entity, EntityItem parent, List<CameraData> allreadyAddedCameras, bool searchMode, List<SearchItem> searchFoundItemsList, string searchString)
+        internal EntityItem(IEngine sdkEngine, CameraTreeSelector tree, Entity entity, EntityItem parent, List<CameraData> alreadyAddedCameras, bool searchMode, List<SearchItem> searchFoundItemsList, string searchString)
         {
             if (sdkEngine == null)
             {
@@ -130,7 +130,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                 throw new ArgumentNullException("entity");
             }
 
-            this.allreadyAddedCamerasList = allreadyAddedCameras;
+            this.alreadyAddedCamerasList = alreadyAddedCameras;
             AppLog.Log.Debug(string.Format("EntityItem {0} {1}", entity.EntityType, entity.Name));
             // Non-camera nodes get the placeholder and a hidden checkbox; camera nodes get no
             // Children or ChildrenView at all, so those stay null for them.
@@ -214,11 +214,11 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         {
             get
             {
-                return (bool)GetValue(CheckBoxSetProperty);
+                return (bool)GetValue(IsCheckedProperty);
             }
             set
             {
-                SetValue(CheckBoxSetProperty, value);
+                SetValue(IsCheckedProperty, value);
                 
             }
         }
@@ -227,11 +227,11 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         {
             get
             {
-                return (Visibility)GetValue(CheckBoxVisibleSetProperty);
+                return (Visibility)GetValue(IsCheckboxVisibleProperty);
             }
             set
             {
-                SetValue(CheckBoxVisibleSetProperty, value);
+                SetValue(IsCheckboxVisibleProperty, value);
             }
         }
 
@@ -304,8 +304,6 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             if (camera == null)
                 return false;
 
-            var cameraId = camera.Unit;
-
             if (cameraEnt.EntityType != EntityType.Camera)
                 return false;
 
@@ -358,17 +356,17 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
 
         }
 
-        private static void OnCheckBoxSetPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnPropertyIsCheckedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             try
             {
                 var treeViewItem = d as EntityItem;
                 if (treeViewItem != null)
-                    treeViewItem.OnCheckBoxSetPropertyChanged();
+                    treeViewItem.OnIsCheckedChanged();
             }
             catch (Exception err)
             {
-                AppLog.Log.Debug(string.Format("Exception in OnCheckBoxSetPropertyChanged: {0} {1}", err, err.StackTrace));
+                AppLog.Log.Debug(string.Format("Exception in OnIsCheckedChanged: {0} {1}", err, err.StackTrace));
                 throw;
             }
         }
@@ -416,16 +414,16 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                         if (IsTelvonexMetadataCamera(sdkEngine, Child))
                         {
                             AppLog.Log.Debug(string.Format("id {0} is TELVONEX device", childId));
-                            if (allreadyAddedCamerasList.Where(i => i.Id == Child.Guid).Count() > 0)  //Check if camera is previously selected
+                            if (alreadyAddedCamerasList.Where(i => i.Id == Child.Guid).Count() > 0)  //Check if camera is previously selected
                             {
-                                foreach (CameraData temp in allreadyAddedCamerasList)
+                                foreach (CameraData temp in alreadyAddedCamerasList)
                                 {
-                                    AppLog.Log.Debug(string.Format("id {0} allreadyAddedCamerasList {1} {2}", childId, temp.DisplayData, temp.Id));
+                                    AppLog.Log.Debug(string.Format("id {0} alreadyAddedCamerasList {1} {2}", childId, temp.DisplayData, temp.Id));
                                 }
                             }
                             else
                             {
-                                AppLog.Log.Debug(string.Format("id {0} is NOT allreadyAddedCamerasList", childId));
+                                AppLog.Log.Debug(string.Format("id {0} is NOT alreadyAddedCamerasList", childId));
                             }
                         }
                         else
@@ -435,8 +433,6 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                             {
                                 AppLog.Log.Debug("camera == null");
                             }
-                            var cameraId = camera?.Unit;
-
                             if (Child.EntityType != EntityType.Camera)
                             {
                                 AppLog.Log.Debug("cameraEnt.EntityType != EntityType.Camera");
@@ -507,7 +503,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                 {
                     AppLog.Log.Debug("id " + Child.Name);
                     // A camera already in the caller's list is left out of the tree entirely.
-                    if (allreadyAddedCamerasList.Where(i => i.Id == Child.Guid).Count() > 0)  //Check if camera is previously selected
+                    if (alreadyAddedCamerasList.Where(i => i.Id == Child.Guid).Count() > 0)  //Check if camera is previously selected
                     {
 
                     }
@@ -520,13 +516,13 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
                             if (searchFoundItemsList.Any(x => x.Entity == Child))
                             {
                                 AppLog.Log.Debug("Add item searchMode " + Child.Name);
-                                tempChildren.Add(new EntityItem(sdkEngine, Tree, Child, this, allreadyAddedCamerasList, searchMode, searchFoundItemsList, searchString));
+                                tempChildren.Add(new EntityItem(sdkEngine, Tree, Child, this, alreadyAddedCamerasList, searchMode, searchFoundItemsList, searchString));
                             }
                         }
                         else
                         {
                             AppLog.Log.Debug("Add item " + Child.Name);
-                            tempChildren.Add(new EntityItem(sdkEngine, Tree, Child, this, allreadyAddedCamerasList, searchMode, searchFoundItemsList, searchString));
+                            tempChildren.Add(new EntityItem(sdkEngine, Tree, Child, this, alreadyAddedCamerasList, searchMode, searchFoundItemsList, searchString));
                         }
                     }
                 }
@@ -556,13 +552,13 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
             // case from counting as a match; it falls to the else branch and shows the whole name.
             if (entity.Name.IndexOf(searchString, StringComparison.CurrentCultureIgnoreCase) >= 0 && searchString != string.Empty)
             {
-                int startPosSelctedString = entity.Name.IndexOf(searchString, StringComparison.CurrentCultureIgnoreCase);
-                string left = entity.Name.Substring(0, startPosSelctedString);
+                int startPosSelectedString = entity.Name.IndexOf(searchString, StringComparison.CurrentCultureIgnoreCase);
+                string left = entity.Name.Substring(0, startPosSelectedString);
 
-                int endPosSelctedString = entity.Name.IndexOf(searchString, StringComparison.CurrentCultureIgnoreCase) + searchString.Length;
-                string right = entity.Name.Substring(endPosSelctedString);
+                int endPosSelectedString = entity.Name.IndexOf(searchString, StringComparison.CurrentCultureIgnoreCase) + searchString.Length;
+                string right = entity.Name.Substring(endPosSelectedString);
 
-                string selected = entity.Name.Substring(startPosSelctedString, endPosSelctedString - startPosSelctedString);
+                string selected = entity.Name.Substring(startPosSelectedString, endPosSelectedString - startPosSelectedString);
                 NameLeft = left;
                 NameSelected = selected;
                 NameRight = right;
@@ -583,7 +579,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// </summary>
         private void AddCameraToSelectedList(Entity ent)
         {
-            if(allreadyAddedCamerasList.Where(i => i.Id == ent.Guid).Count() <= 0)  //Check if camera is previously selected
+            if(alreadyAddedCamerasList.Where(i => i.Id == ent.Guid).Count() <= 0)  //Check if camera is previously selected
             {
                 Tree.AddSelectedCamera(ent);
             }
@@ -598,7 +594,7 @@ namespace ForensicSearchClient.ConfigPages.SelectCamera
         /// Checking adds the entity to the tree's selection and unchecking removes it; the remove
         /// is not limited by the already-added list.
         /// </summary>
-        private void OnCheckBoxSetPropertyChanged()
+        private void OnIsCheckedChanged()
         {
             if (IsChecked)
             {

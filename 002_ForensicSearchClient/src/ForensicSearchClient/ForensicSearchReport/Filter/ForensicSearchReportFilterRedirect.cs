@@ -89,8 +89,7 @@ namespace ForensicSearchClient.ForensicSearchReport.Filter
             {
                 try
                 {
-                    var serializedString = SerializationHelper.SerializeToString(this.ForensicSearchReportFilterViewModel.ForensicSearchFilter);
-                    return serializedString;
+                    return SerializationHelper.SerializeToString(this.ForensicSearchReportFilterViewModel.ForensicSearchFilter);
                 }
                 catch (Exception ex)
                 {
