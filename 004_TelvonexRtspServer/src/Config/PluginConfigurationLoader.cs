@@ -55,10 +55,9 @@ namespace TelvonexRtspServer.Config
         public void Load()
         {
             // The RTSP plugin role's GUID is the plugin GUID
-            var pluginGetEntity = engine.GetEntity(pluginGuid);
             // The cast gives null for a missing entity or one that is not a role, and
             // ReadRtspServerConfig then returns the default settings.
-            var pluginRole = pluginGetEntity as Role;
+            var pluginRole = engine.GetEntity(pluginGuid) as Role;
             RtspServerConfig = ReadRtspServerConfig(pluginRole);
 
             var bwLiveRole = SDKHelper.RoleHelper.FindRoleBySubType(engine, BwGlobals.BwLivePluginGuid);
@@ -135,8 +134,7 @@ namespace TelvonexRtspServer.Config
 
             if (pluginUpdated)
             {
-                var freshPluginGetEntity = engine.GetEntity(pluginGuid);
-                var freshPluginRole = freshPluginGetEntity as Role;
+                var freshPluginRole = engine.GetEntity(pluginGuid) as Role;
                 var freshRtsp = ReadRtspServerConfig(freshPluginRole);
                 // Equals on the deserialized settings decides; a missing role gives the defaults,
                 // which count as a change only if they differ from the loaded values.
@@ -150,8 +148,7 @@ namespace TelvonexRtspServer.Config
 
             if (bwLiveUpdated)
             {
-                var bwLiveGetEntity = engine.GetEntity(bwLiveRoleGuid);
-                var freshBwLive = bwLiveGetEntity as Role;
+                var freshBwLive = engine.GetEntity(bwLiveRoleGuid) as Role;
                 // A role now missing or with a blank configuration adds no change here, as Load
                 // reads no blank text either; removal of the watched role is already caught by
                 // IsBwLiveRoleAddedOrRemoved.

@@ -53,7 +53,7 @@ namespace TelvonexRtspServer.ServerProcess
         /// start gives 1; a crash reports 1, which matches and triggers a restart; that restart's
         /// stop makes it 2 and the next start 3, so a late exit report of 1 is ignored.
         /// </summary>
-        private int serverStartedIdentifier;
+        private int serverGeneration;
 
         /// <summary>
         /// Tail of the chain of start loops; it starts completed so the first loop has nothing to
@@ -203,7 +203,7 @@ namespace TelvonexRtspServer.ServerProcess
                               "process(es) before server start.");
                 }
 
-                var currentGeneration = ++serverStartedIdentifier;
+                var currentGeneration = ++serverGeneration;
                 Log.Debug($"Starting RTSP server (generation {currentGeneration})");
 
                 var tlsOptions = GetTlsOptions(config);
@@ -251,7 +251,7 @@ namespace TelvonexRtspServer.ServerProcess
             lock (serverLock)
             {
                 // Rejects any exit notification from the server being stopped
-                serverStartedIdentifier++;
+                serverGeneration++;
 
                 Log.Debug("Stopping RTSP server");
                 try
@@ -278,10 +278,10 @@ namespace TelvonexRtspServer.ServerProcess
                 {
                     // Exits after Dispose, or from a server already stopped or replaced, are
                     // dropped; the restart below takes the lock again on its own.
-                    if (disposed || generation != serverStartedIdentifier)
+                    if (disposed || generation != serverGeneration)
                     {
                         Log.Debug($"Ignoring OnUnexpectedExit from old server " +
-                                  $"(generation {generation}, current {serverStartedIdentifier})");
+                                  $"(generation {generation}, current {serverGeneration})");
                         return;
                     }
                 }
