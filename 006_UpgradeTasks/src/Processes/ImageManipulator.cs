@@ -58,7 +58,7 @@ namespace UpgradeTasks.Processes
             return bitmap;
         }
 
-        public static Image Colorize(Image image, Color srcColor, Color destColor, float treshold)
+        public static Image Colorize(Image image, Color srcColor, Color destColor, float threshold)
         {           
             Bitmap bitmap = (Bitmap)image;
 
@@ -70,8 +70,8 @@ namespace UpgradeTasks.Processes
                         // divided by 765 to give 0..1. Example: pixel (250,10,10) against source
                         // (255,0,0) gives 5+10+10=25, about 0.033, which is below a threshold of
                         // 0.1, so the pixel is recolored.
-                        var veryfyPixel = Math.Abs(pixel.R - srcColor.R) + Math.Abs(pixel.G - srcColor.G) + Math.Abs(pixel.B - srcColor.B);
-                        if ((veryfyPixel / 765f) < treshold) {
+                        var colorDistance = Math.Abs(pixel.R - srcColor.R) + Math.Abs(pixel.G - srcColor.G) + Math.Abs(pixel.B - srcColor.B);
+                        if ((colorDistance / 765f) < threshold) {
                             var colorizedPixel = Color.FromArgb(pixel.A, destColor.R, destColor.G, destColor.B);
                             bitmap.SetPixel(i, j, colorizedPixel);
                         }

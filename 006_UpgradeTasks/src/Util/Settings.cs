@@ -10,8 +10,7 @@ namespace UpgradeTasks.Util {
 
         public static bool UsageDataCollectionEnabled {
             get {
-                var enabled = registryService.ReadBool("UsageDataCollection", false);
-                return enabled;
+                return registryService.ReadBool("UsageDataCollection", false);
             }
         }
     }
