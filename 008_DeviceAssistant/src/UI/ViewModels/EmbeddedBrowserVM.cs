@@ -126,7 +126,7 @@ namespace DeviceAssistant.UI.ViewModels
                 ?? new InvalidOperationException("WebView2 initialization failed before a navigator was created."));
         }
 
-        public async Task OpenWebPageAsync(string uriIn, CredentialInfo credential)
+        public async Task OpenWebPageAsync(string uri, CredentialInfo credential)
         {
             if (this.disposed)
             {
@@ -134,7 +134,7 @@ namespace DeviceAssistant.UI.ViewModels
             }
 
             this.cachedCredential = credential;
-            this.currentBrowserUri = uriIn;
+            this.currentBrowserUri = uri;
             if (!this.EmbeddedBrowserAvailable)
             {
                 this.ShowTitleBar = false;
@@ -228,9 +228,9 @@ namespace DeviceAssistant.UI.ViewModels
                 if (e.IsSuccess)
                 {
                     // Apply theme to localStorage
-                    if (sender is CoreWebView2 wv)
+                    if (sender is CoreWebView2 webView)
                     {
-                        _ = wv.ExecuteScriptAsync("try { localStorage.setItem('theme', 'dark'); } catch(e) {}");
+                        _ = webView.ExecuteScriptAsync("try { localStorage.setItem('theme', 'dark'); } catch(e) {}");
                     }
                 }
             }
