@@ -32,8 +32,8 @@ namespace VisitorEntry.Tasks
             // units. Width is still the XAML 200 here, so Left lands 50 units left of the cursor
             // and Top 60 units above it. At 150% scale, a cursor at (900, 600) gives Left 550 and
             // Top 340.
-            Left = ((double) cursorScreenPosition.X / dpi.DpiScaleX) - this.Width + 150;
-            Top = ((double) cursorScreenPosition.Y / dpi.DpiScaleY) - this.Height - 20;
+            Left = (cursorScreenPosition.X / dpi.DpiScaleX) - this.Width + 150;
+            Top = (cursorScreenPosition.Y / dpi.DpiScaleY) - this.Height - 20;
             timer.Interval = 100;
             timer.Tick += Timer_Tick;
             AnimationFrames1.KeyFrames[0].KeyTime = new TimeSpan(0, 0, 0, 0);

@@ -115,8 +115,7 @@ internal class CardholderService : ICardholderService
             data = ms.ToArray();
         }
 
-        var attachment = new EmailAttachment("QRCode.png", data);
-        return attachment;
+        return new EmailAttachment("QRCode.png", data);
     }
 
     /// <summary>

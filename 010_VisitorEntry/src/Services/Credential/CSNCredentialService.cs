@@ -73,13 +73,13 @@ internal class CSNCredentialService : ICredentialService<string>
             var cardholder = sdkEngine.GetEntity(cardholderGuid) as Cardholder;
             if (cardholder != null)
             {
-                var geneteCredential = CreateCSNCredential(cardholder.FirstName, credential);
-                GetCustomBadgeIfAvailable(geneteCredential);
+                var genetecCredential = CreateCSNCredential(cardholder.FirstName, credential);
+                GetCustomBadgeIfAvailable(genetecCredential);
                 // GetPartitionGuid runs on every add, so the partition may be created here on first
                 // use.
                 InsertCardholderInPartition(GetPartitionGuid(), cardholder);
 
-                cardholder.Credentials.Add(geneteCredential);
+                cardholder.Credentials.Add(genetecCredential);
 
                 sdkEngine.TransactionManager.CommitTransaction();
             }
@@ -189,7 +189,7 @@ internal class CSNCredentialService : ICredentialService<string>
         }
     }
 
-    private void GetCustomBadgeIfAvailable(Genetec.Sdk.Entities.Credential geneteCredential)
+    private void GetCustomBadgeIfAvailable(Genetec.Sdk.Entities.Credential genetecCredential)
     {
         // Searches badge templates whose name contains "qr", and if the query is unavailable or
         // fails, the credential keeps its default template.
@@ -209,7 +209,7 @@ internal class CSNCredentialService : ICredentialService<string>
                         // Column 0 of the first row is taken as the template Guid, and the return
                         // ends the loop after that single row.
                         var guidResult = (Guid)row.ItemArray[0];
-                        geneteCredential.BadgeTemplate = guidResult;
+                        genetecCredential.BadgeTemplate = guidResult;
                         Tracker.Instance.TrackEvent("User used custom QR badge");
                         return;
                     }
@@ -234,14 +234,14 @@ internal class CSNCredentialService : ICredentialService<string>
         CredentialFormat credentialFormat = GetCustomCredentialFormat(new Guid("8b19331e-cd61-4664-92ce-8d69839c7a13"), credentialCode);
         if (credentialFormat == null)
         {
-            credentialFormat = new WiegandCsn32CredentialFormat((long)Convert.ToInt64(credentialCode, 16));
+            credentialFormat = new WiegandCsn32CredentialFormat(Convert.ToInt64(credentialCode, 16));
         }
 
         // For a first name "Sam" this gives "QR_Sam's credential", formatted with the invariant
         // culture.
         var credentialName = string.Format(CultureInfo.InvariantCulture, "QR_{0}'s credential", cardHolderName);
-        var geneteCredential = sdkEngine.CreateEntity(credentialName, Genetec.Sdk.EntityType.Credential) as Genetec.Sdk.Entities.Credential;
-        geneteCredential.Format = credentialFormat;
-        return geneteCredential;
+        var genetecCredential = sdkEngine.CreateEntity(credentialName, Genetec.Sdk.EntityType.Credential) as Genetec.Sdk.Entities.Credential;
+        genetecCredential.Format = credentialFormat;
+        return genetecCredential;
     }
 }

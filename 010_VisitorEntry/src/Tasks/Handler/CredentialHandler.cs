@@ -71,13 +71,13 @@ namespace VisitorEntry.Tasks.Handler
             CreateNewGeneratedCredential();
         }
 
-        private System.Windows.Media.Imaging.BitmapImage GenerateQRImage(string qrCodeData)
+        private System.Windows.Media.Imaging.BitmapImage GenerateQRImage(string qrCodeText)
         {
             using (QRCodeGenerator qrCodeGenerator = new QRCodeGenerator())
             // ECC level Q lets about a quarter of the code be damaged and still read;
             // GetGraphic(20) draws each module as 20×20 pixels.
-            using (QRCodeData qrCodeData1 = qrCodeGenerator.CreateQrCode(qrCodeData, QRCodeGenerator.ECCLevel.Q))
-            using (QRCode qrCode = new QRCode(qrCodeData1))
+            using (QRCodeData qrCodeData = qrCodeGenerator.CreateQrCode(qrCodeText, QRCodeGenerator.ECCLevel.Q))
+            using (QRCode qrCode = new QRCode(qrCodeData))
             using (var bitmap = qrCode.GetGraphic(20))
             {
                 return BitmapConvertor.GetConvertedBitmap(bitmap);

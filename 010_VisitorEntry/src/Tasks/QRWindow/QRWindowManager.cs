@@ -80,13 +80,13 @@ namespace VisitorEntry.Tasks.QRWindow
 
         public void SetupAndSendEmail(string ccMail, string message)
         {
-            var qrWaveImage = credentialHandler.GetQRImage();
+            var qrImage = credentialHandler.GetQRImage();
             mailSent = true;
             visitorEmail = visitorCardholderData.Email;
             cardholderService.ActivateUser(visitorCardholderData);
             // The last argument is only the result of the CC address format check, not the address
             // itself.
-            cardholderService.SendEmails(visitorCardholderData, qrWaveImage, message, EmailFormatAccepted(ccMail));
+            cardholderService.SendEmails(visitorCardholderData, qrImage, message, EmailFormatAccepted(ccMail));
         }
 
         public bool AddCredentialIfNew()

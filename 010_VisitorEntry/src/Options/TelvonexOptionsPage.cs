@@ -18,16 +18,16 @@ public class TelvonexOptionsPage : OptionPage
     /// Names match the extension's property keys, and each registration routes changes to
     /// OnPropertiesChanged; these defaults are replaced by Load.
     /// </summary>
-    public static readonly DependencyProperty EditMailSubject = DependencyProperty.Register("TextBoxMailSubjectBind", typeof(string), typeof(TelvonexOptionsPage),
-         new PropertyMetadata((object)string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
-    public static readonly DependencyProperty EditMailForm = DependencyProperty.Register("TextBoxMailFormBind", typeof(string), typeof(TelvonexOptionsPage),
-         new PropertyMetadata((object)string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
-    public static readonly DependencyProperty EditCCMail = DependencyProperty.Register("TextBoxMailCCBind", typeof(string), typeof(TelvonexOptionsPage),
-         new PropertyMetadata((object)string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
-    public static readonly DependencyProperty EditBCCMail = DependencyProperty.Register("BCCMailBind", typeof(bool), typeof(TelvonexOptionsPage),
+    public static readonly DependencyProperty MailSubjectProperty = DependencyProperty.Register("TextBoxMailSubjectBind", typeof(string), typeof(TelvonexOptionsPage),
+         new PropertyMetadata(string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
+    public static readonly DependencyProperty MailFormProperty = DependencyProperty.Register("TextBoxMailFormBind", typeof(string), typeof(TelvonexOptionsPage),
+         new PropertyMetadata(string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
+    public static readonly DependencyProperty CCMailProperty = DependencyProperty.Register("TextBoxMailCCBind", typeof(string), typeof(TelvonexOptionsPage),
+         new PropertyMetadata(string.Empty, new PropertyChangedCallback(OnPropertiesChanged)));
+    public static readonly DependencyProperty BCCMailProperty = DependencyProperty.Register("BCCMailBind", typeof(bool), typeof(TelvonexOptionsPage),
          new PropertyMetadata(false, new PropertyChangedCallback(OnPropertiesChanged)));
-    public static readonly DependencyProperty CheckSendMailClose = DependencyProperty.Register("CheckSendMailBind", typeof(bool), typeof(TelvonexOptionsPage),
-         new PropertyMetadata((object)true, new PropertyChangedCallback(OnPropertiesChanged)));
+    public static readonly DependencyProperty SendMailAfterCloseProperty = DependencyProperty.Register("CheckSendMailBind", typeof(bool), typeof(TelvonexOptionsPage),
+         new PropertyMetadata(true, new PropertyChangedCallback(OnPropertiesChanged)));
 
 
     private readonly TelvonexOptionsExtension extension;
@@ -41,32 +41,32 @@ public class TelvonexOptionsPage : OptionPage
 
     public string MailSubject
     {
-        get => (string)GetValue(EditMailSubject);
-        set => SetValue(EditMailSubject, value);
+        get => (string)GetValue(MailSubjectProperty);
+        set => SetValue(MailSubjectProperty, value);
     }
 
     public string MailForm
     {
-        get => (string)GetValue(EditMailForm);
-        set => SetValue(EditMailForm, value);
+        get => (string)GetValue(MailFormProperty);
+        set => SetValue(MailFormProperty, value);
     }
 
     public string CCMail
     {
-        get => (string)GetValue(EditCCMail);
-        set => SetValue(EditCCMail, value);
+        get => (string)GetValue(CCMailProperty);
+        set => SetValue(CCMailProperty, value);
     }
 
     public bool BCCMail
     {
-        get => (bool)GetValue(EditBCCMail);
-        set => SetValue(EditBCCMail, value);
+        get => (bool)GetValue(BCCMailProperty);
+        set => SetValue(BCCMailProperty, value);
     }
 
     public bool SendMailAfterClose
     {
-        get => (bool)GetValue(CheckSendMailClose);
-        set => SetValue(CheckSendMailClose, value);
+        get => (bool)GetValue(SendMailAfterCloseProperty);
+        set => SetValue(SendMailAfterCloseProperty, value);
     }
 
     public override UIElement View
