@@ -672,8 +672,7 @@ namespace Telvonex.BodyWornLive
             // stay open for the readers that hold them.
             process.Exited += (sender, e) => 
             {
-                var exitCode = process.ExitCode;
-                completionSource.SetResult(exitCode);
+                completionSource.SetResult(process.ExitCode);
                 process.Dispose();
             };
             // Not awaited: it runs in the background, only acts if the token is cancelled, and ends
@@ -994,7 +993,6 @@ namespace Telvonex.BodyWornLive
                 var header = new byte[13];
                 while (!_cancellationToken.IsCancellationRequested)
                 {
-                    Frame? frame = null;
                     var bytesRead = await ReadExactlyAsync(
                             _stream,
                             header,
@@ -1038,8 +1036,7 @@ namespace Telvonex.BodyWornLive
                     {
                         break;
                     }
-                    frame = new Frame(mediaKey, timestamp, data);
-                    yield return frame;
+                    yield return new Frame(mediaKey, timestamp, data);
                 }
             }
         }
@@ -1065,7 +1062,7 @@ namespace Telvonex.BodyWornLive
             // completion.
             var connectorExecution = CreateConnectorExecution(cancellationToken);
             Task? debugOutputTask = null;
-            int exitcode;
+            int exitCode;
             try
             {
                 // Started inside the try so that a failure while sending the command still reaches
@@ -1117,7 +1114,7 @@ namespace Telvonex.BodyWornLive
                 // Runs when enumeration completes, throws or is disposed early; it waits until the
                 // connector exits, which after cancellation includes the one-second grace period
                 // and possible kill.
-                exitcode = await connectorExecution.Completion.ConfigureAwait(false);
+                exitCode = await connectorExecution.Completion.ConfigureAwait(false);
                 if (debugOutputTask != null)
                 {
                     try
@@ -1129,7 +1126,7 @@ namespace Telvonex.BodyWornLive
             }
             // Checked only after the finally, so it applies when the stream ends normally; a
             // nonzero exit code turns an ended stream into an error.
-            if (exitcode != 0)
+            if (exitCode != 0)
             {
                 throw new LiveStreamingException("Failed to get live streaming events.");
             }
@@ -1153,7 +1150,7 @@ namespace Telvonex.BodyWornLive
             {
                 // Stays -1, which falls to the default case, only if the finally does not assign
                 // it.
-                var exitcode = -1;
+                var exitCode = -1;
                 try
                 {
                     // WithCancellation passes the caller's token to the inner iterator; the inner
@@ -1167,7 +1164,7 @@ namespace Telvonex.BodyWornLive
                 {
                     // The exit code is awaited even when the consumer stops early, so disposing
                     // this enumerator waits for the current connector to exit.
-                    exitcode = await internalFrameProvider.Completion.ConfigureAwait(false);
+                    exitCode = await internalFrameProvider.Completion.ConfigureAwait(false);
                     if (internalFrameProvider.DebugOutputTask != null)
                     {
                         try
@@ -1179,7 +1176,7 @@ namespace Telvonex.BodyWornLive
                 }
                 // Exit code 0 and any unlisted code stop the sequence quietly, 1 starts a new
                 // connector run, and 2 throws.
-                switch (exitcode)
+                switch (exitCode)
                 {
                 case 0:
                     keepGoing = false;
