@@ -27,11 +27,11 @@ namespace SDKHelper
     {
       // The query is limited to server entities, and BeginQuery and EndQuery are called back to
       // back, so the caller blocks until the report returns.
-      var q = (EntityConfigurationQuery) engine.ReportManager.CreateReportQuery(ReportType.EntityConfiguration);
-      q.EntityTypeFilter.Add(EntityType.Server);
-      q.DownloadAllRelatedData = true;
+      var query = (EntityConfigurationQuery) engine.ReportManager.CreateReportQuery(ReportType.EntityConfiguration);
+      query.EntityTypeFilter.Add(EntityType.Server);
+      query.DownloadAllRelatedData = true;
 
-      var args = q.EndQuery(q.BeginQuery(null, null));
+      var args = query.EndQuery(query.BeginQuery(null, null));
       if (!args.HasValidData())
       {
         Tracker.Instance.TrackError("Server Version Query Failed");

@@ -21,7 +21,7 @@ public static class SDKExtensions
         EntityTypeCollection entityTypes,
         List<Guid>? entityFilter = null)
     {
-        var lstEntities = new List<Guid>();
+        var entities = new List<Guid>();
 
         var pageSize = 10000;
         var entityQuery = (EntityConfigurationQuery)reportManager.CreateReportQuery(ReportType.EntityConfiguration);
@@ -52,20 +52,20 @@ public static class SDKExtensions
             for (var index = 0; index < loopCount; index++)
             {
                 var guid = (Guid)queryResult.Data.Rows[index]["Guid"];
-                lstEntities.Add(guid);
+                entities.Add(guid);
             }
 
             entityQuery.Page++;
         }
 
-        return lstEntities;
+        return entities;
     }
     public static async Task<List<Guid>> PreFetchCustomEntitiesAsync(
         this IReportManager reportManager,
         Guid customEntityType,
         List<Guid>? entityFilter = null)
     {
-        var lstEntities = new List<Guid>();
+        var entities = new List<Guid>();
 
         var pageSize = 10000;
         var entityQuery = (EntityConfigurationQuery)reportManager.CreateReportQuery(ReportType.EntityConfiguration);
@@ -91,13 +91,13 @@ public static class SDKExtensions
             for (var index = 0; index < loopCount; index++)
             {
                 var guid = (Guid)queryResult.Data.Rows[index]["Guid"];
-                lstEntities.Add(guid);
+                entities.Add(guid);
             }
 
             entityQuery.Page++;
         }
 
-        return lstEntities;
+        return entities;
     }
 
     public static bool HasValidData(this QueryCompletedEventArgs queryResult)
@@ -121,25 +121,25 @@ public static class SDKExtensions
         => engine.GetEntity(SdkGuids.SystemConfiguration) as SystemConfiguration;
 
     public static async Task<int> CreateUpdateCustomEventAsync(
-        this SystemConfiguration sysConfig, string ceName, Genetec.Sdk.EntityType type)
+        this SystemConfiguration sysConfig, string customEventName, Genetec.Sdk.EntityType type)
     {
         var customEventService = sysConfig.CustomEventService;
         // Matching is by exact, case-sensitive name. The entity type is not compared, so an
         // existing event of another type is returned as is.
-        foreach (var ce in customEventService.CustomEvents)
+        foreach (var customEvent in customEventService.CustomEvents)
         {
-            if (ce.Name == ceName)
+            if (customEvent.Name == customEventName)
             {
-                return ce.Id;
+                return customEvent.Id;
             }
         }
 
         // not found, create
-        ICustomEventBuilder ceb = customEventService.CreateCustomEventBuilder();
-        ceb.SetName(ceName);
-        ceb.SetEntityType(type);
+        ICustomEventBuilder customEventBuilder = customEventService.CreateCustomEventBuilder();
+        customEventBuilder.SetName(customEventName);
+        customEventBuilder.SetEntityType(type);
         // Submits one built event and returns the id of the first entry added.
-        var added = await customEventService.AddAsync(new[] { ceb.Build() });
+        var added = await customEventService.AddAsync(new[] { customEventBuilder.Build() });
         return added[0].Id;
     }
 
@@ -147,13 +147,13 @@ public static class SDKExtensions
         this ActionManager actionManager, Guid entityGuid, int eventID, string eventMessage)
     {
         // The cast relies on BuildEvent returning a CustomEventInstance for EventType.CustomEvent.
-        Genetec.Sdk.Events.CustomEventInstance cei =
+        Genetec.Sdk.Events.CustomEventInstance customEventInstance =
             (Genetec.Sdk.Events.CustomEventInstance)actionManager.BuildEvent(EventType.CustomEvent, entityGuid);
 
         // eventID is a custom event id, such as one returned by CreateUpdateCustomEventAsync.
-        cei.Id = new CustomEventId(eventID);
-        cei.Message = eventMessage;
+        customEventInstance.Id = new CustomEventId(eventID);
+        customEventInstance.Message = eventMessage;
 
-        actionManager.RaiseEvent(cei);
+        actionManager.RaiseEvent(customEventInstance);
     }
 }

@@ -65,7 +65,7 @@ namespace SDKHelper.Services
       if (!serverInfo.AdminToolPluginRunning)
       {
         return PluginCredentialValidationResult.Failure(
-          string.Format(Resources.TelvonexAcceleratorPluginNotRunning, "TELVONEX Accelerator"));
+          string.Format(Resources.TelvonexAcceleratorPluginNotRunning, Globals.TelvonexAcceleratorName));
       }
 
       if (!serverInfo.IsCredentialsSupported)
@@ -96,7 +96,7 @@ namespace SDKHelper.Services
       if (role != null && role.RunningState == State.NotRunning)
       {
         validationResult = PluginCredentialValidationResult.Failure(
-          string.Format(Resources.TelvonexAcceleratorPluginNotRunning, "TELVONEX Accelerator"));
+          string.Format(Resources.TelvonexAcceleratorPluginNotRunning, Globals.TelvonexAcceleratorName));
         return false;
       }
 

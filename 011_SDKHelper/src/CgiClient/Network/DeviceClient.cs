@@ -103,9 +103,9 @@ namespace SDKHelper.CgiClient.Network
             certificateService.AddHostValidationPolicy(uri.Host, vapixSecurityMode, allowedPublicKey);
 
             // As long as the server responds fast enough (within the set time-out) it is safe to have an infinite CancellationTimeout
-            HttpWebRequest webClient = (HttpWebRequest)WebRequest.Create(uri);
-            webClient.AllowAutoRedirect = false;    // We must not allow redirects or we won't get the correct status code with authentication failure
-            webClient.Credentials = credentials;
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(uri);
+            webRequest.AllowAutoRedirect = false;    // We must not allow redirects or we won't get the correct status code with authentication failure
+            webRequest.Credentials = credentials;
 
             if (uri.HostNameType == UriHostNameType.IPv4 && !string.IsNullOrEmpty(interfaceAddress))
             {
@@ -114,7 +114,7 @@ namespace SDKHelper.CgiClient.Network
 
             if (contentType != null)
             {
-                webClient.ContentType = contentType;
+                webRequest.ContentType = contentType;
             }
 
             try
@@ -122,16 +122,16 @@ namespace SDKHelper.CgiClient.Network
                 using (ct.Register(
                            () =>
                            {
-                               webClient.Abort();
+                               webRequest.Abort();
                            }))
                 {
                     if (postData != null)
                     {
                         byte[] dataBuffer = postData.GetDataBuffer(Encoding.UTF8);
-                        webClient.Method = "POST";
-                        webClient.ContentLength = dataBuffer.Length;
+                        webRequest.Method = "POST";
+                        webRequest.ContentLength = dataBuffer.Length;
 
-                        using (var stream = await webClient.GetRequestStreamAsync())
+                        using (var stream = await webRequest.GetRequestStreamAsync())
                         {
                             stream.Write(dataBuffer, 0, dataBuffer.Length);
                         }
@@ -139,16 +139,16 @@ namespace SDKHelper.CgiClient.Network
                         postData.ReleaseDataBuffer();
                     }
 
-                    using (HttpWebResponse webResponse = (HttpWebResponse)await webClient.GetResponseAsync())
+                    using (HttpWebResponse webResponse = (HttpWebResponse)await webRequest.GetResponseAsync())
                     {
                         if (webResponse.StatusCode == HttpStatusCode.Found)
                         {
                             throw new RedirectionException();
                         }
 
-                        using (StreamReader sr = new StreamReader(webResponse.GetResponseStream()))
+                        using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
                         {
-                            return sr.ReadToEnd();
+                            return reader.ReadToEnd();
                         }
                     }
                 }

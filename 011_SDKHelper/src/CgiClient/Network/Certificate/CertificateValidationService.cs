@@ -77,7 +77,7 @@ namespace SDKHelper.CgiClient.Network.Certificate
         {
             SslPolicyErrors = sslPolicyErrors;
             var httpRequest = sender as HttpWebRequest;
-            bool isNeededE2EException = false;
+            bool isAllowedByException = false;
             if (httpRequest != null)
             {
                 var host = httpRequest.Address.Host;
@@ -91,23 +91,23 @@ namespace SDKHelper.CgiClient.Network.Certificate
                 {
                     if (certificateInfo.PublicKeyString == publicKeyString)
                     {
-                        isNeededE2EException = true;
+                        isAllowedByException = true;
                     }
                 }
                 else if (hostExceptions.TryGetValue(host, out var isTrusted) && isTrusted)
                 {
                     // This is used when the device is unmanaged
-                    isNeededE2EException = true;
+                    isAllowedByException = true;
                 }
 
                 if (sslPolicyErrors.HasFlag(System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) &&
-                    !isNeededE2EException)
+                    !isAllowedByException)
                 {
                     LogX509Chain(chain);
                 }
             }
 
-            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None || isNeededE2EException;
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None || isAllowedByException;
         }
 
         private bool IsTelvonexRootCertificate(X509Chain chain)

@@ -364,7 +364,7 @@ public class SearchTreeBuilder : ISearchTreeBuilder
     /// <summary>
     /// Adds camera nodes for a matched area: lowest camera per video unit and matched camera per video unit.
     /// </summary>
-    private void AddCameraNodesForMatchedArea(EntitySearchTreeNode parentNode, Dictionary<Guid, Entity> firstCameraPerVideoUnit, Dictionary<Guid, Entity> matchedCameraByVideuoUnit, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
+    private void AddCameraNodesForMatchedArea(EntitySearchTreeNode parentNode, Dictionary<Guid, Entity> firstCameraPerVideoUnit, Dictionary<Guid, Entity> matchedCameraByVideoUnit, Dictionary<Guid, string> matchedFieldCache, CancellationToken ct)
     {
         foreach (var kvp in firstCameraPerVideoUnit)
         {
@@ -377,7 +377,7 @@ public class SearchTreeBuilder : ISearchTreeBuilder
             // Example: unit U has cameras A (lowest GUID) and B, and only B matched; the node
             // shows A with B paired, while if A is the only match, or neither matched, no pair is
             // attached.
-            if (cam is Camera cameraObj && matchedCameraByVideuoUnit.TryGetValue(cameraObj.Unit, out var possiblePair) && possiblePair.Guid != cam.Guid)
+            if (cam is Camera cameraObj && matchedCameraByVideoUnit.TryGetValue(cameraObj.Unit, out var possiblePair) && possiblePair.Guid != cam.Guid)
             {
                 pairedEntity = possiblePair;
             }

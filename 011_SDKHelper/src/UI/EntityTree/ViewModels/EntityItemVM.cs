@@ -1036,10 +1036,10 @@ namespace SDKHelper.UI.EntityTree.ViewModels
             // SyncCheckedStateFromChildren calls this again, climbing until a parent is not
             // checkable or does not change. Example: a camera under a leaf area updates that area,
             // and the walk stops at the next area up because it holds a loaded Area child.
-            var p = Parent;
-            if (p is not null && p.IsCheckableNode())
+            var parent = Parent;
+            if (parent is not null && parent.IsCheckableNode())
             {
-                p.SyncCheckedStateFromChildren();
+                parent.SyncCheckedStateFromChildren();
             }
         }
 
