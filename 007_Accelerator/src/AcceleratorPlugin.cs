@@ -444,7 +444,7 @@ namespace Accelerator
     public class AcceleratorPluginDescriptor : PluginDescriptor
     {
         public override string Description => "TELVONEX Accelerator gives system administrators and integrators tools for easy configuration and operations of Telvonex devices.";
-        public override string Name => "TELVONEX Accelerator";
+        public override string Name => Globals.TelvonexAcceleratorName;
         public override Guid PluginGuid => Globals.TelvonexAcceleratorPluginGuid;
         public override string SpecificDefaultConfig => null;
         public override bool IsSingleInstance => true;
