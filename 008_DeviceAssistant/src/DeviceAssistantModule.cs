@@ -65,7 +65,7 @@ namespace DeviceAssistant
 
                     // The group id is the same Globals.TelvonexTaskCategoryGuid that
                     // DeviceAssistantDescriptor returns as its CategoryId.
-                    RegisterTask(new TaskGroup(Globals.TelvonexTaskCategoryGuid, Guid.Empty, "TELVONEX Accelerator"));
+                    RegisterTask(new TaskGroup(Globals.TelvonexTaskCategoryGuid, Guid.Empty, Globals.TelvonexAcceleratorName));
                     RegisterCreatePageTask<DeviceAssistantPage>();
 
                     // Register the device configuration page
