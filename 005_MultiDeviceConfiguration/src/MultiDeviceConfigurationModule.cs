@@ -59,7 +59,7 @@ namespace MultiDeviceConfiguration
                 Workspace.Sdk.LoggedOff += LoggedOff;
 
                 // Register a new Tasks category
-                RegisterTask(new TaskGroup(Globals.TelvonexTaskCategoryGuid, Guid.Empty, "TELVONEX Accelerator", null, int.MaxValue));
+                RegisterTask(new TaskGroup(Globals.TelvonexTaskCategoryGuid, Guid.Empty, Globals.TelvonexAcceleratorName, null, int.MaxValue));
 
                 // Register create page task
                 RegisterCreatePageTask<MultiDeviceConfigurationPage>();

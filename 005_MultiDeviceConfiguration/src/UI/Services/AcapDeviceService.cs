@@ -277,8 +277,8 @@ namespace MultiDeviceConfiguration.UI.Services
             }
 
             IApplicationsCgiClient applicationsCgiClient = new ApplicationsCgiClient(device);
-            // "objectanalytics" is the application identifier that the status query uses.
-            return await applicationsCgiClient.GetApplicationStatusAsync("objectanalytics", cancellationToken);
+            // TelvonexApplicationNames.ObjectAnalytics ("objectanalytics") is the application identifier that the status query uses.
+            return await applicationsCgiClient.GetApplicationStatusAsync(TelvonexApplicationNames.ObjectAnalytics, cancellationToken);
         }
 
         /// <inheritdoc />
@@ -294,7 +294,7 @@ namespace MultiDeviceConfiguration.UI.Services
             IApplicationsCgiClient applicationsCgiClient = new ApplicationsCgiClient(device);
             // Sends start, stop or another action to the same application identifier and returns
             // the client's success flag.
-            return await applicationsCgiClient.ControlApplicationAsync("objectanalytics", action, cancellationToken);
+            return await applicationsCgiClient.ControlApplicationAsync(TelvonexApplicationNames.ObjectAnalytics, action, cancellationToken);
         }
 
         /// <inheritdoc />
