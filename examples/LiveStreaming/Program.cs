@@ -1,4 +1,4 @@
-// Example of the live-streaming library (012): SelfHosted against the connector found beside it
+// Example of the live-streaming library (Telvonex.BodyWornLive): SelfHosted against the connector found beside it
 // (here the connector stand-in), running probe, activate, events and frames and printing what
 // comes back. Arguments: the API server address and a device serial.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's native connector (bws-live-connector) that 012's SelfHosted drives. It
+// Stand-in for the maker's native connector (bws-live-connector) that Telvonex.BodyWornLive's SelfHosted drives. It
 // reads the one JSON command that SelfHosted writes on stdin and answers in the format SelfHosted
 // reads, computed from the command; it reaches no API server and carries no media, so payloads
 // are blank:

@@ -1,7 +1,7 @@
-// Stand-in for the host program: it plays the server that starts the server plug-ins (004, 007)
+// Stand-in for the host program: it plays the server that starts the server plug-ins (TelvonexRtspServer, Accelerator)
 // for their roles, the body-worn live role as its config page saves it, a Telvonex camera unit
 // (the camera stand-in) as the multi-device page works on it, and the clients that load the client
-// modules (003, 005, 008, 010) into a workspace of their application type, through the SDK
+// modules (EllaRel, MultiDeviceConfiguration, DeviceAssistant, VisitorEntry) into a workspace of their application type, through the SDK
 // stand-in. It is not the host.
 using System.Diagnostics;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's native RTSP relay (bws-live-rtsp-server), which 001's RtspServer
+// Stand-in for the maker's native RTSP relay (bws-live-rtsp-server), which Telvonex.BodyWornLive.Rtsp's RtspServer
 // starts: it takes the same arguments, prints what it was given (never the password, only a
 // fingerprint of it: the first bytes of its SHA-256) and stays up until it is stopped. An argument it doesn't know ends it with exit code 2. It relays no video.
 using System;
