@@ -277,7 +277,8 @@ namespace MultiDeviceConfiguration.UI.Services
             }
 
             IApplicationsCgiClient applicationsCgiClient = new ApplicationsCgiClient(device);
-            // TelvonexApplicationNames.ObjectAnalytics ("objectanalytics") is the application identifier that the status query uses.
+            // TelvonexApplicationNames.ObjectAnalytics is the application identifier that the
+            // status query uses.
             return await applicationsCgiClient.GetApplicationStatusAsync(TelvonexApplicationNames.ObjectAnalytics, cancellationToken);
         }
 
